@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
-using LibCalvevik.Extensions;
+using Extensions;
 
 namespace LibCalvevik
 {

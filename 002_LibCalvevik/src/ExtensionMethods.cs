@@ -1,4 +1,4 @@
-using LibCalvevik.Extensions;
+using Extensions;
 using System.Collections.Generic;
 using System.IO;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using LibCalvevik.Extensions;
+using Extensions;
 using Microsoft.Win32;
 
 namespace LibCalvevik

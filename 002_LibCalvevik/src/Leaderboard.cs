@@ -9,7 +9,7 @@ using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using LibCalvevik.Extensions;
+using Extensions;
 
 namespace LibCalvevik
 {

@@ -1,4 +1,4 @@
-using LibCalvevik.Extensions;
+using Extensions;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

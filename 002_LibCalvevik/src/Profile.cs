@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Collections.Generic;
-using static LibCalvevik.Extensions.ExtensionMethods;
+using static Extensions.ExtensionMethods;
 using System;
 using System.Linq;
 using System.Reflection;

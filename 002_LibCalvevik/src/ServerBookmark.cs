@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using LibCalvevik.Extensions;
+using Extensions;
 
 namespace LibCalvevik
 {

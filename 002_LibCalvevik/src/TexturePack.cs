@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Linq;
-using LibCalvevik.Extensions;
+using Extensions;
 
 namespace LibCalvevik
 {

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using LibCalvevik;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LibCalvevik.Tests
+{
+    /// <summary>
+    /// A temporary game folder (one holding motor.exe) that Game.Folder points at while a test runs.
+    /// </summary>
+    public sealed class TestGame : IDisposable
+    {
+        public string Folder { get; }
+
+        public TestGame()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "calvevik-" + Guid.NewGuid().ToString("N"));
+            foreach (string sub in new[] { "Game", "Demos", "HiScores", "AddressBook", "League", @"League\Profiles", "Data", "Movies", @"Sounds\CarHorns" })
+                Directory.CreateDirectory(Path.Combine(Folder, sub));
+            File.WriteAllBytes(Path.Combine(Folder, "motor.exe"), new byte[0]);
+            Game.Folder = Folder;
+            Profiles.activeProfile = null;
+        }
+
+        public string PathOf(string relativePath) => Folder + @"\" + relativePath;
+
+        public string Write(string relativePath, string text)
+        {
+            File.WriteAllText(PathOf(relativePath), text);
+            return PathOf(relativePath);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Folder, true); } catch (Exception) { }
+        }
+    }
+}
