@@ -95,7 +95,7 @@ namespace LibCalvevik
                     {
                         KeyValuePair<short, byte[]> frame = ReadFrame(stream);
                         if (frame.Key == Protocol.MHST_DATA)
-                            return ParseLobby(frame.Value);
+                            return ParseLobby(frame.Key, frame.Value);
                     }
                 }
             }
@@ -134,10 +134,11 @@ namespace LibCalvevik
         /// </summary>
         public void EnterLobby()
         {
+            TcpClient client;
             lock (lobbyLock)
             {
                 if (lobbyClient != null) return;
-                lobbyClient = Connect();
+                client = lobbyClient = Connect();
                 lobbyClient.ReceiveTimeout = 0;
             }
             Profile profile = Profiles.activeProfile;
@@ -147,7 +148,7 @@ namespace LibCalvevik
                 .Concat(new byte[] { 0x02, (byte)(profile?.CarTransmission == "Manual" ? 0 : 1) })
                 .Concat(((profile?.PlayerColor.ToArgb() ?? 0) & 0xFFFFFF).ToByteArray()).ToArray();
             Send(JOIN, join);
-            Thread reader = new Thread(() => ReadLobby(lobbyClient)) { IsBackground = true };
+            Thread reader = new Thread(() => ReadLobby(client)) { IsBackground = true };
             reader.Start();
         }
 
@@ -228,7 +229,7 @@ namespace LibCalvevik
                     }
                     else if (frame.Key == Protocol.DINT_PLAYERLIST || frame.Key == Protocol.MHST_DATA)
                     {
-                        LobbyInfo = ParseLobby(payload);
+                        LobbyInfo = ParseLobby(frame.Key, payload);
                         LobbyInfoUpdated?.Invoke(this, new LobbyUpdateEventArgs(this, LobbyInfo));
                     }
                 }
@@ -278,11 +279,11 @@ namespace LibCalvevik
             return buffer;
         }
 
-        private static OnlineSession ParseLobby(byte[] data)
+        private static OnlineSession ParseLobby(short messageType, byte[] data)
         {
             OnlineLobby lobby = new OnlineLobby
             {
-                MessageType = Protocol.MHST_DATA,
+                MessageType = messageType,
                 Size = (short)(HEADER_LENGTH + data.Length),
                 TrackName = data.ReadString(0, 16),
                 GameMode = data[16],
