@@ -147,9 +147,10 @@ namespace LibCalvevik
                 .Concat((profile?.CarName ?? "").ToByteArray(16).Take(16))
                 .Concat(new byte[] { 0x02, (byte)(profile?.CarTransmission == "Manual" ? 0 : 1) })
                 .Concat(((profile?.PlayerColor.ToArgb() ?? 0) & 0xFFFFFF).ToByteArray()).ToArray();
-            Send(JOIN, join);
+            // The reader starts first, so a join that fails to send also ends in its cleanup.
             Thread reader = new Thread(() => ReadLobby(client)) { IsBackground = true };
             reader.Start();
+            Send(JOIN, join);
         }
 
         public void LeaveLobby()
@@ -185,10 +186,15 @@ namespace LibCalvevik
         private TcpClient Connect()
         {
             TcpClient client = new TcpClient { ReceiveTimeout = TIMEOUT_MS, SendTimeout = TIMEOUT_MS };
-            if (!client.ConnectAsync(address, port).Wait(TIMEOUT_MS))
+            try
+            {
+                if (!client.ConnectAsync(address, port).Wait(TIMEOUT_MS))
+                    throw new TimeoutException("No answer from the server.");
+            }
+            catch (Exception)
             {
                 client.Close();
-                throw new TimeoutException("No answer from the server.");
+                throw;
             }
             return client;
         }
