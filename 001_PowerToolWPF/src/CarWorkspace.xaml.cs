@@ -472,7 +472,7 @@ namespace PowerTool_WPF
                 btnRawConfigSaveUnencrypted.Label = "Save Unencrypted";
 
                 ((LibCalvevik.ConfigFile)Car).RawConfig = txtRawConfig.Text;
-                Car.SaveRaw(((LibCalvevik.ConfigFile)Car).FilePath, LibCalvevik.ConfigFile.OutputType.NOT_ENCRYPTED);
+                Car.SaveRaw(((LibCalvevik.ConfigFile)Car).FilePath, LibCalvevik.ConfigFile.OutputType.Unencrypted);
 
                 this.SetWorkspaceSaved();
             });

@@ -334,7 +334,7 @@ namespace PowerTool_WPF
                 // A new horn gets a free file name in the horns folder with a ".chf" extension. It
                 // is then added to the index so lists can find it.
                 string filename = App.GetAutoIncrementedFileName(LibCalvevik.Game.HornsFolder, horn.Name, ".chf");
-                horn.Save(filename, ConfigFile.OutputType.Safe);
+                horn.Save(filename, ConfigFile.OutputType.Unencrypted);
                 LibCalvevik.Horns.Index.Add(horn);
             }
         }

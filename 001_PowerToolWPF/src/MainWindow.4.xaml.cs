@@ -640,26 +640,7 @@ namespace PowerTool_WPF
         /// </summary>
         public static System.Windows.Media.Imaging.BitmapSource GetImageStream(System.Drawing.Image myImage)
         {
-            if (myImage == null)
-                return null;
-
-            // The copy is a new Bitmap in a form GetHbitmap can handle. Each call allocates a GDI
-            // bitmap handle, which is freed below once WPF has made its own BitmapSource from it.
-            var bitmap = new System.Drawing.Bitmap(myImage);
-            IntPtr bmpPt = bitmap.GetHbitmap();
-            System.Windows.Media.Imaging.BitmapSource bitmapSource =
-             System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                  bmpPt, IntPtr.Zero, Int32Rect.Empty,
-                  BitmapSizeOptions.FromEmptyOptions());
-
-            // Freezing makes the BitmapSource read-only, so it can be passed across threads and
-            // stays usable after the GDI handle it came from is deleted.
-            bitmapSource.Freeze();
-            // GetHbitmap hands ownership of the handle to the caller. Without this DeleteObject,
-            // every converted image would leak one GDI object.
-            NativeMethods.DeleteObject(bmpPt);
-
-            return bitmapSource;
+            return App.GetImageStream(myImage);
         }
 
         ///

@@ -425,7 +425,7 @@ namespace PowerTool_WPF
                 App.Materials.RawConfig = txtRawConfig.Text;
                 // Writes plain text to the current FilePath, overwriting the file there in place
                 // of its encrypted form.
-                App.Materials.SaveRaw(App.Materials.FilePath, ConfigFile.OutputType.Raw);
+                App.Materials.SaveRaw(App.Materials.FilePath, ConfigFile.OutputType.Unencrypted);
                 SetWorkspaceSaved();
             }));
         }

@@ -89,7 +89,7 @@ namespace PowerTool_WPF
 				this.lstHighColorTextures.Items.Clear();
 				foreach (ModPack.ModAction ma in modPackage.Actions)
 				{
-					if (ma.Type == ModPack.ModAction.ActionType.ReplaceFile
+					if (ma.Type == ModPack.ModAction.ActionType.PlaceFile
 						|| ma.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup
 						|| ma.Type == ModPack.ModAction.ActionType.InjectIffParts)
 					{
@@ -536,7 +536,7 @@ namespace PowerTool_WPF
 			// latch the mod actions for files to the current folder
 			foreach (ModPack.ModAction ma in this.modPackage.Actions)
 			{
-				if (ma.Type == ModPack.ModAction.ActionType.ReplaceFile
+				if (ma.Type == ModPack.ModAction.ActionType.PlaceFile
 					|| ma.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup
 					|| ma.Type == ModPack.ModAction.ActionType.InjectIffParts)
 				{
@@ -642,14 +642,14 @@ namespace PowerTool_WPF
 			if(action == null) return;
 			// Only the two replace types toggle between each other. IFF-parts actions and
 			// texture-list actions are left unchanged.
-			if(action.Type == ModPack.ModAction.ActionType.ReplaceFile)
+			if(action.Type == ModPack.ModAction.ActionType.PlaceFile)
 			{
 				action.Type = ModPack.ModAction.ActionType.ReplaceFileWithBackup;
 				item.Foreground = new SolidColorBrush(Colors.Blue);
 			}
 			else if(action.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup)
 			{
-				action.Type = ModPack.ModAction.ActionType.ReplaceFile;
+				action.Type = ModPack.ModAction.ActionType.PlaceFile;
 				// Black is set explicitly, not cleared, so the item no longer inherits the list's
 				// foreground.
 				item.Foreground = new SolidColorBrush(Colors.Black);

@@ -968,7 +968,7 @@ namespace PowerTool_WPF
                 // folder. The profile is then registered in the index and in the name map, keyed
                 // by ProfileName with the bare file name as value.
                 string fileName = App.GetAutoIncrementedFileName(Game.ProfilesFolder, this.profile.PlayerName, ".cfg");
-                this.profile.Save(fileName, ConfigFile.OutputType.RawConfig);
+                this.profile.Save(fileName, ConfigFile.OutputType.Unencrypted);
                 Profiles.Index.Add(this.profile);
                 Profiles.profileNames.Add(
                     this.profile.ProfileName,

@@ -5,8 +5,11 @@ namespace PowerTool_WPF
 {
     public partial class ServerListViewItem : UserControl
     {
+        private readonly ServerBookmark bookmark;
+
         public ServerListViewItem(ServerBookmark bookmark)
         {
+            this.bookmark = bookmark;
             if (App.Current != null)
             {
                 InitializeComponent();
@@ -18,6 +21,14 @@ namespace PowerTool_WPF
         }
 
         public ServerConnection ServerConnection { get; set; }
+
+        /// <summary>
+        /// Shows the bookmark's name again after the workspace changed it.
+        /// </summary>
+        public void UpdateItemDisplay()
+        {
+            this.ServerName = bookmark.Name;
+        }
 
         private string serverName;
 

@@ -556,7 +556,7 @@ namespace PowerTool_WPF
             {
                 // Save out a new auto-incremented filename
                 string path = App.GetAutoIncrementedFileName(LibCalvevik.Game.AddressbookFolder, serverBookmark.Name, ".npc");
-                serverBookmark.Save(path, LibCalvevik.ServerBookmark.OutputType.MultiplayerServerBookmark);
+                serverBookmark.Save(path, LibCalvevik.ServerBookmark.OutputType.Unencrypted);
 
                 // If we're saving a new file out, let's fire off an Add to our ServerBookmarks.Index
                 LibCalvevik.ServerBookmarks.Index.Add(serverBookmark);

@@ -956,7 +956,7 @@ namespace PowerTool_WPF
                 Track.RawConfig = txtRawConfig.Text;
                 // Writes to the track's current file path as plain text, replacing whatever format
                 // the file had before.
-                Track.SaveRaw(Track.FilePath, LibCalvevik.ConfigFile.OutputType.PlainText);
+                Track.SaveRaw(Track.FilePath, LibCalvevik.ConfigFile.OutputType.Unencrypted);
                 SetWorkspaceSaved();
             }));
         }

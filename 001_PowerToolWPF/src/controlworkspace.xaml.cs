@@ -486,7 +486,7 @@ namespace PowerTool_WPF
 
         /// <summary>
         /// A setup with a path is overwritten in place. A new one gets a free file name built from
-        /// its layout name in the controller setups folder, is written as XML, and is added to the
+        /// its layout name in the controller setups folder, is written unencrypted, and is added to the
         /// index.
         /// </summary>
         private void SaveFile()
@@ -505,7 +505,7 @@ namespace PowerTool_WPF
             // the same layout name.
             fileName = App.GetAutoIncrementedFileName(Game.ControllerSetupsFolder, controllerSetup.LayoutName, ".clo");
 
-            controllerSetup.Save(fileName, ControlScheme.OutputType.XML);
+            controllerSetup.Save(fileName, ControlScheme.OutputType.Unencrypted);
             LibCalvevik.ControlSchemes.Index.Add(controllerSetup);
         }
 

@@ -268,7 +268,7 @@ namespace PowerTool_WPF
             if(this.horn.FilePath == null)
             {
                 string filename = App.GetAutoIncrementedFileName(Game.HornsFolder, horn.Name, ".chf");
-                this.horn.Save(filename, ConfigFile.OutputType.ActualGamePath);
+                this.horn.Save(filename, ConfigFile.OutputType.Unencrypted);
                 Horns.Index.Add(this.horn);
             }
             else

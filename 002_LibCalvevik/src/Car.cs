@@ -24,7 +24,9 @@ namespace LibCalvevik
         
         public enum Transmission : byte {
             Manual = 0,
-            Auto = 1
+            Auto = 1,
+            Normal = Manual,
+            Automatic = Auto
         };
 
         int id;

@@ -26,7 +26,12 @@ namespace LibCalvevik
                 ReplaceFile = 0x02,
                 InjectTexturesIntoStandAlonePack = 0x11,
                 InjectTexturesIntoHighColorPacks = 0x12,
-                InjectTexturesIntoPalettizedPacks = 0x13
+                InjectTexturesIntoPalettizedPacks = 0x13,
+                // The names the mod workspace uses
+                ReplaceFileWithBackup = ReplaceFile,
+                InjectIffParts = InjectTexturesIntoStandAlonePack,
+                InjectHighColorTextureList = InjectTexturesIntoHighColorPacks,
+                InjectPaletteTextureList = InjectTexturesIntoPalettizedPacks
             }
 
             public ModPack OwnerPackage { get; set; }

@@ -1,0 +1,60 @@
+using System;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace PowerTool_WPF
+{
+	/// <summary>
+	/// WPF conversions and the list refresh, reachable from every file in this namespace.
+	/// </summary>
+	public static class WpfExtensionMethods
+	{
+		public static SolidColorBrush ToBrush(this System.Drawing.Color color)
+		{
+			return new SolidColorBrush(Color.FromArgb(color.A, color.R, color.G, color.B));
+		}
+
+		/// <summary>
+		/// The colour of a SolidColorBrush; other brushes give black.
+		/// </summary>
+		public static System.Drawing.Color ToColor(this Brush brush)
+		{
+			Color color = (brush as SolidColorBrush)?.Color ?? Colors.Black;
+			return System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
+		}
+
+		/// <summary>
+		/// Lets the list render now, so items added or changed so far show before the caller goes on.
+		/// </summary>
+		public static void Refresh(this ListView listView)
+		{
+			listView.Dispatcher.Invoke(DispatcherPriority.Render, new Action(() => { }));
+		}
+	}
+}
+
+namespace PowerTool_WPF.Extensions
+{
+	using System.Collections.Generic;
+	using Lib = global::Extensions.ExtensionMethods;
+
+	/// <summary>
+	/// The library's methods under the app's own Extensions namespace, which the files that import
+	/// it (or write "using Extensions;" inside namespace PowerTool_WPF) bind to.
+	/// </summary>
+	public static class ExtensionMethods
+	{
+		public static int ToInt(this string str) => Lib.ToInt(str);
+		public static float ToFloat(this string str) => Lib.ToFloat(str);
+		public static bool EqualsNoCase(this string str, string str2) => Lib.EqualsNoCase(str, str2);
+		public static string[] SplitOnFirstSpace(this string str) => Lib.SplitOnFirstSpace(str);
+		public static string ToSetting(this List<float> lst) => Lib.ToSetting(lst);
+		public static string SecondsToMinutes(this decimal secs) => Lib.SecondsToMinutes(secs);
+		public static string AddCongrats(this string str) => Lib.AddCongrats(str);
+	}
+}
+
+namespace PowerTool_WPF.Windows.Main { }
+namespace PowerTool_WPF.Windows.MainTabs { }
+namespace PowerTool_WPF.Windows.Workspaces { }
