@@ -112,7 +112,8 @@ namespace LibCalvevik
                 modes.Add("SRMM" + Laps + Track);
                 modes.Add("SRHM" + Laps + Track);
             }
-            foreach (string mode in modes)
+            // The index keys are lower case.
+            foreach (string mode in modes.Select(m => m.ToLower()))
             {
                 // Modes that have not been loaded into the index are skipped without notice.
                 if (HiScores.Index.ContainsKey(mode))

@@ -495,11 +495,13 @@ namespace LibCalvevik
 
             // Copy settings
             league.Settings = newDict;
-
-            league.LeagueName = "NewLeague";
+            // Parse reads the players from the raw text.
+            league.RawConfig = template.RawConfig;
 
             // Parse settings
             league.Parse();
+
+            league.LeagueName = "NewLeague";
 
             return league;
         }

@@ -104,8 +104,8 @@ namespace LibCalvevik
 
 		public static void Detect()
 		{
-			// If the file is absent, ConfigFilePath keeps its previous value, which is null unless
-			// it was set elsewhere.
+			// If the file is absent, ConfigFilePath is null, not the file of an earlier folder.
+			ConfigFilePath = null;
 			if(File.Exists(DefaultConfigFilePath))
 			{
 				ConfigFilePath = DefaultConfigFilePath;
@@ -201,6 +201,7 @@ namespace LibCalvevik
 
 		public static void Detect()
 		{
+			ConfigFilePath = null;
 			if(File.Exists(DefaultConfigFilePath))
 			{
 				ConfigFilePath = DefaultConfigFilePath;

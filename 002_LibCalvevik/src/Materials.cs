@@ -13,12 +13,13 @@ namespace LibCalvevik
     {
         /// <summary>
         /// Lookup is keyed by the material name as written in the file, so name case is preserved.
-        /// Because Parse only ever adds, materials from earlier loads stay here.
+        /// Parse only ever adds; Load clears it first.
         /// </summary>
         public static Dictionary<string, Material> Index = new Dictionary<string, Material>();
 
         public static Materials Load()
         {
+            Index.Clear();
             return new Materials(Game.MaterialsFile);
         }
 

@@ -727,6 +727,8 @@ namespace LibCalvevik
         {
             foreach (ModAction action in this.Actions)
             {
+                // Actions made in memory have no owner yet.
+                action.OwnerPackage = this;
                 action.Do();
             }
         }
@@ -754,6 +756,7 @@ namespace LibCalvevik
             this.Actions.Reverse();
             foreach (ModAction action in this.Actions)
             {
+                action.OwnerPackage = this;
                 action.UnDo();
             }
             this.Actions.Reverse();
@@ -825,7 +828,7 @@ namespace LibCalvevik
                             case ModAction.ActionType.InjectTexturesIntoPalettizedPacks:
                                 foreach (Track track in Tracks.Index)
                                 {
-                                    string destinationPath = Path.Combine(Game.Folder, track.Tex2Path);
+                                    string destinationPath = track.Tex2Path;
                                     foreach (IFF texture in action.Textures)
                                     {
                                         flat = new FlatAction();
@@ -839,7 +842,7 @@ namespace LibCalvevik
                             case ModAction.ActionType.InjectTexturesIntoHighColorPacks:
                                 foreach (Track track in Tracks.Index)
                                 {
-                                    string destinationPath = Path.Combine(Game.Folder, track.Tex1Path);
+                                    string destinationPath = track.Tex1Path;
                                     foreach (IFF texture in action.Textures)
                                     {
                                         flat = new FlatAction();

@@ -87,7 +87,8 @@ namespace LibCalvevik
         {
             try
             {
-                using (BinaryWriter writer = new BinaryWriter(File.Open(outputPath, FileMode.Create, FileAccess.Write)))
+                // Written beside the output first, since the clips may be read from the output file.
+                using (BinaryWriter writer = new BinaryWriter(File.Open(outputPath + FileExtensions.TMP, FileMode.Create, FileAccess.Write)))
                 {
                     // header
                     writer.Write(PAK_SIGNATURE.ToArray());
@@ -124,6 +125,15 @@ namespace LibCalvevik
                             writer.Write(reader.ReadBytes((int)clip.source.Length));
                         }
                     }
+                }
+                File.Copy(outputPath + FileExtensions.TMP, outputPath, true);
+                File.Delete(outputPath + FileExtensions.TMP);
+                // The clips now come from the saved pack, in the order written above.
+                long offset = 780;
+                foreach (SMK clip in Clips)
+                {
+                    clip.source = new SourceFile(outputPath, offset, clip.source.Length);
+                    offset += clip.source.Length;
                 }
                 return true;
             }

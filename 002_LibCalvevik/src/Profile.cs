@@ -449,14 +449,12 @@ namespace LibCalvevik
             {
                 if (CDTracks.ContainsKey(track.ID))
                 {
-                    // The ID is written with no zero padding, while Parse reads exactly three
-                    // digits after the prefix; an ID below 100 only reads back if a Settings key
-                    // with that spelling exists.
-                    text += $"CDTrack_{track.ID}		{CDTracks[track.ID]}			// [2,11] {track.TrackName} CD Track" + "\r\n";
+                    // The ID is padded to the three digits that Parse reads after the prefix.
+                    text += $"CDTrack_{track.ID:D3}		{CDTracks[track.ID]}			// [2,11] {track.TrackName} CD Track" + "\r\n";
                 }
                 else
                 {
-                    text += $"CDTrack_{track.ID}		{track.CDTrack}			// [2,11] {track.TrackName} CD Track" + "\r\n";
+                    text += $"CDTrack_{track.ID:D3}		{track.CDTrack}			// [2,11] {track.TrackName} CD Track" + "\r\n";
                 }
             }
             text += $"MenuCDTrack		{MenuCDTrack}			// [2,11] Which CD track to use in menu" + "\r\n";

@@ -21,14 +21,14 @@ namespace LibCalvevik
         public const string DEFAULT_PROFILE_NAME = "calvevik";
 
         /// <summary>
-        /// Clears the index and name map before anything else, so a missing folder leaves both
-        /// empty. defaultProfile and activeProfile are not cleared, so they may still point to
-        /// profiles from an earlier load.
+        /// Clears the index, name map and default profile before anything else, so a missing
+        /// folder leaves them empty. activeProfile is not cleared; the caller sets it.
         /// </summary>
         public static void Load(string profilesPath)
         {
             profileNames.Clear();
             Index.Clear();
+            defaultProfile = null;
             if (!Directory.Exists(profilesPath))
             {
                 return;

@@ -32,6 +32,21 @@ namespace LibCalvevik.Tests
             return PathOf(relativePath);
         }
 
+        /// <summary>
+        /// A mono 16-bit PCM WAV of 22050 Hz holding a few silent samples.
+        /// </summary>
+        public string WriteWav(string relativePath)
+        {
+            using (var writer = new BinaryWriter(File.Create(PathOf(relativePath))))
+            {
+                writer.Write("RIFF".ToCharArray()); writer.Write(44); writer.Write("WAVEfmt ".ToCharArray());
+                writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(22050);
+                writer.Write(44100); writer.Write((short)2); writer.Write((short)16);
+                writer.Write("data".ToCharArray()); writer.Write(8); writer.Write(new byte[8]);
+            }
+            return PathOf(relativePath);
+        }
+
         public void Dispose()
         {
             try { Directory.Delete(Folder, true); } catch (Exception) { }

@@ -1,0 +1,174 @@
+using System.Drawing;
+using System.Linq;
+using LibCalvevik;
+using Xunit;
+
+namespace LibCalvevik.Tests
+{
+    public class ConfigFileTests
+    {
+        const string GOLDBRIDGE_TRK = "ID 4\nTrackName Goldbridge\nCDTrack 6\nDivision 1\nLaps 5\nTexturePath Data\\Tracks\\Goldbridge\nTex1Path Data\\Tracks\\Goldbridge\\tex1.pdi\nTopColour 10 20 30\n";
+
+        [Fact]
+        public void TracksLoadReadsTrkFiles()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Game\goldbridge.trk", GOLDBRIDGE_TRK);
+
+                Tracks.Load(Game.TracksFolder);
+
+                Track track = Tracks.Index.Single();
+                Assert.Equal(4, track.ID);
+                Assert.Equal("Goldbridge", track.TrackName);
+                Assert.Equal(Color.FromArgb(10, 20, 30), track.TopColour);
+                Assert.Equal(5, Tracks.GetTSLDefaultLaps("GoldbridgeR"));
+            }
+        }
+
+        [Fact]
+        public void ControllerSetupsLoadSaveNewAndDuplicate()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Game\pad.clo", "LayoutName Pad\nAccelerate Joy1 Button1\nBrake Joy1 Button2\n");
+                ControlSchemes.Load(Game.ControllerSetupsFolder);
+
+                ControlScheme scratch = ControlScheme.FromScratch();
+                scratch.LayoutName = "Keys";
+                scratch.TurnLeft = "Left";
+                scratch.Save(game.PathOf(@"Game\keys.clo"));
+                ControlScheme.CopyOf(ControlSchemes.Index.Single()).Save(game.PathOf(@"Game\pad2.clo"));
+                ControlSchemes.Load(Game.ControllerSetupsFolder);
+
+                Assert.Equal("Left", ControlSchemes.Index.Single(c => c.LayoutName == "Keys").TurnLeft);
+                Assert.All(ControlSchemes.Index.Where(c => c.LayoutName == "Pad"), c => Assert.Equal("Joy1 Button1", c.Accelerate));
+                Assert.Equal(3, ControlSchemes.Index.Count);
+                Assert.Equal("Keys", new Profile { ControlName = "keys" }.Control.LayoutName);
+            }
+        }
+
+        [Fact]
+        public void CarRawConfigSavesEncryptedAndLoadsBack()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Game\titan.car", "CarName Titan\nDivision 3\nTopSpeed 250\n");
+                Cars.Load(Game.CarsFolder);
+
+                Car car = Cars.Index.Single();
+                car.RawConfig = car.RawConfig.Replace("250", "260");
+                car.SaveRaw();
+                Cars.Load(Game.CarsFolder);
+
+                Assert.True(TBL.IsEncrypted(car.FilePath));
+                Assert.Equal(260, Cars.Index.Single().TopSpeed);
+            }
+        }
+
+        [Fact]
+        public void MaterialsSaveEncryptedAndLoadBack()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Data\Material.mat", "MaterialName Asphalt\nBumpy 0.25\nSndSlide slide.wav\nMaterialName Grass\nBumpy 2\n");
+                Materials materials = Materials.Load();
+
+                Materials.Index["Asphalt"].Bumpy = 0.5f;
+                materials.Save();
+                Materials.Load();
+
+                Assert.True(TBL.IsEncrypted(Game.MaterialsFile));
+                Assert.Equal(0.5f, Materials.Index["Asphalt"].Bumpy);
+                Assert.Equal("slide.wav", Materials.Index["Asphalt"].SndSlide);
+                Assert.Equal(2f, Materials.Index["Grass"].Bumpy);
+            }
+        }
+
+        [Fact]
+        public void DuplicatedLeagueSavesEncryptedWithItsPlayers()
+        {
+            using (var game = new TestGame())
+            {
+                string players = string.Concat(Enumerable.Range(0, 26).Select(i =>
+                    (i == 20 ? "HumanPlayer" : "AIPlayer") + $" Driver {i}\nCarDivision0 Venom\nColour 1 2 3\nScore {26 - i}\n"));
+                game.Write(@"League\Cup.lgf", "LeagueName Cup\nRacesDone 3\n" + players);
+                Leagues.Load(Game.LeaguesFolder);
+
+                League copy = League.CopyOf(Leagues.Index.Single());
+                copy.Save(game.PathOf(@"League\NewLeague.lgf"));
+                Leagues.Load(Game.LeaguesFolder);
+
+                Assert.True(TBL.IsEncrypted(game.PathOf(@"League\NewLeague.lgf")));
+                League saved = Leagues.Index.Single(l => l.FilePath.EndsWith("NewLeague.lgf"));
+                Assert.Equal("NewLeague", saved.LeagueName);
+                Assert.Equal(3, saved.RacesDone);
+                Assert.Equal(26, saved.LeaguePlayers.Count);
+                Assert.Equal("Driver 20", saved.LeaguePlayers[20].Name);
+                Assert.Equal(3, saved.HumanPlayerDivision);
+                Assert.Equal(Color.FromArgb(1, 2, 3), saved.LeaguePlayers[0].Colour);
+            }
+        }
+
+        [Fact]
+        public void NewHornSavesAndLoadsWithItsSample()
+        {
+            using (var game = new TestGame())
+            {
+                game.WriteWav(@"Sounds\CarHorns\beep.wav");
+                Horn horn = Horn.FromScratch();
+                horn.Name = "Beep";
+                horn.SampleName = @"CarHorns\beep.wav";
+                horn.PitchChange = 10;
+                horn.Save(game.PathOf(@"Sounds\CarHorns\Beep.chf"), ConfigFile.OutputType.Unencrypted);
+
+                Horns.Load(Game.HornsFolder);
+
+                Horn loaded = Horns.Index.Single();
+                Assert.Equal("Beep", loaded.Name);
+                Assert.Equal(10f, loaded.PitchChange);
+                Assert.True(loaded.Wav.IsSupported());
+            }
+        }
+
+        [Fact]
+        public void NewAIOpponentSavesEncryptedAndLoadsBack()
+        {
+            using (var game = new TestGame())
+            {
+                AIOpponent opponent = AIOpponent.FromScratch();
+                opponent.PlayerNickname = "Zed";
+                opponent.Aggressivness = 75;
+                opponent.Save(game.PathOf(@"League\Profiles\Zed.adp"), ConfigFile.OutputType.Encrypted);
+
+                AIOpponents.Load(Game.AIOpponentsFolder);
+
+                AIOpponent loaded = AIOpponents.Index.Single();
+                Assert.True(loaded.IsEncrypted());
+                Assert.Equal("Zed", loaded.PlayerNickname);
+                Assert.Equal(75f, loaded.Aggressivness);
+                Assert.Equal(Color.Green.ToArgb(), loaded.ColorScheme.Color2.ToArgb());
+            }
+        }
+
+        [Fact]
+        public void NewServerBookmarkSavesAndLoadsBack()
+        {
+            using (var game = new TestGame())
+            {
+                ServerBookmark bookmark = ServerBookmark.FromScratch();
+                bookmark.Name = "Home server";
+                bookmark.PortNumber = 16001;
+                bookmark.Save(game.PathOf(@"AddressBook\Home.npc"));
+
+                ServerBookmarks.Load(Game.AddressbookFolder);
+
+                ServerBookmark loaded = ServerBookmarks.Index.Single();
+                Assert.Equal("Home server", loaded.Name);
+                Assert.Equal("WinSock", loaded.Type);
+                Assert.Equal("localhost", loaded.Address);
+                Assert.Equal(16001, loaded.PortNumber);
+            }
+        }
+    }
+}

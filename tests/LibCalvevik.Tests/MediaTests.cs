@@ -1,0 +1,96 @@
+using System.IO;
+using System.Linq;
+using LibCalvevik;
+using Xunit;
+
+namespace LibCalvevik.Tests
+{
+    public class MediaTests
+    {
+        /// <summary>
+        /// A Smacker file: the 104-byte SMK2 header (width, height, frame count, 100 ms a frame)
+        /// followed by payload bytes of the given value.
+        /// </summary>
+        static string WriteSmk(TestGame game, string relativePath, int frames, byte fill)
+        {
+            using (var writer = new BinaryWriter(File.Create(game.PathOf(relativePath))))
+            {
+                writer.Write("SMK2".ToCharArray());
+                foreach (int value in new[] { 320, 200, frames, 100 }) writer.Write(value);
+                writer.Write(new byte[104 - 20]);
+                writer.Write(Enumerable.Repeat(fill, 50 + frames).ToArray());
+            }
+            return game.PathOf(relativePath);
+        }
+
+        [Fact]
+        public void MoviePackBuiltSavedAndReopened()
+        {
+            using (var game = new TestGame())
+            {
+                var pack = new MoviePack();
+                pack.Insert(WriteSmk(game, "intro.smk", 30, 1));
+                pack.Insert(WriteSmk(game, "outro.smk", 20, 2));
+                pack.SaveAs(Game.MoviesFiles);
+
+                var reopened = new MoviePack(Game.MoviesFiles);
+                reopened.Clips[1].WriteToFile(game.PathOf("extracted.smk"));
+
+                Assert.Equal(new[] { 30, 20 }, reopened.Clips.Select(c => c.Frames));
+                Assert.Equal(3, reopened.Clips[0].Seconds);
+                Assert.Equal(File.ReadAllBytes(game.PathOf("outro.smk")), File.ReadAllBytes(game.PathOf("extracted.smk")));
+            }
+        }
+
+        [Fact]
+        public void MoviePackSavedOverItsOwnFileKeepsItsClips()
+        {
+            using (var game = new TestGame())
+            {
+                var pack = new MoviePack();
+                pack.Insert(WriteSmk(game, "intro.smk", 30, 1));
+                pack.Insert(WriteSmk(game, "outro.smk", 20, 2));
+                pack.SaveAs(Game.MoviesFiles);
+
+                var opened = new MoviePack(Game.MoviesFiles);
+                opened.Clips.RemoveAt(0);
+                opened.Items--;
+                opened.SaveAs(Game.MoviesFiles);
+                opened.SaveAs(Game.MoviesFiles);
+
+                var reopened = new MoviePack(Game.MoviesFiles);
+                reopened.Clips.Single().WriteToFile(game.PathOf("extracted.smk"));
+                Assert.Equal(File.ReadAllBytes(game.PathOf("outro.smk")), File.ReadAllBytes(game.PathOf("extracted.smk")));
+            }
+        }
+
+        [Fact]
+        public void TexturePackInsertSaveExtractRemove()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Game\goldbridge.trk", "ID 4\nTrackName Goldbridge\nTex1Path Data\\tex1.pdi\n");
+                Tracks.Load(Game.TracksFolder);
+                File.WriteAllBytes(Path.Combine(game.Folder, "road.iff"), new byte[] { 1, 2, 3, 4, 5 });
+                File.WriteAllBytes(Path.Combine(game.Folder, "sky.iff"), new byte[] { 9, 8, 7 });
+
+                var pack = new TexturePack(Game.Folder + "\\" + Tracks.Index[0].Tex1Path);
+                foreach (string file in new[] { "road.iff", "sky.iff" })
+                {
+                    IFF texture = new IFF(Path.Combine(game.Folder, file));
+                    pack.InjectTexture(texture.Name, texture);
+                }
+                pack.Save();
+                pack = new TexturePack(Game.Folder + "\\" + Tracks.Index[0].Tex1Path);
+                pack.Textures["SKY.IFF"].ExtractTo(game.PathOf("sky2.iff"));
+                pack.RemoveTexture("ROAD.IFF");
+                pack.Save();
+
+                Assert.Equal(new byte[] { 9, 8, 7 }, File.ReadAllBytes(game.PathOf("sky2.iff")));
+                var reopened = new TexturePack(Game.Folder + "\\" + Tracks.Index[0].Tex1Path);
+                Assert.Equal(new[] { "SKY.IFF" }, reopened.Textures.Keys);
+                Assert.Equal(new byte[] { 9, 8, 7 }, reopened.Textures["SKY.IFF"].Data);
+            }
+        }
+    }
+}
