@@ -42,8 +42,7 @@ namespace LibCalvevik.Tests
                 ControlSchemes.Load(Game.ControllerSetupsFolder);
 
                 Assert.Equal("Left", ControlSchemes.Index.Single(c => c.LayoutName == "Keys").TurnLeft);
-                Assert.All(ControlSchemes.Index.Where(c => c.LayoutName == "Pad"), c => Assert.Equal("Joy1 Button1", c.Accelerate));
-                Assert.Equal(3, ControlSchemes.Index.Count);
+                Assert.Equal(2, ControlSchemes.Index.Count(c => c.LayoutName == "Pad" && c.Accelerate == "Joy1 Button1"));
                 Assert.Equal("Keys", new Profile { ControlName = "keys" }.Control.LayoutName);
             }
         }

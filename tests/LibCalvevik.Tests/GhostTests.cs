@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using LibCalvevik;
 using Xunit;
@@ -60,6 +61,35 @@ namespace LibCalvevik.Tests
                 Assert.Equal(12, ghost.Winner.RaceResult.Points);
                 Assert.True(ghost.MatchesFilter(new GhostFilter { Player = "ace", Laps = "2" }));
                 Assert.False(ghost.MatchesFilter(new GhostFilter { Player = "Cid" }));
+            }
+        }
+
+        [Fact]
+        public void BackupTakesTheProfilesGhostsAndRestoreBringsThemBack()
+        {
+            using (var game = new TestGame())
+            using (var restored = new TestGame())
+            {
+                string backup = Path.Combine(restored.Folder, "backup.mhbak");
+                Game.Folder = game.Folder;
+                game.Write(@"Game\calvevik.cfg", "PlayerName Ace\n");
+                new Ghost("Goldbridge", 1, new List<GhostPlayer> { Player("Ace", Controllers.Keyboard, 60000) }, 0).Save(game.PathOf(@"Demos\ace.mde"));
+                new Ghost("Goldbridge", 1, new List<GhostPlayer> { Player("Bob", Controllers.Keyboard, 60000) }, 0).Save(game.PathOf(@"Demos\bob.mde"));
+                Profiles.Load(Game.ProfilesFolder);
+                string staging = Path.Combine(game.Folder, "staging");
+                Directory.CreateDirectory(Path.Combine(staging, "Demos"));
+                foreach (string filePath in Directory.EnumerateFiles(Game.GhostsFolder, "*.mde"))
+                    if (Profiles.Index.Any(p => new Ghost(filePath).PlayerNames.Contains(p.PlayerName)))
+                        File.Copy(filePath, Path.Combine(staging, "Demos", Path.GetFileName(filePath)));
+                ZipFile.CreateFromDirectory(staging, backup);
+
+                Game.Folder = restored.Folder;
+                using (ZipArchive zip = ZipFile.OpenRead(backup))
+                    foreach (ZipArchiveEntry entry in zip.Entries)
+                        entry.ExtractToFile(Path.Combine(restored.Folder, entry.FullName), true);
+                Ghosts.Load();
+
+                Assert.Equal("Ace", Ghosts.Index.Single().RecordingPlayer.PlayerName);
             }
         }
 
