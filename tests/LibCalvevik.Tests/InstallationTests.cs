@@ -68,6 +68,7 @@ namespace LibCalvevik.Tests
                 first.Write(@"Data\Material.mat", "MaterialName Asphalt\nBumpy 1\n");
                 first.Write(@"Game\calvevik.cfg", "PlayerName Ace\n");
                 first.Write("dgvoodoo.conf", "[General]\nFullScreenMode = true\n");
+                first.Write("seagull.cfg", "[DISPLAY]\nBitsPerPixel=16\n");
                 second.Write(@"Data\Material.mat", "MaterialName Asphalt\nBumpy 2\n");
 
                 foreach (TestGame game in new[] { first, second })
@@ -75,11 +76,13 @@ namespace LibCalvevik.Tests
                     Assert.True(Installation.Use(game.Folder));
                     Game.Folder = Installation.Path;
                     LoadData();
+                    SeagullConfig.Detect();
                 }
 
                 Assert.Equal(2f, Materials.Index.Single().Value.Bumpy);
                 Assert.Null(Profiles.activeProfile);
                 Assert.Null(DgVoodooConfig.ConfigFilePath);
+                Assert.Null(SeagullConfig.ConfigFilePath);
                 Assert.False(Installation.Use(second.PathOf("Game")));
             }
         }
