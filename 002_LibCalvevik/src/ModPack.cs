@@ -732,6 +732,8 @@ namespace LibCalvevik
         {
             foreach (ModAction action in this.Actions)
             {
+                // Actions made in memory have no owner yet.
+                action.OwnerPackage = this;
                 action.Do();
             }
         }
@@ -759,6 +761,7 @@ namespace LibCalvevik
             this.Actions.Reverse();
             foreach (ModAction action in this.Actions)
             {
+                action.OwnerPackage = this;
                 action.UnDo();
             }
             this.Actions.Reverse();
@@ -830,7 +833,7 @@ namespace LibCalvevik
                             case ModAction.ActionType.InjectTexturesIntoPalettizedPacks:
                                 foreach (Track track in Tracks.Index)
                                 {
-                                    string destinationPath = Path.Combine(Game.Folder, track.Tex2Path);
+                                    string destinationPath = track.Tex2Path;
                                     foreach (IFF texture in action.Textures)
                                     {
                                         flat = new FlatAction();
@@ -844,7 +847,7 @@ namespace LibCalvevik
                             case ModAction.ActionType.InjectTexturesIntoHighColorPacks:
                                 foreach (Track track in Tracks.Index)
                                 {
-                                    string destinationPath = Path.Combine(Game.Folder, track.Tex1Path);
+                                    string destinationPath = track.Tex1Path;
                                     foreach (IFF texture in action.Textures)
                                     {
                                         flat = new FlatAction();
