@@ -22,6 +22,14 @@ namespace PowerTool_WPF
             this.UnlockTracksAndCars();
         }
 
+        /// <summary>
+        /// The library has nothing that unlocks tracks or cars yet.
+        /// </summary>
+        private void UnlockTracksAndCars()
+        {
+            App.ShowNotImplementedYet();
+        }
+
         private void ShowTrackWorkspace()
         {
             this.tabModding.IsSelected = true;
@@ -363,7 +371,7 @@ namespace PowerTool_WPF
             if (e.Key == Key.F4)
             {
                 // F4 does nothing when no texture item is selected.
-                IFF iff = this.GetSelectedIFFItem(sender as ListView);
+                IFF iff = GetSelectedIFFItem(sender as ListView);
                 if (iff == null)
                     return;
 
@@ -471,7 +479,7 @@ namespace PowerTool_WPF
 
             if (e.Key == Key.F4)
             {
-                IFF iff = this.GetSelectedIFFItem(sender as ListView);
+                IFF iff = GetSelectedIFFItem(sender as ListView);
                 if (iff == null)
                     return;
 

@@ -40,10 +40,23 @@ namespace PowerTool_WPF
     {
         // --------------------------------------------------------------------------------
 
+#if DEBUG
+        const Visibility VISIBLE_ONLY_IN_DEBUG = Visibility.Visible;
+#else
+        const Visibility VISIBLE_ONLY_IN_DEBUG = Visibility.Collapsed;
+#endif
+        const Visibility NOT_READY_YET = Visibility.Collapsed;
+
+        string appliedCalvevikFolder;
+        TexturePack carTextures;
+
+        // --------------------------------------------------------------------------------
+
         GhostFilter ghostsLocalFilter = new GhostFilter();
         FontFamily selectedFilterFontFamily = new FontFamily("Segoe UI SemiBold");
 
         GridLength ghostListPaneHiddenWidth = new GridLength(0);
+        GridLength ghostListPaneWidth;
 
         HiScoreFilter hiscoresDetailsFilter = new HiScoreFilter();
         /// <summary>
@@ -93,6 +106,13 @@ namespace PowerTool_WPF
         private readonly HashSet<ServerConnection> autoJoinedConnections = new HashSet<ServerConnection>();
         private readonly Dictionary<ServerConnection, string> pendingSendOnJoin = new Dictionary<ServerConnection, string>();
         private readonly Dictionary<ServerConnection, Dictionary<string, int>> multiplayerBalloonCounts = new Dictionary<ServerConnection, Dictionary<string, int>>();
+
+        /// <summary>
+        /// The chat line sent on joining a lobby while Available, so the game does not count this
+        /// app's player as ready to race.
+        /// </summary>
+        const string MULTIPLAYER_NOTREADY_COMMAND = "/notready";
+        private System.Windows.Forms.NotifyIcon multiplayerNotifyIcon;
 
         #endregion
 

@@ -103,6 +103,38 @@ namespace PowerTool_WPF
             }
         }
 
+        private void PopulateGhostList()
+        {
+            lstGhostsLocal.Items.Clear();
+            foreach (Ghost ghost in Ghosts.Index)
+            {
+                AddGhostToList(ghost);
+            }
+        }
+
+        private void AddGhostToList(Ghost ghost)
+        {
+            var listViewItem = new ListViewItem() { Content = new GhostListViewItem(ghost), Tag = ghost };
+            lstGhostsLocal.Items.Add(listViewItem);
+            listViewItem.Visibility = ghost.MatchesFilter(ghostsLocalFilter) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Ghosts that do not match ghostsLocalFilter stay in the list, collapsed.
+        /// </summary>
+        private void FilterGhosts()
+        {
+            foreach (ListViewItem listViewItem in lstGhostsLocal.Items)
+            {
+                listViewItem.Visibility = (listViewItem.Tag as Ghost).MatchesFilter(ghostsLocalFilter) ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        private void UnSelectAllGhostsLocalPlayerFilters()
+        {
+            SetLabelStackFontFamily(filterGhostsLocalPlayer);
+        }
+
         private void PopulateTopLists()
         {
             WrapPanel lst = lstTrackRankings;

@@ -107,6 +107,11 @@ namespace PowerTool_WPF
 			MarkCalvevikFolderValidity();
 		}
 
+		private void PopulateUIVersions()
+		{
+			lblCalvevikVersion.Text = Installation.ReleaseVersion + Installation.UpgradePath();
+		}
+
 		private void MarkCalvevikFolderValidity()
 		{
 			txtCalvevikFolder.Background = Installation.IsInstallationFolder(txtCalvevikFolder.Text)
