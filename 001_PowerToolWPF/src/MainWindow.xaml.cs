@@ -620,59 +620,121 @@ namespace PowerTool_WPF
         }
         private void BtnModdingDeveloperTBLProcess_MouseClick(object sender, EventArgs e)
         {
+            var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Process TBL files into folder..." };
+            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+            foreach (string file in lstModdingDeveloperTBLFiles.Items)
+                ProcessTBLFile(file, dialog.SelectedPath + "\\" + Path.GetFileName(file));
         }
         private void BtnModdingDeveloperTBLProcessInPlace_MouseClick(object sender, EventArgs e)
         {
+            foreach (string file in lstModdingDeveloperTBLFiles.Items)
+                ProcessTBLFile(file, file);
+        }
+        /// <summary>
+        /// An encrypted file is decrypted and a plain one encrypted with the key of the output name.
+        /// </summary>
+        private static void ProcessTBLFile(string file, string outputPath)
+        {
+            byte[] data = TBL.IsEncrypted(file) ? TBL.DecryptTBLFile(file) : TBL.EncryptTBL(File.ReadAllBytes(file), outputPath);
+            File.WriteAllBytes(outputPath, data);
         }
         private void BtnModdingDeveloperTBLAddFiles_MouseClick(object sender, EventArgs e)
         {
+            BrowseForFilesToList(lstModdingDeveloperTBLFiles, "Add TBL files...", "All files (*.*)|*.*");
         }
         private void BtnModdingDeveloperTBLClear_MouseClick(object sender, EventArgs e)
         {
+            lstModdingDeveloperTBLFiles.Items.Clear();
         }
         private void LstModdingDeveloperTBLFiles_Drop(object sender, DragEventArgs e)
         {
+            AddDroppedFilesToList(lstModdingDeveloperTBLFiles, e);
         }
         private void LstModdingDeveloperTBLFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (lstModdingDeveloperTBLFiles.SelectedItem is string file) Shell.ExplorerSelectFile(file);
         }
 
         private void LstModdingDeveloperLobbyTGAFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (lstModdingDeveloperLobbyTGAFiles.SelectedItem is string file) Shell.OpenWithDefault(file);
         }
 
         private void BtnModdingDeveloperLobbyTGAClearFiles_MouseClick(object sender, EventArgs e)
         {
+            lstModdingDeveloperLobbyTGAFiles.Items.Clear();
         }
 
         private void LstModdingDeveloperLobbyTGAFiles_Drop(object sender, DragEventArgs e)
         {
+            AddDroppedFilesToList(lstModdingDeveloperLobbyTGAFiles, e);
         }
         private void BtnModdingDeveloperLobbyTGAAddFiles_MouseClick(object sender, EventArgs e)
         {
+            BrowseForFilesToList(lstModdingDeveloperLobbyTGAFiles, "Add lobby screenshots...", "Lobby screenshots (lobby*.tga)|lobby*.tga");
         }
         private void BtnModdingDeveloperLobbyTGAConvert_MouseClick(object sender, EventArgs e)
         {
+            ConvertLobbyScreenshots(false);
         }
         private void BtnModdingDeveloperLobbyTGAConvertCrop_MouseClick(object sender, EventArgs e)
         {
+            ConvertLobbyScreenshots(true);
+        }
+        /// <summary>
+        /// Each screenshot becomes a PNG beside it and the TGA is deleted, so the list is emptied.
+        /// </summary>
+        private void ConvertLobbyScreenshots(bool crop)
+        {
+            LobbyScreenshots.AutoCrop = crop;
+            foreach (string file in lstModdingDeveloperLobbyTGAFiles.Items)
+                LobbyScreenshots.ConvertLobbyImageFile(file);
+            lstModdingDeveloperLobbyTGAFiles.Items.Clear();
         }
         private void LstModdingDeveloperMenuImgFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (lstModdingDeveloperMenuImgFiles.SelectedItem is string file) Shell.OpenWithDefault(file);
         }
 
         private void BtnModdingDeveloperMenuImgClearFiles_MouseClick(object sender, EventArgs e)
         {
+            lstModdingDeveloperMenuImgFiles.Items.Clear();
         }
 
         private void LstModdingDeveloperMenuImgFiles_Drop(object sender, DragEventArgs e)
         {
+            AddDroppedFilesToList(lstModdingDeveloperMenuImgFiles, e);
         }
         private void BtnModdingDeveloperMenuImgAddFiles_MouseClick(object sender, EventArgs e)
         {
+            BrowseForFilesToList(lstModdingDeveloperMenuImgFiles, "Add menu images...", "Images (*.png;*.bmp;*.tga)|*.png;*.bmp;*.tga");
         }
+        /// <summary>
+        /// Each image that can be a menu image is written beside it as name_menuimg.tga.
+        /// </summary>
         private void BtnModdingDeveloperMenuImgProcess_MouseClick(object sender, EventArgs e)
         {
+            int written = 0;
+            foreach (string file in lstModdingDeveloperMenuImgFiles.Items)
+            {
+                System.Drawing.Bitmap bitmap = GenericBitmap.GetBitmapFromFile(file);
+                if (!TGA.IsMenuImgAble(bitmap, 324, 270)) continue;
+                TGA.SaveAsMenuImage(bitmap, Path.GetDirectoryName(file) + "\\" + Path.GetFileNameWithoutExtension(file) + "_menuimg.tga");
+                written++;
+            }
+            SetStatusMessage($"Wrote {written} of {lstModdingDeveloperMenuImgFiles.Items.Count} menu image(s); the others are not 324x270 with at most 64 colours.");
+        }
+        private static void BrowseForFilesToList(ListView list, string title, string filter)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = title, Filter = filter, Multiselect = true };
+            if (dialog.ShowDialog() == true)
+                foreach (string file in dialog.FileNames) list.Items.Add(file);
+        }
+        private static void AddDroppedFilesToList(ListView list, DragEventArgs e)
+        {
+            // Null when the drop is not a file list.
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+                foreach (string file in files) list.Items.Add(file);
         }
         private void ShowHornWorkspace()
         { 

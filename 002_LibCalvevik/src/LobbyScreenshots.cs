@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -43,7 +44,10 @@ namespace LibCalvevik
             }
         }
 
-        private static void ConvertLobbyImageFile(string path)
+        /// <summary>
+        /// With AutoCrop set, the PNG keeps only the part inside the screenshot's uniform border.
+        /// </summary>
+        public static void ConvertLobbyImageFile(string path)
         {
             FileInfo file = new FileInfo(path);
             // Any other size is taken as not being a lobby screenshot and is left untouched.
@@ -62,7 +66,7 @@ namespace LibCalvevik
             // The same creation time and hash give the same name, so a duplicate is not written
             // again but its source is still deleted.
             if (!File.Exists(newPath))
-                tga.Image.Save(newPath);
+                (AutoCrop ? tga.Image.Clone(ContentBounds(tga.Image), tga.Image.PixelFormat) : tga.Image).Save(newPath);
 
             // A delete failure is only logged, because the PNG already exists at this point.
             try
@@ -73,6 +77,26 @@ namespace LibCalvevik
             {
                 Log.Message(MethodBase.GetCurrentMethod(), ex.Message);
             }
+        }
+
+        /// <summary>
+        /// The smallest rectangle holding every pixel that differs from the top-left one; the
+        /// whole image when all pixels are alike.
+        /// </summary>
+        private static Rectangle ContentBounds(Bitmap image)
+        {
+            int border = image.GetPixel(0, 0).ToArgb();
+            int left = image.Width, top = image.Height, right = -1, bottom = -1;
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                    if (image.GetPixel(x, y).ToArgb() != border)
+                    {
+                        left = Math.Min(left, x);
+                        top = Math.Min(top, y);
+                        right = Math.Max(right, x);
+                        bottom = Math.Max(bottom, y);
+                    }
+            return right < 0 ? new Rectangle(0, 0, image.Width, image.Height) : Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
         }
 
         /// <summary>
