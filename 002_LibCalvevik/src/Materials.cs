@@ -231,69 +231,69 @@ namespace LibCalvevik
 
                 if (material.Value.SpinSpeedLimit.ToString().Length > 0)
                 {
-                    config += $"SpinSpeedLimit\t\t{material.Value.SpinSpeedLimit}\n";
+                    config += $"SpinSpeedLimit\t\t{material.Value.SpinSpeedLimit.ToSetting()}\n";
                 }
 
                 if (material.Value.SpinRotLimit.ToString().Length > 0)
                 {
-                    config += $"SpinRotLimit\t\t{material.Value.SpinRotLimit}\n";
+                    config += $"SpinRotLimit\t\t{material.Value.SpinRotLimit.ToSetting()}\n";
                 }
 
                 if (material.Value.XSpinFriction.ToString().Length > 0)
                 {
-                    config += $"XSpinFriction\t\t{material.Value.XSpinFriction}\n";
+                    config += $"XSpinFriction\t\t{material.Value.XSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.XNoSpinFriction.ToString().Length > 0)
                 {
-                    config += $"XNoSpinFriction\t\t{material.Value.XNoSpinFriction}\n";
+                    config += $"XNoSpinFriction\t\t{material.Value.XNoSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.ZSpinFriction.ToString().Length > 0)
                 {
-                    config += $"ZSpinFriction\t\t{material.Value.ZSpinFriction}\n";
+                    config += $"ZSpinFriction\t\t{material.Value.ZSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.ZNoSpinFriction.ToString().Length > 0)
                 {
-                    config += $"ZNoSpinFriction\t\t{material.Value.ZNoSpinFriction}\n";
+                    config += $"ZNoSpinFriction\t\t{material.Value.ZNoSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.RotSpinFriction.ToString().Length > 0)
                 {
-                    config += $"RotSpinFriction\t\t{material.Value.RotSpinFriction}\n";
+                    config += $"RotSpinFriction\t\t{material.Value.RotSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.RotNoSpinFriction.ToString().Length > 0)
                 {
                     // One tab fewer than the shorter keys, so the value column stays aligned with
                     // the longer key name.
-                    config += $"RotNoSpinFriction\t{material.Value.RotNoSpinFriction}\n";
+                    config += $"RotNoSpinFriction\t{material.Value.RotNoSpinFriction.ToSetting()}\n";
                 }
 
                 if (material.Value.SpinTurnReduce.ToString().Length > 0)
                 {
-                    config += $"SpinTurnReduce\t\t{material.Value.SpinTurnReduce}\n";
+                    config += $"SpinTurnReduce\t\t{material.Value.SpinTurnReduce.ToSetting()}\n";
                 }
 
                 if (material.Value.NoSpinTurnReduce.ToString().Length > 0)
                 {
-                    config += $"NoSpinTurnReduce\t{material.Value.NoSpinTurnReduce}\n";
+                    config += $"NoSpinTurnReduce\t{material.Value.NoSpinTurnReduce.ToSetting()}\n";
                 }
 
                 if (material.Value.Bumpy.ToString().Length > 0)
                 {
-                    config += $"Bumpy\t\t\t{material.Value.Bumpy}\n";
+                    config += $"Bumpy\t\t\t{material.Value.Bumpy.ToSetting()}\n";
                 }
 
                 if (material.Value.SpinWheelLimit.ToString().Length > 0)
                 {
-                    config += $"SpinWheelLimit\t\t{material.Value.SpinWheelLimit}\n";
+                    config += $"SpinWheelLimit\t\t{material.Value.SpinWheelLimit.ToSetting()}\n";
                 }
 
                 if (material.Value.NoSpinWheelLimit.ToString().Length > 0)
                 {
-                    config += $"NoSpinWheelLimit\t{material.Value.NoSpinWheelLimit}\n";
+                    config += $"NoSpinWheelLimit\t{material.Value.NoSpinWheelLimit.ToSetting()}\n";
                 }
 
                 if (material.Value.SndContact.ToString().Length > 0)

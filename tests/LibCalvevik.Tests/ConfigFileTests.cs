@@ -1,5 +1,7 @@
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using LibCalvevik;
 using Xunit;
 
@@ -66,7 +68,7 @@ namespace LibCalvevik.Tests
         }
 
         [Fact]
-        public void MaterialsSaveEncryptedAndLoadBack()
+        public void MaterialsSaveEncryptedAndLoadBackWhateverTheCulture()
         {
             using (var game = new TestGame())
             {
@@ -74,7 +76,10 @@ namespace LibCalvevik.Tests
                 Materials materials = Materials.Load();
 
                 Materials.Index["Asphalt"].Bumpy = 0.5f;
-                materials.Save();
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("sv-SE");
+                try { materials.Save(); }
+                finally { Thread.CurrentThread.CurrentCulture = culture; }
                 Materials.Load();
 
                 Assert.True(TBL.IsEncrypted(Game.MaterialsFile));
