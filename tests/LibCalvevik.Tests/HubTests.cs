@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -41,6 +43,25 @@ namespace LibCalvevik.Tests
             return port;
         }
 
+        /// <summary>
+        /// A 3-lap RedRock ghost recorded by Ace.
+        /// </summary>
+        private static string SaveGhost(string path)
+        {
+            var player = new GhostPlayer { PlayerName = "Ace", TeamName = "", car = new Car("Titan", new CarColorScheme()), Controller = Controllers.Keyboard, CheckpointData = new byte[432] };
+            player.Flags.IsActive = true;
+            new Ghost("RedRock", 3, new List<GhostPlayer> { player }, 0).Save(path);
+            return path;
+        }
+
+        private static void Sh(string command)
+        {
+            string script = Path.GetTempFileName();
+            File.WriteAllText(script, command);
+            Process.Start("sh", script).WaitForExit();
+            File.Delete(script);
+        }
+
         [Fact]
         public async Task UploadedHiScoresComeBackForTheirTrackBestFirst()
         {
@@ -67,10 +88,7 @@ namespace LibCalvevik.Tests
             using (var game = new TestGame())
             using (new RunningHub())
             {
-                var player = new GhostPlayer { PlayerName = "Ace", TeamName = "", car = new Car("Titan", new CarColorScheme()), Controller = Controllers.Keyboard, CheckpointData = new byte[432] };
-                player.Flags.IsActive = true;
-                string path = game.PathOf(@"Demos\race1.mde");
-                new Ghost("RedRock", 3, new List<GhostPlayer> { player }, 0).Save(path);
+                string path = SaveGhost(game.PathOf(@"Demos\race1.mde"));
 
                 GhostUploadResult upload = await OnlineGhosts.UploadGhost(path);
                 XmlGhostList latest = await OnlineGhosts.GetOnlineGhostsLatest(10);
@@ -98,6 +116,49 @@ namespace LibCalvevik.Tests
                 Assert.StartsWith("The leaderboard could not be fetched", board.Message);
                 Assert.False(upload.Success);
                 Assert.StartsWith("The upload failed", upload.Message);
+            }
+        }
+
+        [Fact]
+        public async Task WatcherRenamesAndUploadsANewGhost()
+        {
+            using (var game = new TestGame())
+            using (new RunningHub())
+            {
+                // Mono's watcher takes the library's "<folder>\Demos" literally: that becomes the real folder, Demos a link to it.
+                Sh($"mv '{game.Folder}/Demos' '{game.Folder}\\Demos' && ln -s '{game.Folder}\\Demos' '{game.Folder}/Demos'");
+                var found = new TaskCompletionSource<string>();
+                Ghosts.NewGhostFoundHandler handler = args => found.TrySetResult(args.FilePath);
+                Ghosts.AutoRename = Ghosts.AutoUpload = true;
+                Ghosts.NewGhostFound += handler;
+                Ghosts.Watch();
+
+                string path = SaveGhost(game.PathOf(@"Demos\race1.mde"));
+                string name = File.GetLastWriteTime(path).ToString("yyyyMMddHHmmss") + "_redrock3_Ace.mde";
+                bool raised = await Task.WhenAny(found.Task, Task.Delay(15000)) == found.Task;
+                Ghosts.StopWatching();
+                Ghosts.NewGhostFound -= handler;
+                Ghosts.AutoRename = Ghosts.AutoUpload = false;
+
+                Assert.True(raised);
+                Assert.EndsWith(name, found.Task.Result);
+                Assert.True(File.Exists(game.PathOf(@"Demos\" + name)));
+                Assert.False(File.Exists(path));
+                Assert.Equal("RedRock", Assert.Single((await OnlineGhosts.GetOnlineGhostsLatest(10)).Items).trackName);
+                Sh($"rm -r '{game.Folder}\\Demos'");
+            }
+        }
+
+        [Fact]
+        public async Task WithTheHubOffTheUploadsSaySo()
+        {
+            using (var game = new TestGame())
+            {
+                Hub.urlBase = null;
+                string path = SaveGhost(game.PathOf(@"Demos\race1.mde"));
+
+                Assert.Equal("No Multiplayer Hub has been configured.", (await OnlineGhosts.UploadGhost(path)).Message);
+                Assert.Equal("No Multiplayer Hub has been configured.", (await HiScores.Upload(Game.HiScoresFolder)).Message);
             }
         }
     }

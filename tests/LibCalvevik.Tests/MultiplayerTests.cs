@@ -120,5 +120,31 @@ namespace LibCalvevik.Tests
                 bob.Dispose();
             }
         }
+
+        [Fact]
+        public void ClosingLeavesEveryConnectionAlsoOnesThatNeverJoined()
+        {
+            int port = FreePort();
+            using (new TestGame())
+            using (Serve(port))
+            {
+                Join(port, "@_Bob");
+                var ping = new ServerConnection("Local", "127.0.0.1", port, "@_Me");
+                ping.PingThread = new Thread(ping.RequestLobbyInfoLoop) { IsBackground = true };
+                ping.PingThread.Start();
+                new ServerConnection("Local", "127.0.0.1", port, "");
+
+                foreach (ServerConnection conn in ServerConnections.Connections.Values)
+                {
+                    conn.PingThread?.Abort();
+                    conn.Leave();
+                    conn.Dispose();
+                }
+                ServerConnections.Connections.Clear();
+
+                var test = new ServerConnection("Local", "127.0.0.1", port, "");
+                Assert.True(SpinWait.SpinUntil(() => test.GetLobbyInfoOnce().PlayerList.CountOnlinePlayers() == 0, TIMEOUT_MS));
+            }
+        }
     }
 }
