@@ -345,6 +345,16 @@ namespace PowerTool_WPF
 
 		private void btnRemoveFolder_MouseClick(object sender, EventArgs e)
 		{
+			TreeViewItem folderItem = this.treeTargetInstallation.SelectedItem as TreeViewItem;
+			// The root stands for the game folder itself and stays.
+			if (folderItem == null || folderItem == this.tviCalvevikTargetRoot) return;
+			string crumb = folderItem.Tag as string;
+			// A folder made by New folder has no Tag to match actions by; only its node goes.
+			if (crumb != null)
+			{
+				this.modPackage.Actions.RemoveAll(ma => ma.DestinationFilePath != null && ma.DestinationFilePath.StartsWith(crumb + @"\"));
+			}
+			(folderItem.Parent as ItemsControl).Items.Remove(folderItem);
 		}
 
 		private void PathToTree(string path, TreeViewItem tvi, string crumb)
@@ -485,6 +495,16 @@ namespace PowerTool_WPF
 
 		private void lstTargetFolderFiles_Drop(object sender, DragEventArgs e)
 		{
+			// The list shows the selected folder, so drops land there, as on the tree.
+			TreeViewItem tvi = this.treeTargetInstallation.SelectedItem as TreeViewItem;
+			if (tvi == null) tvi = this.tviCalvevikTargetRoot;
+
+			if (e.Data.GetDataPresent(DataFormats.FileDrop))
+			{
+				string[] paths = (string[])e.Data.GetData(DataFormats.FileDrop);
+				this.InjectTreeOfFiles(tvi, paths);
+				this.ShowFileListFromActions(tvi);
+			}
 		}
 
 		private void treeTargetInstallation_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

@@ -46,5 +46,21 @@ namespace PowerTool_WPF
             get { return iff; }
             set { iff = value; }
         }
+
+        /// <summary>
+        /// As in ControlTextureFull: writes the palette as a colour table; a cancelled dialog
+        /// writes nothing.
+        /// </summary>
+        private void BtnModdingTracksTextureExportPalette_MouseClick(object sender, System.EventArgs e)
+        {
+            Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "Color Tables (*.act)|*.act"
+            };
+            if (saveFileDialog.ShowDialog() == true)
+            {
+                iff.ExportPaletteToFile(saveFileDialog.FileName);
+            }
+        }
     }
 }
