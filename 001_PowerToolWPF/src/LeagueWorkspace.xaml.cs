@@ -166,7 +166,7 @@ namespace PowerTool_WPF
 
         private void SetWorkspaceUnsaved()
         {
-            WorkingItems.Horn.UnsavedChanges = true;
+            WorkingItems.League.UnsavedChanges = true;
 
             BtnPropertiesSave.Label = "Save?";
             BtnPropertiesSave.Background = AppColors.ButtonChangesUnsaved;
@@ -177,7 +177,7 @@ namespace PowerTool_WPF
 
         private void SetWorkspaceSaved()
         {
-            WorkingItems.Horn.UnsavedChanges = false;
+            WorkingItems.League.UnsavedChanges = false;
 
             BtnPropertiesSave.Label = "Saved";
             BtnPropertiesSave.Background = AppColors.ButtonChangesSaved;
@@ -420,7 +420,7 @@ namespace PowerTool_WPF
         /// </summary>
         private void txtRawConfig_TextChanged(object sender, TextChangedEventArgs e)
         {
-            WorkingItems.Horn.UnsavedChanges = true;
+            WorkingItems.League.UnsavedChanges = true;
 
             btnRawConfigSave.Label = "Save?";
             btnRawConfigSave.Background = AppColors.ButtonChangesUnsaved;

@@ -465,8 +465,8 @@ namespace PowerTool_WPF
                 if (save == -1) ok = false;
                 else if (save == 1)
                 {
-                    var profileWorkspace = (ProfileWorkspace)WorkingItems.Material.Workspace;
-                    profileWorkspace.Save();
+                    var materialWorkspace = (MaterialWorkspace)WorkingItems.Material.Workspace;
+                    materialWorkspace.Save();
                 }
             }
 
@@ -474,7 +474,7 @@ namespace PowerTool_WPF
             {
                 workspaceMaterial.Material = material;
                 WorkingItems.Material.WorkingFile = material;
-                WorkingItems.Material.Workspace = workspaceProfile;
+                WorkingItems.Material.Workspace = workspaceMaterial;
                 // While the lists are being populated, the change handler is not hooked or run.
                 if (!IsPopulating)
                 {
@@ -664,8 +664,8 @@ namespace PowerTool_WPF
                 if (save == -1) ok = false;
                 else if (save == 1)
                 {
-                    var profileWorkspace = (ProfileWorkspace)WorkingItems.League.Workspace;
-                    profileWorkspace.Save();
+                    var leagueWorkspace = (LeagueWorkspace)WorkingItems.League.Workspace;
+                    leagueWorkspace.Save();
                 }
             }
 
@@ -673,7 +673,7 @@ namespace PowerTool_WPF
             {
                 workspaceLeague.League = league;
                 WorkingItems.League.WorkingFile = league;
-                WorkingItems.League.Workspace = workspaceProfile;
+                WorkingItems.League.Workspace = workspaceLeague;
                 if (!IsPopulating)
                 {
                     workspaceLeague.LeagueChanged += WorkspaceLeague_LeagueChanged;
@@ -798,20 +798,17 @@ namespace PowerTool_WPF
             if (list.SelectedItems.Count != 1) return;
             ListViewItem listItem = (ListViewItem)list.SelectedItem;
             if (listItem == null) return;
-            Profile league = listItem.Tag as Profile;
+            League league = listItem.Tag as League;
             if (league == null) return;
-            string leagueName = league.ProfileName;
+            string leagueName = league.LeagueName;
             var deleteDialogResult = ConfirmLeagueDeletion(leagueName);
             if (deleteDialogResult.Result != 1) return;
-            Profiles.profileNames.Remove(leagueName);
-            // The list, the file and the index entry are removed in this order and the config is
-            // then rewritten; if the file delete throws, the profile stays in the index and the
-            // config.
+            // The file goes first; if its delete throws, the league stays in the index and the
+            // list.
             File.Delete(league.FilePath);
-            Profiles.Index.Remove(league);
+            Leagues.Index.Remove(league);
             list.Items.Remove(listItem);
-            workspaceProfile.Profile = null;
-            Profiles.WriteProfilesConf();
+            workspaceLeague.League = null;
         }
 
         private MotorMessageBox ConfirmLeagueDeletion(string leagueName)

@@ -942,16 +942,15 @@ namespace PowerTool_WPF
             // Keep a default res in the profile if using a renderer with own res override
             DgVoodooConfig.Detect();
             // With a wrapper renderer, the profile file keeps "1024 768" and the real resolution
-            // lives only in the wrapper config. ReflectToInterface reads it back from there. This
-            // checks DefaultConfigFilePath, whereas loading checks ConfigFilePath.
-            if (DgVoodooConfig.DefaultConfigFilePath != null
+            // lives only in the wrapper config. ReflectToInterface reads it back from there.
+            if (DgVoodooConfig.ConfigFilePath != null
                 && this.profile.Renderer.EqualsNoCase("voodoo"))
             {
                 this.profile.ScreenDimension = "1024 768";
             }
 
             SeagullConfig.Detect();
-            if (SeagullConfig.DefaultConfigFilePath != null
+            if (SeagullConfig.ConfigFilePath != null
                 && this.profile.Renderer.EqualsNoCase("psgl"))
             {
                 this.profile.ScreenDimension = "1024 768";
