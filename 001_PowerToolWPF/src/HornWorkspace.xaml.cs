@@ -172,7 +172,6 @@ namespace PowerTool_WPF
                 // places the file at this name under the horns folder.
                 txtHornSampleName.Text = "CarHorns\\" + file.Name;
                 WorkingItems.Horn.WavPath = file.FullName;
-                WorkingItems.Horn.IsNewWavSelected = true;
             }
         }
 
@@ -342,13 +341,12 @@ namespace PowerTool_WPF
 
         private void CopyWavFileToHornsFolder()
         {
-            // The flag is cleared here and WavPath after each copy below, so one selected file is
-            // copied at most once.
+            // WavPath is cleared to null after each copy below, so one selected file is copied at
+            // most once.
             if (WorkingItems.Horn.IsNewWavSelected == false)
             {
                 return;
             }
-            WorkingItems.Horn.IsNewWavSelected = false;
             var folder = Directory.GetParent(WorkingItems.Horn.WavPath).FullName;
             if (folder.EqualsNoCase(LibCalvevik.Game.HornsFolder))
             {
