@@ -22,7 +22,7 @@ namespace LibCalvevik.Tests
 
             public RunningHub()
             {
-                int port = FreePort();
+                int port = TestGame.FreePort();
                 server.Start(port);
                 Hub.urlBase = "http://127.0.0.1:" + port;
             }
@@ -32,15 +32,6 @@ namespace LibCalvevik.Tests
                 server.Stop();
                 Hub.urlBase = null;
             }
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         /// <summary>
@@ -105,7 +96,7 @@ namespace LibCalvevik.Tests
         {
             using (var game = new TestGame())
             {
-                Hub.urlBase = "http://127.0.0.1:" + FreePort();
+                Hub.urlBase = "http://127.0.0.1:" + TestGame.FreePort();
                 new HiScore(new List<Ranking> { new Ranking("Ace", "Titan", 60m, 300m) }, "BRMM05Goldbridge").Save();
 
                 HiScoreBoard board = await Leaderboard.GetTrackHiScores("Goldbridge", 5, "All", "all");

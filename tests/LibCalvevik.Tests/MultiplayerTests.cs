@@ -16,15 +16,6 @@ namespace LibCalvevik.Tests
     {
         private const int TIMEOUT_MS = 5000;
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private static LobbyServer Serve(int port)
         {
             var server = new LobbyServer();
@@ -53,7 +44,7 @@ namespace LibCalvevik.Tests
         [Fact]
         public void TestConnectionGetsALobbyOnlyWhereAServerListens()
         {
-            int port = FreePort();
+            int port = TestGame.FreePort();
             Assert.Null(new ServerConnection("Local", "127.0.0.1", port, "").GetLobbyInfoOnce());
             using (Serve(port))
                 Assert.Equal("Ruhrstadt", new ServerConnection("Local", "127.0.0.1", port, "").GetLobbyInfoOnce().PlayerList.TrackName);
@@ -62,7 +53,7 @@ namespace LibCalvevik.Tests
         [Fact]
         public void PingingABookmarkedServerShowsWhoIsOnline()
         {
-            int port = FreePort();
+            int port = TestGame.FreePort();
             using (var game = new TestGame())
             using (Serve(port))
             {
@@ -90,7 +81,7 @@ namespace LibCalvevik.Tests
         [Fact]
         public void TwoPlayersInOneLobbyChatAndSeeALeave()
         {
-            int port = FreePort();
+            int port = TestGame.FreePort();
             using (new TestGame())
             using (Serve(port))
             {
@@ -124,7 +115,7 @@ namespace LibCalvevik.Tests
         [Fact]
         public void ClosingLeavesEveryConnectionAlsoOnesThatNeverJoined()
         {
-            int port = FreePort();
+            int port = TestGame.FreePort();
             using (new TestGame())
             using (Serve(port))
             {

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using LibCalvevik;
 using Xunit;
 
@@ -22,6 +24,18 @@ namespace LibCalvevik.Tests
             File.WriteAllBytes(Path.Combine(Folder, "motor.exe"), new byte[0]);
             Game.Folder = Folder;
             Profiles.activeProfile = null;
+        }
+
+        /// <summary>
+        /// A port on 127.0.0.1 where nothing listens, for a stand-in server (or for none).
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public string PathOf(string relativePath) => Folder + @"\" + relativePath;
