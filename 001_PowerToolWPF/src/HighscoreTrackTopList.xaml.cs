@@ -2,7 +2,6 @@ using System;
 using System.Resources;
 using System.Windows;
 using System.Windows.Controls;
-using Extensions;
 using LibCalvevik;
 
 namespace PowerTool_WPF
@@ -19,9 +18,8 @@ namespace PowerTool_WPF
             {
                 InitializeComponent();
 
-                // A trailing 'R' marks the reversed track, which shares the forward track's image.
                 string track = hiScore.Track;
-                string resourceName = (track.EndsWithCaseIns("R") ? track.Substring(0, track.Length - 1) : track).ToLower() + "_3d";
+                string resourceName = OnlineHighscoreTrackTopList.GetResourceName(track);
                 ResourceManager resources = new ResourceManager("LibCalvevik.Properties.Resources", typeof(LibCalvevik.Point3D).Assembly);
                 imgTrack.Source = App.GetImageStream((System.Drawing.Image)resources.GetObject(resourceName));
                 lblTrackName.Text = Tracks.normalizedTrackName(track);

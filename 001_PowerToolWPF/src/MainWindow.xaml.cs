@@ -640,7 +640,7 @@ namespace PowerTool_WPF
         }
         private void BtnModdingDeveloperTBLAddFiles_MouseClick(object sender, EventArgs e)
         {
-            BrowseForFilesToList(lstModdingDeveloperTBLFiles, "Add TBL files...", "All files (*.*)|*.*");
+            BrowseForFilesToList(lstModdingDeveloperTBLFiles, "Add TBL files...", FileDialogFilters.All);
         }
         private void BtnModdingDeveloperTBLClear_MouseClick(object sender, EventArgs e)
         {

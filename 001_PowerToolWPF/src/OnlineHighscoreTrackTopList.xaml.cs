@@ -33,7 +33,7 @@ namespace PowerTool_WPF {
             ResourceManager resources = new ResourceManager("LibCalvevik.Properties.Resources", typeof(LibCalvevik.Point3D).Assembly);
 
             // fetch track image
-            imgTrack.Source = App.GetImageStream((System.Drawing.Image)resources.GetObject(this.GetResourceName(track)));
+            imgTrack.Source = App.GetImageStream((System.Drawing.Image)resources.GetObject(GetResourceName(track)));
             lblTrackName.Text = track;
             // Cleared before the await so stale rows from an earlier track are not shown while
             // loading.
@@ -92,7 +92,7 @@ namespace PowerTool_WPF {
         /// Example: "SpeedwayR" becomes "speedway_3d", since a trailing 'R' in either case is
         /// stripped first.
         /// </summary>
-        private string GetResourceName(string trackName) {
+        internal static string GetResourceName(string trackName) {
             string sanitizedTrackname = trackName;
             string returnStr;
 
