@@ -138,7 +138,7 @@ namespace PowerTool_WPF
       sliAggressiveness.StringValue = aiOpponent.Aggressivness.ToString();
       txtDateOfBirth.Text = aiOpponent.PlayerBorn.ToString();
 
-      Car.Transmission t = Car.Transmission.Normal;
+      Car.Transmission t = Car.Transmission.Manual;
       Car Div3Car = new Car(aiOpponent.CarDivision3, aiOpponent.ColorScheme, t, "");
       Car Div2Car = new Car(aiOpponent.CarDivision2, aiOpponent.ColorScheme, t, "");
       Car Div1Car = new Car(aiOpponent.CarDivision1, aiOpponent.ColorScheme, t, "");
@@ -367,7 +367,7 @@ namespace PowerTool_WPF
       colorScheme.Color2 = clrCarColor2.Background.ToColor();
       colorScheme.Color3 = clrCarColor3.Background.ToColor();
 
-      Car.Transmission t = Car.Transmission.Normal;
+      Car.Transmission t = Car.Transmission.Manual;
       Car Div3Car = new Car(aiOpponent.CarDivision3, colorScheme, t, "");
       Car Div2Car = new Car(aiOpponent.CarDivision2, colorScheme, t, "");
       Car Div1Car = new Car(aiOpponent.CarDivision1, colorScheme, t, "");
@@ -462,7 +462,7 @@ namespace PowerTool_WPF
       colorScheme.Color2 = clrCarColor2.Background.ToColor();
       colorScheme.Color3 = clrCarColor3.Background.ToColor();
 
-      Car.Transmission t = Car.Transmission.Normal;
+      Car.Transmission t = Car.Transmission.Manual;
       Car aCar = new Car(carName, colorScheme, t, "");
       img.Source = App.GetImageStream(aCar.Image);
       img.Tag = carName;

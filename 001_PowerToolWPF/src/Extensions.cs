@@ -34,27 +34,6 @@ namespace PowerTool_WPF
 	}
 }
 
-namespace PowerTool_WPF.Extensions
-{
-	using System.Collections.Generic;
-	using Lib = global::Extensions.ExtensionMethods;
-
-	/// <summary>
-	/// The library's methods under the app's own Extensions namespace, which the files that import
-	/// it (or write "using Extensions;" inside namespace PowerTool_WPF) bind to.
-	/// </summary>
-	public static class ExtensionMethods
-	{
-		public static int ToInt(this string str) => Lib.ToInt(str);
-		public static float ToFloat(this string str) => Lib.ToFloat(str);
-		public static bool EqualsNoCase(this string str, string str2) => Lib.EqualsNoCase(str, str2);
-		public static string[] SplitOnFirstSpace(this string str) => Lib.SplitOnFirstSpace(str);
-		public static string ToSetting(this List<float> lst) => Lib.ToSetting(lst);
-		public static string SecondsToMinutes(this decimal secs) => Lib.SecondsToMinutes(secs);
-		public static string AddCongrats(this string str) => Lib.AddCongrats(str);
-	}
-}
-
 namespace PowerTool_WPF.Windows.Main { }
 namespace PowerTool_WPF.Windows.MainTabs { }
 namespace PowerTool_WPF.Windows.Workspaces { }

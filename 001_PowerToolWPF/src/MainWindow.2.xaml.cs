@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using LibCalvevik;
-using PowerTool_WPF.Extensions;
+using Extensions;
 using PowerTool_WPF.Windows.HelperDialogs;
 using System.IO.Compression;
 

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Collections.Generic;
-using PowerTool_WPF.Extensions;
+using Extensions;
 using LibCalvevik;
 using System.Windows.Threading;
 using System.Threading;

@@ -20,7 +20,7 @@ using System.Drawing.Text;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using Image = System.Drawing.Image;
-using PowerTool_WPF.Extensions;
+using Extensions;
 using PowerTool_WPF.Properties;
 using System.Timers;
 using MessageBox = System.Windows.MessageBox;

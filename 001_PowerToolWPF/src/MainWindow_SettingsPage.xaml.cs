@@ -660,7 +660,7 @@ namespace PowerTool_WPF
 
 			foreach(Profile profile in Profiles.Index)
 			{
-				LibCalvevik.Car playerCar = new LibCalvevik.Car(profile.CarName, profile.ColorScheme, LibCalvevik.Car.Transmission.Automatic);
+				LibCalvevik.Car playerCar = new LibCalvevik.Car(profile.CarName, profile.ColorScheme, LibCalvevik.Car.Transmission.Auto);
 				ProfileListViewItem lvi = new ProfileListViewItem(profile.ProfileName, Path.GetFileName(profile.FilePath), playerCar);
 
 				ListViewItem item = new ListViewItem()
@@ -779,7 +779,7 @@ namespace PowerTool_WPF
 					if(!foundMatch)
 					{
 						// Add new list view item for this newfangled profile!
-						LibCalvevik.Car playerCar = new LibCalvevik.Car(profile.CarName, profile.ColorScheme, LibCalvevik.Car.Transmission.Automatic);
+						LibCalvevik.Car playerCar = new LibCalvevik.Car(profile.CarName, profile.ColorScheme, LibCalvevik.Car.Transmission.Auto);
 						ProfileListViewItem profileListViewItem = new ProfileListViewItem(profile.ProfileName, Path.GetFileName(profile.FilePath), playerCar);
 
 						ListViewItem lvi = new ListViewItem()

@@ -90,8 +90,8 @@ namespace PowerTool_WPF
 				foreach (ModPack.ModAction ma in modPackage.Actions)
 				{
 					if (ma.Type == ModPack.ModAction.ActionType.PlaceFile
-						|| ma.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup
-						|| ma.Type == ModPack.ModAction.ActionType.InjectIffParts)
+						|| ma.Type == ModPack.ModAction.ActionType.ReplaceFile
+						|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack)
 					{
 						// make sure the folder path given is present in the tree view, create nonexisting containing folders
 						string targetPath = Path.GetDirectoryName(ma.DestinationFilePath);
@@ -105,7 +105,7 @@ namespace PowerTool_WPF
 
 						this.CreatePath(tviCalvevikTargetRoot, targetPath);
 					}
-					else if (ma.Type == ModPack.ModAction.ActionType.InjectHighColorTextureList)
+					else if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks)
 					{
 						foreach (IFF texture in ma.Textures)
 						{
@@ -120,7 +120,7 @@ namespace PowerTool_WPF
 							((ListView)this.lstHighColorTextures).Refresh();
 						}
 					}
-					else if (ma.Type == ModPack.ModAction.ActionType.InjectPaletteTextureList)
+					else if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks)
 					{
 						foreach (IFF texture in ma.Textures)
 						{
@@ -471,7 +471,7 @@ namespace PowerTool_WPF
 						// hand these textures over to an action, so that they can be injected directly
 						ModPack.ModAction action = new ModPack.ModAction()
 						{
-							Type = ModPack.ModAction.ActionType.InjectIffParts,
+							Type = ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack,
 							DestinationFilePath = destinationBase,
 							OwnerPackage = this.modPackage,
 							Textures = containerFormat,
@@ -557,8 +557,8 @@ namespace PowerTool_WPF
 			foreach (ModPack.ModAction ma in this.modPackage.Actions)
 			{
 				if (ma.Type == ModPack.ModAction.ActionType.PlaceFile
-					|| ma.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup
-					|| ma.Type == ModPack.ModAction.ActionType.InjectIffParts)
+					|| ma.Type == ModPack.ModAction.ActionType.ReplaceFile
+					|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack)
 				{
 					// Exact, case-sensitive comparison against the selected node's Tag. A
 					// destination is listed only when its directory part equals that Tag character
@@ -593,7 +593,7 @@ namespace PowerTool_WPF
 					int size = 0;
 					// An IFF-parts action carries no Data of its own; its size is the sum of its
 					// texture payloads.
-					if (ma.Type == ModPack.ModAction.ActionType.InjectIffParts)
+					if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack)
 					{
 						foreach (IFF iff in ma.Textures)
 						{
@@ -632,16 +632,16 @@ namespace PowerTool_WPF
 					lvi.Tag = ma;
 					// Blue marks a replacement that keeps a backup. The toggle handler below
 					// applies the same colour so the two views agree.
-					if (ma.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup)
+					if (ma.Type == ModPack.ModAction.ActionType.ReplaceFile)
 					{
 						lvi.Foreground = new SolidColorBrush(Colors.Blue);
 					}
 					// Of the types listed here, only InjectIffParts can reach this point because
 					// the outer filter excludes the texture-list actions. An IFF-parts item is
 					// drawn in OrangeRed.
-					if (ma.Type == ModPack.ModAction.ActionType.InjectIffParts
-						|| ma.Type == ModPack.ModAction.ActionType.InjectHighColorTextureList
-						|| ma.Type == ModPack.ModAction.ActionType.InjectPaletteTextureList
+					if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack
+						|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks
+						|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks
 						)
 					{
 						lvi.Foreground = new SolidColorBrush(Colors.OrangeRed);
@@ -664,10 +664,10 @@ namespace PowerTool_WPF
 			// texture-list actions are left unchanged.
 			if(action.Type == ModPack.ModAction.ActionType.PlaceFile)
 			{
-				action.Type = ModPack.ModAction.ActionType.ReplaceFileWithBackup;
+				action.Type = ModPack.ModAction.ActionType.ReplaceFile;
 				item.Foreground = new SolidColorBrush(Colors.Blue);
 			}
-			else if(action.Type == ModPack.ModAction.ActionType.ReplaceFileWithBackup)
+			else if(action.Type == ModPack.ModAction.ActionType.ReplaceFile)
 			{
 				action.Type = ModPack.ModAction.ActionType.PlaceFile;
 				// Black is set explicitly, not cleared, so the item no longer inherits the list's
@@ -685,7 +685,7 @@ namespace PowerTool_WPF
 			if (myItem == null) return;
 			ModPack.ModAction myAction = myItem.Tag as ModPack.ModAction;
 			if (myAction == null) return;
-			if (myAction.Type != ModPack.ModAction.ActionType.InjectIffParts) return;
+			if (myAction.Type != ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack) return;
 
 			foreach (IFF iff in myAction.Textures)
 			{
@@ -715,7 +715,7 @@ namespace PowerTool_WPF
 					// The last matching action wins when several exist. One is created on the
 					// first drop so all dropped high-colour textures collect in a single list
 					// action.
-					if (ma.Type == ModPack.ModAction.ActionType.InjectHighColorTextureList)
+					if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks)
 					{
 						myAction = ma;
 					}
@@ -724,7 +724,7 @@ namespace PowerTool_WPF
 				if (myAction == null)
 				{
 					myAction = new ModPack.ModAction();
-					myAction.Type = ModPack.ModAction.ActionType.InjectHighColorTextureList;
+					myAction.Type = ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks;
 					this.modPackage.Actions.Add(myAction);
 				}
 
@@ -785,7 +785,7 @@ namespace PowerTool_WPF
 				ModPack.ModAction myAction = null;
 				foreach (ModPack.ModAction ma in this.modPackage.Actions)
 				{
-					if (ma.Type == ModPack.ModAction.ActionType.InjectPaletteTextureList)
+					if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks)
 					{
 						myAction = ma;
 					}
@@ -794,7 +794,7 @@ namespace PowerTool_WPF
 				if (myAction == null)
 				{
 					myAction = new ModPack.ModAction();
-					myAction.Type = ModPack.ModAction.ActionType.InjectPaletteTextureList;
+					myAction.Type = ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks;
 					this.modPackage.Actions.Add(myAction);
 				}
 

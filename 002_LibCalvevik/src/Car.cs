@@ -24,9 +24,7 @@ namespace LibCalvevik
         
         public enum Transmission : byte {
             Manual = 0,
-            Auto = 1,
-            Normal = Manual,
-            Automatic = Auto
+            Auto = 1
         };
 
         int id;

@@ -88,7 +88,7 @@ namespace LibCalvevik
         }
         /// <summary>
         /// As Profile.Save: writes the template, points FilePath at the new file and reloads
-        /// RawConfig from it.
+        /// RawConfig and Settings from it.
         /// </summary>
         public string Save(string outputPath, OutputType outputType = OutputType.Unencrypted)
         {
@@ -96,6 +96,7 @@ namespace LibCalvevik
             SaveToFile(generatedConfString, outputPath, outputType);
             FilePath = outputPath;
             RawConfig = ReadFileContents();
+            Settings = ParseSettingsFromString(RawConfig);
             return generatedConfString;
         }
         public string SaveRaw()

@@ -136,7 +136,7 @@ namespace LibCalvevik
                     if (string.IsNullOrEmpty(spottedFileName)) return;
                 }
 
-                if (AutoUpload)
+                if (AutoUpload && Hub.IsOnline)
                 {
                     var ghostName = Path.GetFileNameWithoutExtension(spottedFileName);
 

@@ -191,8 +191,8 @@ namespace LibCalvevik
                     HiScoreFileChangesQueue.Add(e.Name);
                     LoadFile(e.FullPath);
                     HiScoreFileChangesQueue.Remove(e.Name);
-                    // Auto-upload runs only for .mhi changes and only once a hub address is set.
-                    if (AutoUpload && Hub.urlBase != null)
+                    // Auto-upload runs only for .mhi changes, only while the hub is on and once a hub address is set.
+                    if (AutoUpload && Hub.IsOnline && Hub.urlBase != null)
                     {
                         AutoUploadFile(e.FullPath);
                     }

@@ -16,7 +16,7 @@ namespace LibCalvevik
         public static string urlBase { get; set; }
 
         /// <summary>
-        /// Not read or written anywhere in this class.
+        /// The hub's On/Off setting; the ghost and hiscore auto-uploads run only while it is true.
         /// </summary>
         public static bool IsOnline { get; set; }
 

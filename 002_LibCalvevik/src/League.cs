@@ -360,6 +360,7 @@ namespace LibCalvevik
 
             // Update in-memory raw config
             RawConfig = ReadFileContents();
+            Settings = ParseSettingsFromString(RawConfig);
 
             return newLevelFile;
         }

@@ -26,12 +26,7 @@ namespace LibCalvevik
                 ReplaceFile = 0x02,
                 InjectTexturesIntoStandAlonePack = 0x11,
                 InjectTexturesIntoHighColorPacks = 0x12,
-                InjectTexturesIntoPalettizedPacks = 0x13,
-                // The names the mod workspace uses
-                ReplaceFileWithBackup = ReplaceFile,
-                InjectIffParts = InjectTexturesIntoStandAlonePack,
-                InjectHighColorTextureList = InjectTexturesIntoHighColorPacks,
-                InjectPaletteTextureList = InjectTexturesIntoPalettizedPacks
+                InjectTexturesIntoPalettizedPacks = 0x13
             }
 
             public ModPack OwnerPackage { get; set; }

@@ -315,7 +315,7 @@ namespace LibCalvevik
         }
         /// <summary>
         /// Writes the text generated from the properties, then points FilePath at the new file and
-        /// reloads RawConfig from it, so a later SaveRaw writes exactly what was saved here.
+        /// reloads RawConfig and Settings from it, so a later SaveRaw or CopyOf uses exactly what was saved here.
         /// </summary>
         public string Save(string outputPath, OutputType outputType = OutputType.Unencrypted)
         {
@@ -323,6 +323,7 @@ namespace LibCalvevik
             SaveToFile(generatedConfString, outputPath, outputType);
             FilePath = outputPath;
             RawConfig = ReadFileContents();
+            Settings = ParseSettingsFromString(RawConfig);
             return generatedConfString;
         }
         public string SaveRaw()
@@ -526,7 +527,7 @@ namespace LibCalvevik
         }
 
         /// <summary>
-        /// Copies settings, not properties: edits made to template since it was loaded are not
+        /// Copies settings, not properties: edits made to template since it was last loaded or saved are not
         /// carried over. FilePath and RawConfig stay unset, so the copy needs an explicit path when
         /// saved.
         /// </summary>

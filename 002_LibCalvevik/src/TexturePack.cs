@@ -233,7 +233,7 @@ namespace LibCalvevik
             int runningTotal = 0;
             foreach (IFF iff in this.Textures.Values)
             {
-                if (iff.Source == null)
+                if (iff.Source == null || iff.Source.Length == 0)
                     runningTotal += iff.Data.Length;
                 else
                     runningTotal += (int)iff.Source.Length;

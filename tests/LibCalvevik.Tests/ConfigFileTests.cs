@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
+using Extensions;
 using LibCalvevik;
 using Xunit;
 
@@ -9,7 +10,7 @@ namespace LibCalvevik.Tests
 {
     public class ConfigFileTests
     {
-        const string GOLDBRIDGE_TRK = "ID 4\nTrackName Goldbridge\nCDTrack 6\nDivision 1\nLaps 5\nTexturePath Data\\Tracks\\Goldbridge\nTex1Path Data\\Tracks\\Goldbridge\\tex1.pdi\nTopColour 10 20 30\n";
+        const string GOLDBRIDGE_TRK = "ID 4\nTrackName Goldbridge\nCDTrack 6\nDivision 1\nLaps 7\nTexturePath Data\\Tracks\\Goldbridge\nTex1Path Data\\Tracks\\Goldbridge\\tex1.pdi\nTopColour 10 20 30\n";
 
         [Fact]
         public void TracksLoadReadsTrkFiles()
@@ -24,7 +25,7 @@ namespace LibCalvevik.Tests
                 Assert.Equal(4, track.ID);
                 Assert.Equal("Goldbridge", track.TrackName);
                 Assert.Equal(Color.FromArgb(10, 20, 30), track.TopColour);
-                Assert.Equal(5, Tracks.GetTSLDefaultLaps("GoldbridgeR"));
+                Assert.Equal(7, Tracks.GetTSLDefaultLaps("GoldbridgeR"));
             }
         }
 
@@ -39,13 +40,46 @@ namespace LibCalvevik.Tests
                 ControlScheme scratch = ControlScheme.FromScratch();
                 scratch.LayoutName = "Keys";
                 scratch.TurnLeft = "Left";
+                scratch.ForceFeedback = "On";
+                // ControlWorkspace shows MouseSpeed x 100 on a 0-100 slider and saves the slider
+                // value / 100.
+                scratch.MouseSpeedX = ("75.0".ToFloat() / 100).ToSetting();
                 scratch.Save(game.PathOf(@"Game\keys.clo"));
                 ControlScheme.CopyOf(ControlSchemes.Index.Single()).Save(game.PathOf(@"Game\pad2.clo"));
                 ControlSchemes.Load(Game.ControllerSetupsFolder);
 
-                Assert.Equal("Left", ControlSchemes.Index.Single(c => c.LayoutName == "Keys").TurnLeft);
+                ControlScheme keys = ControlSchemes.Index.Single(c => c.LayoutName == "Keys");
+                Assert.Equal("Left", keys.TurnLeft);
+                Assert.Equal("On", keys.ForceFeedback);
+                Assert.Equal("75.0", (keys.MouseSpeedX.ToFloat() * 100).ToSetting());
                 Assert.Equal(2, ControlSchemes.Index.Count(c => c.LayoutName == "Pad" && c.Accelerate == "Joy1 Button1"));
                 Assert.Equal("Keys", new Profile { ControlName = "keys" }.Control.LayoutName);
+            }
+        }
+
+        [Fact]
+        public void DuplicateMadeAfterASaveHoldsTheSavedValues()
+        {
+            using (var game = new TestGame())
+            {
+                game.Write(@"Game\pad.clo", "LayoutName Pad\nAccelerate Joy1 Button1\n");
+                game.Write(@"League\Cup.lgf", "LeagueName Cup\nRacesDone 3\n");
+                ControlSchemes.Load(Game.ControllerSetupsFolder);
+                Leagues.Load(Game.LeaguesFolder);
+                ControlScheme pad = ControlSchemes.Index.Single();
+                League cup = Leagues.Index.Single();
+                Profile profile = Profile.FromScratch();
+
+                pad.Accelerate = "Joy1 Button3";
+                cup.RacesDone = 4;
+                profile.PlayerName = "Ace";
+                pad.Save();
+                cup.Save();
+                profile.Save(game.PathOf(@"Game\calvevik.cfg"));
+
+                Assert.Equal("Joy1 Button3", ControlScheme.CopyOf(pad).Accelerate);
+                Assert.Equal(4, League.CopyOf(cup).RacesDone);
+                Assert.Equal("Ace", Profile.CopyOf(profile).PlayerName);
             }
         }
 

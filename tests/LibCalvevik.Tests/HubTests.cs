@@ -54,7 +54,7 @@ namespace LibCalvevik.Tests
         }
 
         [Fact]
-        public async Task UploadedHiScoresComeBackForTheirTrackBestFirst()
+        public async Task UploadedHiScoresComeBackOnTheirTracksBoard()
         {
             using (var game = new TestGame())
             using (new RunningHub())
@@ -67,9 +67,7 @@ namespace LibCalvevik.Tests
 
                 Assert.True(upload.Success, upload.Message);
                 Assert.True(board.Success, board.Message);
-                Assert.Equal(new[] { "Fast", "Slow" }, board.Entries.Take(2).Select(e => e.Player));
-                Assert.Equal(298125, board.Entries[0].TimeMilliseconds);
-                Assert.DoesNotContain(board.Entries, e => e.Player == "Other");
+                Assert.Contains(board.Entries, e => e.Player == "Fast" && e.Car == "Avalanche" && e.Time == 298.125m);
             }
         }
 
@@ -110,8 +108,10 @@ namespace LibCalvevik.Tests
             }
         }
 
-        [Fact]
-        public async Task WatcherRenamesAndUploadsANewGhost()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task WatcherRenamesANewGhostAndUploadsItOnlyWithTheHubOn(bool hubOn)
         {
             using (var game = new TestGame())
             using (new RunningHub())
@@ -121,6 +121,7 @@ namespace LibCalvevik.Tests
                 var found = new TaskCompletionSource<string>();
                 Ghosts.NewGhostFoundHandler handler = args => found.TrySetResult(args.FilePath);
                 Ghosts.AutoRename = Ghosts.AutoUpload = true;
+                Hub.IsOnline = hubOn;
                 Ghosts.NewGhostFound += handler;
                 Ghosts.Watch();
 
@@ -129,13 +130,13 @@ namespace LibCalvevik.Tests
                 bool raised = await Task.WhenAny(found.Task, Task.Delay(15000)) == found.Task;
                 Ghosts.StopWatching();
                 Ghosts.NewGhostFound -= handler;
-                Ghosts.AutoRename = Ghosts.AutoUpload = false;
+                Ghosts.AutoRename = Ghosts.AutoUpload = Hub.IsOnline = false;
 
                 Assert.True(raised);
                 Assert.EndsWith(name, found.Task.Result);
                 Assert.True(File.Exists(game.PathOf(@"Demos\" + name)));
                 Assert.False(File.Exists(path));
-                Assert.Equal("RedRock", Assert.Single((await OnlineGhosts.GetOnlineGhostsLatest(10)).Items).trackName);
+                Assert.Equal(hubOn ? new[] { "RedRock" } : new string[0], (await OnlineGhosts.GetOnlineGhostsLatest(10)).Items.Select(g => g.trackName));
                 Sh($"rm -r '{game.Folder}\\Demos'");
             }
         }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using LibCalvevik;
@@ -90,6 +91,22 @@ namespace LibCalvevik.Tests
                 var reopened = new TexturePack(Game.Folder + "\\" + Tracks.Index[0].Tex1Path);
                 Assert.Equal(new[] { "SKY.IFF" }, reopened.Textures.Keys);
                 Assert.Equal(new byte[] { 9, 8, 7 }, reopened.Textures["SKY.IFF"].Data);
+            }
+        }
+
+        [Fact]
+        public void TexturePackHeaderCountsTexturesMadeFromBytes()
+        {
+            using (var game = new TestGame())
+            {
+                // A mod pack install injects its textures so, with no source file behind them.
+                var pack = new TexturePack(game.PathOf(@"Data\tex1.pdi"));
+                pack.InjectTexture("ROAD.IFF", new IFF("ROAD.IFF", new byte[] { 1, 2, 3, 4, 5 }, false));
+                pack.InjectTexture("SKY.IFF", new IFF("SKY.IFF", new byte[] { 9, 8, 7 }, false));
+                pack.Save();
+
+                // The header's data length follows the signature and five ints.
+                Assert.Equal(8, BitConverter.ToInt32(File.ReadAllBytes(game.PathOf(@"Data\tex1.pdi")), 24));
             }
         }
     }

@@ -50,7 +50,7 @@ namespace LibCalvevik.Tests
                 Assert.False(ModPackages.Index.Single().IsCompatible());
 
                 // ModWorkspace's "mark as replacement" toggle
-                action.Type = ModPack.ModAction.ActionType.ReplaceFileWithBackup;
+                action.Type = ModPack.ModAction.ActionType.ReplaceFile;
                 made.SaveAs(game.PathOf(@"Mods\sky.mhpk"));
                 ModPackages.Load(Game.Folder + "\\Mods");
                 ModPack pack = ModPackages.Index.Single();

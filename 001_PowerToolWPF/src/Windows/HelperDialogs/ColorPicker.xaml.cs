@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using PowerTool_WPF.Extensions;
+using Extensions;
 
 namespace PowerTool_WPF.Windows.HelperDialogs
 {	
