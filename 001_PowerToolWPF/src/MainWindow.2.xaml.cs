@@ -598,17 +598,15 @@ namespace PowerTool_WPF
             if (list.SelectedItems.Count != 1) return;
             ListViewItem listItem = (ListViewItem)list.SelectedItem;
             if (listItem == null) return;
-            Profile material = listItem.Tag as Profile;
+            Material material = listItem.Tag as Material;
             if (material == null) return;
-            string materialName = material.ProfileName;
+            string materialName = material.MaterialName;
             var deleteDialogResult = ConfirmMaterialDeletion(materialName);
             if (deleteDialogResult.Result != 1) return;
-            Profiles.profileNames.Remove(materialName);
-            File.Delete(material.FilePath);
-            Profiles.Index.Remove(material);
+            Materials.Index.Remove(materialName);
             list.Items.Remove(listItem);
-            workspaceProfile.Profile = null;
-            Profiles.WriteProfilesConf();
+            workspaceMaterial.Material = null;
+            App.Materials.Save();
         }
 
         private MotorMessageBox ConfirmMaterialDeletion(string materialName)

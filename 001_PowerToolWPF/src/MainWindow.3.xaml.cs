@@ -181,15 +181,23 @@ namespace PowerTool_WPF
             this.Dispatcher.Invoke(new System.Action(() =>
             {
                 ListView bookmarkList = this.lstSettingsBookmarks;
+                ServerBookmark bookmark = ((ServerWorkspace)sender).ServerBookmark;
+                bool found = false;
                 //find the index of the changed bookmark and refresh the item display
                 for (int i = 0; i < bookmarkList.Items.Count; i++)
                 {
                     ListViewItem itemContainer = (bookmarkList.Items[i] as ListViewItem);
                     // Tags are compared by reference, so only the list entry holding this exact
                     // bookmark object is refreshed.
-                    if ((ServerBookmark)itemContainer.Tag == ((ServerWorkspace)sender).ServerBookmark)
+                    if ((ServerBookmark)itemContainer.Tag == bookmark)
+                    {
+                        found = true;
                         (itemContainer.Content as ServerListViewItem).UpdateItemDisplay();
+                    }
                 }
+                // A newly saved bookmark has no row yet.
+                if (!found)
+                    bookmarkList.Items.Add(new ListViewItem() { Content = new ServerListViewItem(bookmark), Tag = bookmark });
             }
             ));
         }

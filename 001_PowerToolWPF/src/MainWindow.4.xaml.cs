@@ -181,9 +181,11 @@ namespace PowerTool_WPF
 
             // Load settings.
             txtTextureEditorPath.TextChanged -= TxtTextureEditorPath_TextChanged;
+            txtAudioEditorPath.TextChanged -= TxtAudioEditorPath_TextChanged;
             txtTextureEditorPath.Text = Properties.Settings.Default.TextureEditorPath;
             txtAudioEditorPath.Text = Properties.Settings.Default.AudioEditorPath;
             txtTextureEditorPath.TextChanged += TxtTextureEditorPath_TextChanged;
+            txtAudioEditorPath.TextChanged += TxtAudioEditorPath_TextChanged;
 
             settingMultiplayerHub.Text = Properties.Settings.Default.MultiplayerHub;
             Hub.urlBase = Properties.Settings.Default.MultiplayerHub;
@@ -215,6 +217,13 @@ namespace PowerTool_WPF
             // Must run before the check below, because it sets AppState.WorkingFolderSet. Without
             // a found install, no data is loaded at all.
             GetCalvevikFolder();
+
+            // A calvevik://ADDRESS:PORT link starts the game joined to that server.
+            if (App.HandledProtocolOnStartup && AppState.WorkingFolderSet)
+            {
+                Uri link = new Uri(Environment.GetCommandLineArgs()[1]);
+                Game.JoinLobby(link.Host, link.Port);
+            }
 
             // Populate lists.
             if (AppState.WorkingFolderSet)
@@ -424,6 +433,9 @@ namespace PowerTool_WPF
             // once and events never fire twice.
             HiScore.StatusChanged -= HiScore_StatusChanged;
             HiScore.StatusChanged += HiScore_StatusChanged;
+
+            Ghosts.StatusChanged -= HiScore_StatusChanged;
+            Ghosts.StatusChanged += HiScore_StatusChanged;
 
             HiScores.StatusChanged -= HiScores_StatusChanged;
             HiScores.StatusChanged += HiScores_StatusChanged;
@@ -697,6 +709,12 @@ namespace PowerTool_WPF
         private void TxtTextureEditorPath_TextChanged(object sender, TextChangedEventArgs e)
         {
             Properties.Settings.Default.TextureEditorPath = txtTextureEditorPath.Text;
+            Properties.Settings.Default.Save();
+        }
+
+        private void TxtAudioEditorPath_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            Properties.Settings.Default.AudioEditorPath = txtAudioEditorPath.Text;
             Properties.Settings.Default.Save();
         }
     }

@@ -146,6 +146,7 @@ namespace PowerTool_WPF
                 var result = App.AskToSaveUnsavedChangesBefore("closing").Result;
                 if (result == 1)
                 {
+                    BrowseToSaveMoviePack();
                 }
                 else if (result == 0)
                 {

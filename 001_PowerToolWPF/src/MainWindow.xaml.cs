@@ -34,6 +34,16 @@ namespace PowerTool_WPF
             FilterGhosts();
         }
 
+        private void FilterGhostsLocalPlayer_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            UnSelectAllGhostsLocalPlayerFilters();
+            TextBlock tb = sender as TextBlock;
+            tb.FontFamily = selectedFilterFontFamily;
+            // "Just Mine" has no name to filter on while no profile is active.
+            ghostsLocalFilter.Player = (string)tb.Tag ?? "All";
+            FilterGhosts();
+        }
+
         private void LstGhostsLocal_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -88,6 +98,17 @@ namespace PowerTool_WPF
                 Program.LogMessage("GhostsLocalList.SelectionChanged: " + ex.Message);
             }
 
+        }
+        private async void BtnGhostsLocalUpload_MouseClick(object sender, EventArgs e)
+        {
+            // Each result is shown as the ghost watcher shows its uploads.
+            foreach (Ghost ghost in lstGhostsLocal.SelectedItems.Cast<ListViewItem>().Select(item => item.Tag as Ghost).ToList())
+            {
+                string ghostName = Path.GetFileNameWithoutExtension(ghost.FilePath);
+                SetStatusMessage("Uploading " + ghostName + "...");
+                GhostUploadResult uploadResult = await OnlineGhosts.UploadGhost(ghost.FilePath);
+                SetStatusMessage(uploadResult.Success ? "Uploaded " + ghostName + "!" : ghostName + " was not uploaded. " + uploadResult.Message);
+            }
         }
         private void BtnGhostsLocalList_MouseClick(object sender, EventArgs e)
         {

@@ -975,6 +975,12 @@ namespace PowerTool_WPF
                 Profiles.WriteProfilesConf();
             }
 
+            // A picture chosen with ChangeProfileImage goes to the file ReflectToInterface reads.
+            if (this.profile.TGAData != null)
+            {
+                File.WriteAllBytes(Game.ProfilesFolder + @"\player.tga", this.profile.TGAData);
+            }
+
             // Both wrappers are updated on every save, whatever renderer is selected, so switching
             // renderers later keeps the same resolution.
             DgVoodooConfig.Detect();

@@ -118,8 +118,8 @@ namespace PowerTool_WPF
         private void SetWorkspaceUnsaved()
         {
             WorkingItems.Track.UnsavedChanges = true;
-            btnTrackSave.Label = "Saved";
-            btnTrackSave.Background = AppColors.ButtonChangesSaved;
+            btnTrackSave.Label = "Save?";
+            btnTrackSave.Background = AppColors.ButtonChangesUnsaved;
         }
 
         private void LoadTrackSky(Track track)
