@@ -101,13 +101,10 @@ namespace PowerTool_WPF
         }
         private async void BtnGhostsLocalUpload_MouseClick(object sender, EventArgs e)
         {
-            // Each result is shown as the ghost watcher shows its uploads.
+            // Each result reaches the status line through Ghosts.StatusChanged, as the watcher's uploads do.
             foreach (Ghost ghost in lstGhostsLocal.SelectedItems.Cast<ListViewItem>().Select(item => item.Tag as Ghost).ToList())
             {
-                string ghostName = Path.GetFileNameWithoutExtension(ghost.FilePath);
-                SetStatusMessage("Uploading " + ghostName + "...");
-                GhostUploadResult uploadResult = await OnlineGhosts.UploadGhost(ghost.FilePath);
-                SetStatusMessage(uploadResult.Success ? "Uploaded " + ghostName + "!" : ghostName + " was not uploaded. " + uploadResult.Message);
+                await Ghosts.Upload(ghost.FilePath);
             }
         }
         private void BtnGhostsLocalList_MouseClick(object sender, EventArgs e)

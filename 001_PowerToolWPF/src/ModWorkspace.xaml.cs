@@ -636,9 +636,9 @@ namespace PowerTool_WPF
 					{
 						lvi.Foreground = new SolidColorBrush(Colors.Blue);
 					}
-					// Of the types listed here, only InjectIffParts can reach this point because
-					// the outer filter excludes the texture-list actions. An IFF-parts item is
-					// drawn in OrangeRed.
+					// Of the types listed here, only InjectTexturesIntoStandAlonePack can reach this
+					// point because the outer filter excludes the texture-list actions. An IFF-parts
+					// item is drawn in OrangeRed.
 					if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack
 						|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks
 						|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks

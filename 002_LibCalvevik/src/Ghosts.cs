@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System;
+using System.Threading.Tasks;
 using System.Timers;
 using Extensions;
 
@@ -138,19 +139,7 @@ namespace LibCalvevik
 
                 if (AutoUpload && Hub.IsOnline)
                 {
-                    var ghostName = Path.GetFileNameWithoutExtension(spottedFileName);
-
-                    RaiseStatusUpdate("Uploading " + ghostName + "...");
-                    var uploadResult = await OnlineGhosts.UploadGhost(spottedFileName);
-
-                    if (uploadResult.Success)
-                    {
-                        RaiseStatusUpdate("Uploaded " + ghostName + "!");
-                    }
-                    else
-                    {
-                        RaiseStatusUpdate(ghostName + " was not uploaded. " + uploadResult.Message);
-                    }
+                    await Upload(spottedFileName);
                 }
 
                 FlagNewGhostFound(spottedFileName);
@@ -196,6 +185,26 @@ namespace LibCalvevik
             StatusChanged?.Invoke(null, new LoadingEventArgs("Renamed " + outputName + "!"));
 
             return outputPath;
+        }
+
+        /// <summary>
+        /// Uploads a ghost to the hub, telling StatusChanged before and after.
+        /// </summary>
+        public static async Task Upload(string ghostPath)
+        {
+            var ghostName = Path.GetFileNameWithoutExtension(ghostPath);
+
+            RaiseStatusUpdate("Uploading " + ghostName + "...");
+            var uploadResult = await OnlineGhosts.UploadGhost(ghostPath);
+
+            if (uploadResult.Success)
+            {
+                RaiseStatusUpdate("Uploaded " + ghostName + "!");
+            }
+            else
+            {
+                RaiseStatusUpdate(ghostName + " was not uploaded. " + uploadResult.Message);
+            }
         }
 
         public static event EventHandler StatusChanged;
