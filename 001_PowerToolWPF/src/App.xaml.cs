@@ -12,7 +12,7 @@ namespace PowerTool_WPF
 	{
 		/// <summary>
 		/// True when the app was started by a calvevik: link (Shell.EnableProtocolHandler registers
-		/// "mhpowertool.exe %1"); MainWindow then opens minimized and joins the link's server.
+		/// "<app folder>\mhpowertool.exe" "%1"); MainWindow then opens minimized and joins the link's server.
 		/// </summary>
 		public static bool HandledProtocolOnStartup;
 		public static bool HubEnabled;

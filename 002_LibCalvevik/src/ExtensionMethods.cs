@@ -67,7 +67,7 @@ namespace LibCalvevik
 
         public static Point3D To3DPoint(this List<float> flt)
         {
-            if (flt.Count != 3)
+            if (flt == null || flt.Count != 3)
             {
                 return null;
             }

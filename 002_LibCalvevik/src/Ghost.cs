@@ -342,7 +342,8 @@ namespace LibCalvevik
                         // 30 bytes per packet
                         int dataEntrySize = 8 + this.ActivePlayers * 30;
 
-                        while (reader.BaseStream.Position != reader.BaseStream.Length)
+                        // Only whole entries are read, so a file still being written ends the loop.
+                        while (reader.BaseStream.Position + dataEntrySize <= reader.BaseStream.Length)
                         {
                             var initialPosition = reader.BaseStream.Position;
 
@@ -713,8 +714,8 @@ namespace LibCalvevik
 
                 for (int packetIndex = 0; packetIndex < longestDataStream; packetIndex++)
                 {
-                    // Each entry is written as delimiter then timestamp, while the loader reads
-                    // timestamp first then the end-of-packet marker.
+                    // Each entry is written as delimiter then timestamp: the loader hands its first
+                    // and second four bytes to GhostDataPacket as id and timestamp.
                     var packetDelimiter = new byte[] { 255, 0, 0, 0 };
                     writer.Write(packetDelimiter);
                     writer.Write(longestPlayer[packetIndex].Timestamp);

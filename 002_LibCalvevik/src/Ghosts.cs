@@ -89,9 +89,10 @@ namespace LibCalvevik
 
         private static void GhostChanged(object sender, FileSystemEventArgs e)
         {
-            // FileInfo.Length throws for a file deleted after the event fired; that exception is
-            // not caught here.
-            bool hasContent = new FileInfo(e.FullPath).Length > 0;
+            // Exists reads the file's details once, so Length does not throw for a directory or
+            // for a file deleted after the event fired.
+            FileInfo info = new FileInfo(e.FullPath);
+            bool hasContent = info.Exists && info.Length > 0;
             bool isMde = e.FullPath.EndsWithCaseIns(".mde");
             bool isTmp = e.FullPath.EndsWithCaseIns(".tmp");
             if ((isMde || isTmp) && hasContent)
@@ -176,11 +177,17 @@ namespace LibCalvevik
             var outputFilename = $"{outputName}.mde";
             var outputPath = Directory.GetParent(inputPath) + "\\" + outputFilename;
 
-            // Events are paused so the rename itself does not trigger another pass. If Move
-            // throws, they stay off.
+            // Events are paused so the rename itself does not trigger another pass, and turned
+            // back on even if Move throws.
             fsWatcher.EnableRaisingEvents = false;
-            File.Move(inputPath, outputPath);
-            fsWatcher.EnableRaisingEvents = true;
+            try
+            {
+                File.Move(inputPath, outputPath);
+            }
+            finally
+            {
+                fsWatcher.EnableRaisingEvents = true;
+            }
 
             StatusChanged?.Invoke(null, new LoadingEventArgs("Renamed " + outputName + "!"));
 

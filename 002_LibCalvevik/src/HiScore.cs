@@ -246,10 +246,10 @@ namespace LibCalvevik
             catch (Exception ex)
             {
                 Log.Message(System.Reflection.MethodBase.GetCurrentMethod(), ex.Message);
+                return null;
             }
 
-            // The plain, unencrypted bytes are returned even if the write fails, because the
-            // failure is only logged.
+            // The plain, unencrypted bytes are returned; null means the write failed.
             return mhiData;
         }
 

@@ -94,9 +94,10 @@ namespace LibCalvevik
         {
             string id = Path.GetFileNameWithoutExtension(path).ToLower();
             var hiscore = new HiScore(path);
-            // Loading an id that is already in the index appends its rows to the existing entry
-            // rather than replacing it.
-            if (Index.ContainsKey(id))
+            // Loading an id that is already in the index from another file (an imported folder)
+            // appends its rows to the existing entry; loading that entry's own file again (the
+            // watcher's reload) replaces it.
+            if (Index.ContainsKey(id) && !Path.GetFullPath(Index[id].FilePath).EqualsNoCase(Path.GetFullPath(path)))
             {
                 foreach (var rank in hiscore.Rankings)
                 {
@@ -105,7 +106,7 @@ namespace LibCalvevik
             }
             else
             {
-                Index.Add(id, hiscore);
+                Index[id] = hiscore;
             }
             return hiscore;
         }
@@ -131,11 +132,12 @@ namespace LibCalvevik
             // Watching stops before writing so that the saves do not trigger reloads. It is not
             // restarted here; callers must call Watch again.
             StopWatching();
+            bool saved = true;
             foreach (KeyValuePair<string, HiScore> item in Index)
             {
-                item.Value.Save();
+                saved &= item.Value.Save() != null;
             }
-            SetStatus("Saving Complete!");
+            SetStatus(saved ? "Saving Complete!" : "Saving failed!");
         }
 
         public static void StopWatching()
@@ -170,9 +172,9 @@ namespace LibCalvevik
         private static void HiScoreChanged(object sender, FileSystemEventArgs e)
         {
             FileInfo info = new FileInfo(e.FullPath);
-            // The queue blocks re-entry for the same file while its handler runs. Only files with
-            // the expected sizes (36 for .cl, 564 for .cr and .mhi) are processed.
-            if (!HiScoreFileChangesQueue.Contains(e.Name))
+            // The queue blocks re-entry for the same file while its handler runs. Only files that
+            // still exist, with the expected sizes (36 for .cl, 564 for .cr and .mhi), are processed.
+            if (info.Exists && !HiScoreFileChangesQueue.Contains(e.Name))
             {
                 if (e.Name.ToLower().EndsWith(".cl") && info.Length == 36)
                 {
@@ -189,8 +191,20 @@ namespace LibCalvevik
                 else if (e.Name.ToLower().EndsWith(".mhi") && info.Length == 564)
                 {
                     HiScoreFileChangesQueue.Add(e.Name);
-                    LoadFile(e.FullPath);
-                    HiScoreFileChangesQueue.Remove(e.Name);
+                    try
+                    {
+                        LoadFile(e.FullPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The game may still hold the file open; its next change loads it.
+                        Log.Message(System.Reflection.MethodBase.GetCurrentMethod(), ex.Message);
+                        return;
+                    }
+                    finally
+                    {
+                        HiScoreFileChangesQueue.Remove(e.Name);
+                    }
                     // Auto-upload runs only for .mhi changes, only while the hub is on and once a hub address is set.
                     if (AutoUpload && Hub.IsOnline && Hub.urlBase != null)
                     {

@@ -53,13 +53,11 @@ namespace LibCalvevik
             // mhiPrefix must have at least 6 characters, with digits at positions 4 and 5. For
             // example, "xxxx07" gives league 7. A shorter or non-numeric prefix throws.
             int leagueID = int.Parse(mhiPrefix.Substring(4, 2));
-            // Values are put into the URL without escaping, so a track containing '&' or spaces
-            // changes the query.
-            string parms = "?t=" + track + "&l=" + leagueID + "&b=" + howMany;
+            string parms = "?t=" + Uri.EscapeDataString(track) + "&l=" + leagueID + "&b=" + howMany;
             // "All" and an empty string both mean no car filter. A null carFilter throws here.
             if (carFilter.Length > 0 && carFilter != "All")
             {
-                parms += "&c=" + carFilter;
+                parms += "&c=" + Uri.EscapeDataString(carFilter);
             }
             var okResponseString = await Hub.GetAsync(baseUrl + parms);
             var serializer = new XmlSerializer(typeof(XmlHiScores));

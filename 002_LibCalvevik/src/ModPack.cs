@@ -314,6 +314,7 @@ namespace LibCalvevik
             /// <returns>True if an installed mod still requires this file, else false</returns>
             private bool IsFileStillNeeded(string destinationPath)
             {
+                byte[] current = File.ReadAllBytes(destinationPath);
                 foreach (ModPack pack in ModPackages.Index)
                 {
                     // Skip self package
@@ -327,7 +328,8 @@ namespace LibCalvevik
                     foreach (FlatAction flatAction in pack.FlatActions
                         .Where(a => (Game.Folder + "\\" + a.DestinationPath).Replace("\\\\", "\\").EqualsNoCase(destinationPath)).ToList())
                     {
-                        if (flatAction.Data.SequenceEqual<byte>(this.Data))
+                        // The file on disk is that mod's version
+                        if (flatAction.Data.SequenceEqual<byte>(current))
                             return true;
                     }
                 }
@@ -615,12 +617,16 @@ namespace LibCalvevik
                     if (action.Type == ModAction.ActionType.PlaceFile || action.Type == ModAction.ActionType.ReplaceFile)
                     {
                         action.DestinationFilePath = reader.ReadString();
+                        if (!IsInGameFolder(action.DestinationFilePath))
+                            return false;
                         int length = reader.ReadInt32();
                         action.Data = reader.ReadBytes(length);
                     }
                     else if (action.Type == ModAction.ActionType.InjectTexturesIntoStandAlonePack)
                     {
                         action.DestinationFilePath = reader.ReadString();
+                        if (!IsInGameFolder(action.DestinationFilePath))
+                            return false;
                         int texcount = reader.ReadInt32();
                         for (int texidx = 0; texidx < texcount; texidx++)
                         {
@@ -652,6 +658,15 @@ namespace LibCalvevik
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// A destination from a package file must stay inside the game folder: no ".." may lead out of it.
+        /// </summary>
+        private static bool IsInGameFolder(string destRelPath)
+        {
+            string folder = Path.GetFullPath(Game.Folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(Game.Folder + "\\" + destRelPath).StartsWith(folder, StringComparison.OrdinalIgnoreCase);
         }
 
         public void Save()

@@ -48,11 +48,10 @@ namespace LibCalvevik
                             string[] split = s.Split('\t');
                             string profileName = split[0];
                             string fileName = split[1];
-                            if (File.Exists(profilesPath + "\\" + fileName))
+                            // A display name already in the map, in any case, keeps its first
+                            // file; the later file is named as an unlisted one below.
+                            if (File.Exists(profilesPath + "\\" + fileName) && !profileNames.ContainsKey(profileName))
                             {
-                                // A display name already in the map makes Add throw; the catch
-                                // below then ends the whole load, and profiles not yet read are
-                                // left out.
                                 profileNames.Add(profileName, fileName);
                             }
                         }

@@ -70,6 +70,10 @@ namespace LibCalvevik
             };
             var process = new Process() { StartInfo = proc };
             process.Start();
+            // The redirected output is read and dropped, so a program that writes a lot never
+            // blocks on a full pipe.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             if (wait)
             {
                 process.WaitForExit();
@@ -82,7 +86,7 @@ namespace LibCalvevik
             {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\calvevik\\shell\\open\\command"))
                 {
-                    key.SetValue("", Environment.CurrentDirectory + "\\mhpowertool.exe %1");
+                    key.SetValue("", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mhpowertool.exe") + "\" \"%1\"");
                 }
 
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\calvevik"))

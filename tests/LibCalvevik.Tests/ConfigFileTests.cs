@@ -88,7 +88,7 @@ namespace LibCalvevik.Tests
         {
             using (var game = new TestGame())
             {
-                game.Write(@"Game\titan.car", "CarName Titan\nDivision 3\nTopSpeed 250\n");
+                game.Write(@"Game\titan.car", "CarName Titan\nDivision 3\nTopSpeed 250\nGripLevel 4\nWheel1 wheel.mod\n");
                 Cars.Load(Game.CarsFolder);
 
                 Car car = Cars.Index.Single();
@@ -98,6 +98,8 @@ namespace LibCalvevik.Tests
 
                 Assert.True(TBL.IsEncrypted(car.FilePath));
                 Assert.Equal(260, Cars.Index.Single().TopSpeed);
+                // Settings after a missing physics point are still read.
+                Assert.Equal("wheel.mod", Cars.Index.Single().Wheel1);
             }
         }
 

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using LibCalvevik;
 using Xunit;
 
@@ -102,8 +103,13 @@ namespace LibCalvevik.Tests
                 foreach (int ms in new[] { 1500, 3000 })
                     ace.PacketData.Add(new GhostDataPacket(new byte[4], BitConverter.GetBytes(ms), Enumerable.Repeat((byte)0x60, 30).ToArray()));
                 new Ghost("Goldbridge", 1, new List<GhostPlayer> { ace }, 0).Save(game.PathOf(@"Demos\ace.mde"));
+                // A part of the next entry, as in a ghost the game is still writing.
+                using (var stream = new FileStream(game.PathOf(@"Demos\ace.mde"), FileMode.Append))
+                    stream.Write(new byte[10], 0, 10);
 
-                Ghost ghost = new Ghost(game.PathOf(@"Demos\ace.mde"), true, true);
+                Task<Ghost> load = Task.Run(() => new Ghost(game.PathOf(@"Demos\ace.mde"), true, true));
+                Assert.True(load.Wait(5000));
+                Ghost ghost = load.Result;
 
                 Assert.Equal(new[] { 1.5m, 3m }, ghost.Players[0].PacketData.Select(p => p.RaceTimestamp));
                 Assert.Equal(3, ghost.Players[0].PacketData[0].Gear);

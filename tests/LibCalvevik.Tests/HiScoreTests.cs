@@ -17,6 +17,8 @@ namespace LibCalvevik.Tests
                 new HiScore(new List<Ranking> { new Ranking("Ace", "Titan", 61.25m, 310.5m) }, "BRMM05Goldbridge").Save();
 
                 HiScores.Load();
+                // The watcher reloads a changed file by its path.
+                HiScores.LoadFile(game.PathOf(@"HiScores\BRMM05Goldbridge.mhi"));
 
                 string path = game.PathOf(@"HiScores\BRMM05Goldbridge.mhi");
                 Assert.Equal(564, new FileInfo(path).Length);
@@ -27,6 +29,7 @@ namespace LibCalvevik.Tests
                 Assert.Equal("Titan", rankings[0].CarName);
                 Assert.Equal(61.25m, rankings[0].LapTime);
                 Assert.Equal(310.5m, rankings[0].RaceTime);
+                Assert.Null(HiScores.Index["brmm05goldbridge"].Save(game.PathOf(@"Missing\BRMM05Goldbridge.mhi")));
             }
         }
 

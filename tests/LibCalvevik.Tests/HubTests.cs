@@ -124,6 +124,10 @@ namespace LibCalvevik.Tests
                 Hub.IsOnline = hubOn;
                 Ghosts.NewGhostFound += handler;
                 Ghosts.Watch();
+                // A ghost whose new name is taken fails to be renamed; the watcher goes on.
+                File.WriteAllText(game.PathOf(@"Demos\20010101000000_redrock3_Ace.mde"), "");
+                File.SetLastWriteTime(SaveGhost(game.PathOf(@"Demos\taken.mde")), new DateTime(2001, 1, 1));
+                await Task.Delay(7000);
 
                 string path = SaveGhost(game.PathOf(@"Demos\race1.mde"));
                 string name = File.GetLastWriteTime(path).ToString("yyyyMMddHHmmss") + "_redrock3_Ace.mde";

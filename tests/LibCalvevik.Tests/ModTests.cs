@@ -43,6 +43,33 @@ namespace LibCalvevik.Tests
         }
 
         [Fact]
+        public void UninstallKeepsAFileAnotherInstalledPackReplaced()
+        {
+            using (var game = new TestGame())
+            {
+                Directory.CreateDirectory(game.PathOf("Mods"));
+                game.Write(@"Data\sky.txt", "original");
+                foreach (string name in new[] { "first", "second" })
+                {
+                    File.WriteAllText(Path.Combine(game.Folder, name + ".txt"), name);
+                    ModPack made = NewPack(name);
+                    made.Actions.AddFilePlacementAction(Path.Combine(game.Folder, name + ".txt"), @"\Data\sky.txt").Type = ModPack.ModAction.ActionType.ReplaceFile;
+                    made.SaveAs(game.PathOf($@"Mods\{name}.mhpk"));
+                }
+                ModPackages.Load(Game.Folder + "\\Mods");
+                foreach (ModPack pack in ModPackages.Index)
+                {
+                    pack.Install();
+                    pack.Installed = pack.IsInstalled();
+                }
+
+                ModPackages.Index[0].Uninstall();
+
+                Assert.Equal(ModPackages.Index[1].Name, File.ReadAllText(game.PathOf(@"Data\sky.txt")));
+            }
+        }
+
+        [Fact]
         public void UninstallKeepsTexturesAnotherInstalledPackNeeds()
         {
             using (var game = new TestGame())

@@ -48,6 +48,21 @@ namespace LibCalvevik.Tests
         }
 
         [Fact]
+        public void ProfileNamesDifferingOnlyInCaseLoadEveryProfile()
+        {
+            using (var game = new TestGame())
+            {
+                foreach (string file in new[] { "a.cfg", "b.cfg", "c.cfg" })
+                    game.Write(@"Game\" + file, "PlayerName Ace\n");
+                game.Write(@"Game\profiles.conf", "Ace\ta.cfg\nACE\tb.cfg\nCid\tc.cfg\n");
+
+                Profiles.Load(Game.ProfilesFolder);
+
+                Assert.Equal(3, Profiles.Index.Select(p => p.ProfileName).Distinct().Count());
+            }
+        }
+
+        [Fact]
         public void SavedProfileReadsBackItsCDTracks()
         {
             using (var game = new TestGame())

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using LibCalvevik;
 using Microsoft.Win32;
 using Xunit;
@@ -15,8 +16,8 @@ namespace LibCalvevik.Tests
         {
             using (var game = new TestGame())
             {
-                // motor.exe as a script that writes where it ran and what it was given.
-                game.Write("motor.exe", "#!/bin/sh\necho \"$PWD $*\" > launched.tmp && mv launched.tmp launched.txt\n");
+                // motor.exe as a script that fills its output pipe, then writes where it ran and what it was given.
+                game.Write("motor.exe", "#!/bin/sh\nhead -c 200000 /dev/zero\necho \"$PWD $*\" > launched.tmp && mv launched.tmp launched.txt\n");
                 Process.Start("chmod", "+x " + Path.Combine(game.Folder, "motor.exe")).WaitForExit();
 
                 Game.JoinLobby("127.0.0.1", 16000);
@@ -24,6 +25,7 @@ namespace LibCalvevik.Tests
                 string launched = Path.Combine(game.Folder, "launched.txt");
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(launched), 5000));
                 Assert.Equal(game.Folder + " 127.0.0.1:16000", File.ReadAllText(launched).Trim());
+                Assert.True(Task.Run(() => Shell.RunWait(Path.Combine(game.Folder, "motor.exe"), "")).Wait(5000));
             }
         }
 
@@ -32,7 +34,7 @@ namespace LibCalvevik.Tests
         {
             Shell.EnableProtocolHandler();
             using (RegistryKey command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\calvevik\shell\open\command"))
-                Assert.Equal(Environment.CurrentDirectory + @"\mhpowertool.exe %1", command.GetValue(""));
+                Assert.Equal("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mhpowertool.exe") + "\" \"%1\"", command.GetValue(""));
             using (RegistryKey calvevik = Registry.CurrentUser.OpenSubKey(@"Software\Classes\calvevik"))
                 Assert.NotNull(calvevik.GetValue("URL Protocol"));
 
