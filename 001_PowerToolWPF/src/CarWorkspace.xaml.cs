@@ -409,13 +409,14 @@ namespace PowerTool_WPF
 
         /// <summary>
         /// Each click stops the shared timer and restarts it, so rapid clicks lead to a single
-        /// save. The handler is attached on every click and removed only once when the timer fires,
-        /// so repeated clicks make it run more than once.
+        /// save. The handler is removed before it is attached, so repeated clicks leave it attached
+        /// once, and the timer's fire removes it.
         /// </summary>
         private void BtnRawConfigSave_MouseClick(object sender, EventArgs e)
         {
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
+            SaveTimer.Elapsed -= SaveTimerRawConfig_Elapsed;
             SaveTimer.Elapsed += SaveTimerRawConfig_Elapsed;
             SaveTimer.Start();
 
@@ -451,6 +452,7 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
+            SaveTimer.Elapsed -= SaveTimerRawConfigUnencrypted_Elapsed;
             SaveTimer.Elapsed += SaveTimerRawConfigUnencrypted_Elapsed;
             SaveTimer.Start();
 

@@ -15,14 +15,14 @@ namespace PowerTool_WPF {
 
 
         /// <summary>
-        /// Expects "min-max", e.g. "0-100" sets Minimum 0 and Maximum 100. A negative bound adds
-        /// another '-' and shifts the split parts.
+        /// Expects "min-max", e.g. "0-100" sets Minimum 0 and Maximum 100. Only a '-' after a digit
+        /// splits, so a bound may be negative, e.g. "-10-10".
         /// </summary>
         public string SliderValues {
             get { return sliderValues; }
             set {
                 sliderValues = value;
-                string[] minmax = SliderValues.Split('-');
+                string[] minmax = System.Text.RegularExpressions.Regex.Split(SliderValues, @"(?<=\d)-");
                 sldSlider.Minimum = minmax[0].ToInt();
                 sldSlider.Maximum = minmax[1].ToInt();
                 sldSlider.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight;

@@ -14,14 +14,14 @@ namespace PowerTool_WPF {
         public event EventHandler ValueChanged;
 
         /// <summary>
-        /// Same "min-max" format as the horizontal slider, e.g. "5-50"; a leading minus sign breaks
-        /// the split.
+        /// Same "min-max" format as the horizontal slider, e.g. "5-50"; only a '-' after a digit
+        /// splits, so a bound may be negative.
         /// </summary>
         public string SliderValues {
             get { return sliderValues; }
             set {
                 sliderValues = value;
-                string[] minmax = SliderValues.Split('-');
+                string[] minmax = System.Text.RegularExpressions.Regex.Split(SliderValues, @"(?<=\d)-");
                 sldSlider.Minimum = minmax[0].ToInt();
                 sldSlider.Maximum = minmax[1].ToInt();
                 sldSlider.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight;

@@ -55,7 +55,7 @@ namespace PowerTool_WPF
             set
             {
                 hornName = value;
-                lblTitle.Text = horn.Name;
+                lblTitle.Text = hornName;
             }
         }
 

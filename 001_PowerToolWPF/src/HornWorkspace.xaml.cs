@@ -430,10 +430,22 @@ namespace PowerTool_WPF
 
         private void btnCreateZipPackage_MouseClick(object sender, EventArgs e)
         {
+            // The horn needs a FilePath, so a horn that has never been saved is not packaged.
+            if (horn.FilePath == null)
+            {
+                new Windows.HelperDialogs.MotorMessageBox()
+                {
+                    MessageTitle = "Can't package",
+                    MessageHeading = "Save the horn first",
+                    Message = "This horn has not been saved yet. Save it, then create the zip package.",
+                    Buttons = Windows.HelperDialogs.MessageBoxButtons.Alright,
+                    Owner = Application.Current.MainWindow
+                }.ShowDialog();
+                return;
+            }
             string guid = System.Guid.NewGuid().ToString();
             // The temporary folder copies the game layout, Sounds\CarHorns, so the zip unpacks
-            // straight into the game folder. The horn needs a FilePath, so it must have been saved
-            // first.
+            // straight into the game folder.
             string temphornname = System.IO.Path.GetTempPath() + @"\mhpowertool_" + guid;
             System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(temphornname);
             string wavfiles = System.IO.Directory.CreateDirectory(temphornname + @"\Sounds").FullName;
@@ -452,6 +464,9 @@ namespace PowerTool_WPF
             var result = saveFileDialog.ShowDialog();
             if (result == true)
             {
+                // CreateFromDirectory will not write over a file, so an existing one the dialog
+                // confirmed overwriting is deleted first.
+                System.IO.File.Delete(saveFileDialog.FileName);
                 System.IO.Compression.ZipFile.CreateFromDirectory(temphornname, saveFileDialog.FileName);
             }
         }

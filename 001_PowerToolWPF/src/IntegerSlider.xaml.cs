@@ -19,11 +19,12 @@ namespace PowerTool_WPF
         {
             get { return sliderValues; }
             // The value has the form "min-max", for example "0-100" gives Minimum 0 and Maximum
-            // 100; a negative bound or a missing '-' breaks the split.
+            // 100; only a '-' after a digit splits, so a bound may be negative, while a missing
+            // '-' breaks the split.
             set
             {
                 sliderValues = value;
-                string[] range = SliderValues.Split('-');
+                string[] range = System.Text.RegularExpressions.Regex.Split(SliderValues, @"(?<=\d)-");
                 this.sldSlider.Minimum = range[0].ToInt();
                 this.sldSlider.Maximum = range[1].ToInt();
                 this.sldSlider.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight;

@@ -604,6 +604,9 @@ namespace PowerTool_WPF
             var deleteDialogResult = ConfirmMaterialDeletion(materialName);
             if (deleteDialogResult.Result != 1) return;
             Materials.Index.Remove(materialName);
+            // The deleted material's unsaved changes go with it, so removing its row does not ask
+            // to save it.
+            WorkingItems.Material.UnsavedChanges = false;
             list.Items.Remove(listItem);
             workspaceMaterial.Material = null;
             App.Materials.Save();
@@ -805,6 +808,9 @@ namespace PowerTool_WPF
             // list.
             File.Delete(league.FilePath);
             Leagues.Index.Remove(league);
+            // The deleted league's unsaved changes go with it, so removing its row does not ask
+            // to save it.
+            WorkingItems.League.UnsavedChanges = false;
             list.Items.Remove(listItem);
             workspaceLeague.League = null;
         }
@@ -868,13 +874,13 @@ namespace PowerTool_WPF
             if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseFolder += Path.DirectorySeparatorChar;
 
+            int failed = 0;
             using (var zip = ZipFile.OpenRead(backupFilePath))
             {
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    // A failing entry (locked file, missing subfolder, bad name) is skipped so the
-                    // rest of the archive still restores; nothing reports which entries were
-                    // dropped.
+                    // A failing entry (locked file, bad name) is counted and skipped so the rest
+                    // of the archive still restores; the count is reported once it is done.
                     try
                     {
                         string targetPath = Path.GetFullPath(Path.Combine(baseFolder, entry.FullName));
@@ -882,16 +888,21 @@ namespace PowerTool_WPF
                         // an entry named "..\x.dat" that resolves one level above baseFolder. The
                         // comparison ignores case because Windows paths do.
                         if (!targetPath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase)) continue;
+                        // ExtractToFile makes no folders, so the entry's folder is created first; a
+                        // folder entry has no name and needs nothing more.
+                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                        if (entry.Name.Length == 0) continue;
                         // Existing files are overwritten, so a restore replaces the current
                         // profiles, scores and ghosts with the archived ones.
                         entry.ExtractToFile(targetPath, true);
                     }
-                    catch (Exception) { continue; }
+                    catch (Exception) { failed++; }
                 }
             }
 
             // Reload everything after extraction so the lists reflect the restored files.
             LoadData();
+            if (failed > 0) SetStatusMessage($"Restore incomplete: {failed} file(s) from the backup could not be written.");
         }
 
         private void BackupToZip(string saveFilePath)
@@ -909,8 +920,9 @@ namespace PowerTool_WPF
             if (sliBackupServerBookmarks.StringValue.EqualsNoCase("on")) BackupServerBookmarks(tempFolder);
 
             // CreateFromDirectory throws if saveFilePath already exists. The save dialog's
-            // overwrite prompt does not remove the old file, so choosing an existing name fails
-            // here.
+            // overwrite prompt does not remove the old file, so a file the user chose to
+            // overwrite is deleted here first.
+            File.Delete(saveFilePath);
             ZipFile.CreateFromDirectory(tempFolder, saveFilePath);
 
             // The staging folder is only deleted when zipping succeeded; an exception above leaves

@@ -68,6 +68,7 @@ namespace PowerTool_WPF
             LibCalvevik.Profiles.profileNames.Remove(profileName); //remove the profile from the profile names list
             File.Delete(profile.FilePath);                          //delete the profile file from disk
             LibCalvevik.Profiles.Index.Remove(profile);            //remove the profile from the internal list of profiles
+            WorkingItems.Profile.UnsavedChanges = false;           //its unsaved changes go with it, so removing its row does not ask to save it
             vPanePagesList.Items.Remove(itemContainer);             //remove the profile from the ListView in Settings->Profiles
             this.workspaceProfile.Profile = null;                   //remove and dispose the open profile and the profile workspace
             // profiles.conf is rewritten last so it reflects the name list without this profile.
@@ -154,8 +155,8 @@ namespace PowerTool_WPF
                 this.workspaceServerBookmark.ServerConnection = serverConnection;
                 WorkingItems.ServerBookmark.WorkingFile = serverBookmark;
                 WorkingItems.ServerBookmark.Workspace = this.workspaceServerBookmark;
-                // This subscribes again each time a bookmark opens, so the refresh handler can run
-                // once for every time a bookmark was opened.
+                // Removed before it is added, so opening bookmarks leaves one refresh handler.
+                this.workspaceServerBookmark.ServerBookmarkChanged -= new EventHandler(this.WorkspaceServerBookmark_ServerBookmarkChanged);
                 this.workspaceServerBookmark.ServerBookmarkChanged += new EventHandler(this.WorkspaceServerBookmark_ServerBookmarkChanged);
             }
             else //restore old previous ListView selection after abortion
@@ -242,6 +243,7 @@ namespace PowerTool_WPF
                 // The file is deleted first. If that throws, the list and the index keep the
                 // bookmark.
                 File.Delete(serverBookmark.FilePath); //delete the bookmark file from disk
+                WorkingItems.ServerBookmark.UnsavedChanges = false; //its unsaved changes go with it, so removing its row does not ask to save it
                 bookmarkList.Items.Remove(itemContainer); //remove the bookmark from the ListView in Settings->Multiplayer->Server Bookmarks
                 ServerBookmarks.Index.Remove(serverBookmark); //remove the bookmark from the internal list of bookmarks
                 this.workspaceServerBookmark.ServerBookmark = null; //remove and dispose the open server bookmark workspace

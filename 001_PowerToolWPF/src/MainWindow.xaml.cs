@@ -556,6 +556,9 @@ namespace PowerTool_WPF
                 AIOpponents.Index.Remove(aio);
                 lst.UnselectAll();
                 workspaceAIOpponent.AIOpponent = null;
+                // The deleted entry's unsaved changes go with it, so the next selection does not
+                // offer to save it.
+                WorkingItems.AIOpponent.UnsavedChanges = false;
                 lst.SelectionChanged += LstModdingAIOpponents_SelectionChanged;
             }
         }
@@ -901,9 +904,15 @@ namespace PowerTool_WPF
             if (ConfirmHornDeletion(hornName).Result == 1)
             {
                 File.Delete(((ConfigFile)horn).FilePath);
+                // Detached so that removing the item does not run the selection handler, which
+                // would prompt about unsaved changes for the horn being deleted and list it again;
+                // its unsaved changes go with it.
+                lst.SelectionChanged -= LstModdingHorns_SelectionChanged;
                 lst.Items.Remove(lvi);
                 Horns.Index.Remove(horn);
                 workspaceHorn.Horn = null;
+                WorkingItems.Horn.UnsavedChanges = false;
+                lst.SelectionChanged += LstModdingHorns_SelectionChanged;
             }
         }
         private MotorMessageBox ConfirmHornDeletion(string hornName)

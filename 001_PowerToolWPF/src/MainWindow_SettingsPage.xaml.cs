@@ -446,8 +446,9 @@ namespace PowerTool_WPF
 				workspaceControllerSetup.ControllerSetup = controllerSetup;
 				WorkingItems.ControllerSetup.WorkingFile = controllerSetup;
 				WorkingItems.ControllerSetup.Workspace = workspaceControllerSetup;
-				// This handler is attached again on each successful switch, so after several
-				// switches one change event triggers the refresh several times.
+				// Removed before it is attached again on each switch, so one change event triggers
+				// the refresh once.
+				workspaceControllerSetup.ControllerSetupChanged -= WorkspaceControllerSetup_ControllerSetupChanged;
 				workspaceControllerSetup.ControllerSetupChanged += WorkspaceControllerSetup_ControllerSetupChanged;
 
 				// Called directly so the list reflects the selected setup at once, without waiting
@@ -561,10 +562,15 @@ namespace PowerTool_WPF
 			// User wants to delete the controller setup ... so let's do it!
 			File.Delete(controllerSetup.FilePath);
 			// The file is deleted before the row and index entry go, so if deletion throws, the
-			// list still shows the setup.
+			// list still shows the setup. The selection handler is detached meanwhile, so it
+			// neither asks to save the deleted setup nor lists it again; its unsaved changes go
+			// with it.
+			lv.SelectionChanged -= LstControllerSetups_SelectionChanged;
 			lv.Items.Remove(lvi);
 			ControlSchemes.Index.Remove(controllerSetup);
 			workspaceControllerSetup.ControllerSetup = null;
+			WorkingItems.ControllerSetup.UnsavedChanges = false;
+			lv.SelectionChanged += LstControllerSetups_SelectionChanged;
 		}
 
 		private MotorMessageBox ConfirmControllerSetupDeletion(string controllerSetupName)
@@ -644,8 +650,9 @@ namespace PowerTool_WPF
 			PopulateUIVersions();
 
 
-			// This is added on every call, so repeated population leaves several copies of the
-			// handler attached.
+			// Removed before it is added, so repeated population leaves one copy of the handler
+			// attached.
+			optMultiplayerStatus.SelectionChanged -= optMultiplayerStatus_SelectionChanged;
 			optMultiplayerStatus.SelectionChanged += optMultiplayerStatus_SelectionChanged;
 
 

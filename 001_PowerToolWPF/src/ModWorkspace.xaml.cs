@@ -103,7 +103,9 @@ namespace PowerTool_WPF
 							targetPath = targetPath.Substring(1);
 						}
 
-						this.CreatePath(tviCalvevikTargetRoot, targetPath);
+						// A destination right in the installation root needs no folder node.
+						if (targetPath.Length > 0)
+							this.CreatePath(tviCalvevikTargetRoot, targetPath);
 					}
 					else if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoHighColorPacks)
 					{
@@ -159,7 +161,7 @@ namespace PowerTool_WPF
 				TextBlock spacer = dp.Children[0] as TextBlock;
 				TextBlock nameHolder = dp.Children[1] as TextBlock;
 				// Folder names are matched case-insensitively, so "Data" and "data" share one tree
-				// node, while the file list below compares paths case-sensitively.
+				// node, and the file list compares paths the same way.
 				if (nameHolder.Text.Equals(desiredName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					targetFolderItem = item;
@@ -560,10 +562,10 @@ namespace PowerTool_WPF
 					|| ma.Type == ModPack.ModAction.ActionType.ReplaceFile
 					|| ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoStandAlonePack)
 				{
-					// Exact, case-sensitive comparison against the selected node's Tag. A
-					// destination is listed only when its directory part equals that Tag character
-					// for character, including any leading backslash.
-					if (!Path.GetDirectoryName(ma.DestinationFilePath).Equals(crumb))
+					// Case-insensitive comparison against the selected node's Tag, as the tree
+					// merges folders. A destination is listed only when its directory part equals
+					// that Tag, including any leading backslash.
+					if (!Path.GetDirectoryName(ma.DestinationFilePath).Equals(crumb, StringComparison.InvariantCultureIgnoreCase))
 					{
 						continue;
 					}

@@ -62,6 +62,11 @@ namespace PowerTool_WPF
                     // and pushes lobby updates / chat / motd. Without this
                     // we'd only ever be added when launching the actual game.
                     serverConnection.EnterLobby();
+                }
+                // The handlers are attached even before the first lobby info arrives, so the
+                // lobby pane and chat follow a connection handed over early.
+                if (serverConnection != null)
+                {
                     serverConnection.LobbyInfoUpdated += OnLobbyInfoUpdated;
                     LoadChatHistoryAndGoLive();
                 }
