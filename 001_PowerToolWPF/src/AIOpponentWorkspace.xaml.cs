@@ -18,11 +18,13 @@ namespace PowerTool_WPF
     const int SAVE_TIMER_INTERVAL = 500;
     const string SELECT_ITEM = "Select an AI opponent";
     /// <summary>
-    /// Static, so every instance of this workspace shares one timer. Each constructor adds another
-    /// SaveTimer_Elapsed handler to it, so a single tick runs the save once per instance ever
-    /// constructed.
+    /// One timer per workspace, so a tick saves only this workspace's opponent.
     /// </summary>
-    static Timer SaveTimer = new Timer();
+    Timer SaveTimer = new Timer();
+    /// <summary>
+    /// Set while a raw config save waits on SaveTimer, so the tick leaves out the structured save.
+    /// </summary>
+    bool rawConfigSavePending;
     AIOpponent aiOpponent;
 
     public event EventHandler AIOpponentChanged;
@@ -48,6 +50,13 @@ namespace PowerTool_WPF
       get { return aiOpponent; }
       set
       {
+        // A structured save still waiting on the timer is written first, to the opponent it was
+        // asked for.
+        if (SaveTimer.Enabled && !rawConfigSavePending)
+        {
+          SaveTimer.Stop();
+          SaveFile();
+        }
         // Handlers are detached while the fields are filled from the new profile. Otherwise each
         // programmatic assignment would raise TextChanged or ValueChanged and mark the profile
         // unsaved. They are re-attached only after ReflectToInterface, and never on the null path.
@@ -279,6 +288,8 @@ namespace PowerTool_WPF
     /// </summary>
     void SaveTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
+      if (rawConfigSavePending)
+        return;
       SaveTimer.Stop();
       SaveFile();
       AIOpponentChanged?.Invoke(this, EventArgs.Empty);
@@ -513,9 +524,10 @@ namespace PowerTool_WPF
     {
       SaveTimer.Stop();
       SaveTimer.Interval = SAVE_TIMER_INTERVAL;
-      // The raw-config handler is added on top of SaveTimer_Elapsed, which stays attached. One
-      // tick therefore runs both the structured save and this raw save. Because of that, the
-      // handler unsubscribes itself on the first tick.
+      // The raw-config handler is added on top of SaveTimer_Elapsed, which stays attached but
+      // skips its save while rawConfigSavePending is set. The handler unsubscribes itself on the
+      // first tick.
+      rawConfigSavePending = true;
       SaveTimer.Elapsed += new ElapsedEventHandler(SaveTimerRawConfig_Elapsed);
       SaveTimer.Start();
       btnRawConfigSave.Label = "Saving...";
@@ -529,6 +541,7 @@ namespace PowerTool_WPF
       // a tick, two handlers are attached; each tick removes only one of them, and both run on
       // that tick.
       SaveTimer.Elapsed -= new ElapsedEventHandler(SaveTimerRawConfig_Elapsed);
+      rawConfigSavePending = false;
       Dispatcher.Invoke(new Action(() =>
       {
         btnRawConfigSave.Label = "Save";
@@ -542,6 +555,7 @@ namespace PowerTool_WPF
     {
       SaveTimer.Stop();
       SaveTimer.Interval = SAVE_TIMER_INTERVAL;
+      rawConfigSavePending = true;
       SaveTimer.Elapsed += new ElapsedEventHandler(SaveTimerRawConfigUnencrypted_Elapsed);
       SaveTimer.Start();
       btnRawConfigSaveUnencrypted.Label = "Saving...";
@@ -551,6 +565,7 @@ namespace PowerTool_WPF
     {
       SaveTimer.Stop();
       SaveTimer.Elapsed -= new ElapsedEventHandler(SaveTimerRawConfigUnencrypted_Elapsed);
+      rawConfigSavePending = false;
       Dispatcher.Invoke(new Action(() =>
       {
         btnRawConfigSaveUnencrypted.Label = "Save Unencrypted";

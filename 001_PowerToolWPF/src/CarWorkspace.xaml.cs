@@ -14,10 +14,9 @@ namespace PowerTool_WPF
     public partial class CarWorkspace : UserControl
     {
         /// <summary>
-        /// The timer is static, so every CarWorkspace instance shares it; a save started in one
-        /// workspace stops any save still pending in another.
+        /// One timer per workspace, so a save started here leaves other workspaces' saves alone.
         /// </summary>
-        private static System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        private System.Timers.Timer SaveTimer = new System.Timers.Timer();
 
         /// <summary>
         /// Milliseconds. The save runs 500 ms after the click so the "Saving..." label is drawn
@@ -152,9 +151,9 @@ namespace PowerTool_WPF
                 }
 
                 txtRawConfig.Text = ((LibCalvevik.ConfigFile)Car).RawConfig;
-                // Shows the path relative to the game folder. This line runs before the FilePath
-                // null check below, so a car with no path fails here.
-                btnFilename.Label = ((LibCalvevik.ConfigFile)Car).FilePath.Replace(Game.Folder + "\\", "");
+                // Shows the path relative to the game folder. A car with no path leaves the label
+                // null.
+                btnFilename.Label = ((LibCalvevik.ConfigFile)Car).FilePath?.Replace(Game.Folder + "\\", "");
 
                 this.wrkSpace.Visibility = Visibility.Visible;
                 this.ReflectToInterface();
@@ -408,7 +407,7 @@ namespace PowerTool_WPF
         }
 
         /// <summary>
-        /// Each click stops the shared timer and restarts it, so rapid clicks lead to a single
+        /// Each click stops the timer and restarts it, so rapid clicks lead to a single
         /// save. The handler is attached on every click and removed only once when the timer fires,
         /// so repeated clicks make it run more than once.
         /// </summary>

@@ -20,8 +20,7 @@ namespace PowerTool_WPF
             {
                 InitializeComponent();
 
-                // The timer is static, so every HornWorkspace shares it. Each constructor adds its
-                // own Elapsed handler to it.
+                // Each HornWorkspace has its own timer, so a tick saves only this workspace's horn.
                 SaveTimer.Elapsed += SaveTimer_Elapsed;
                 SaveTimer.Stop();
 
@@ -35,7 +34,12 @@ namespace PowerTool_WPF
         /// timer and end in a single save.
         /// </summary>
         const int SAVE_TIMER_INTERVAL = 500; // half a second after the save request, we will save the file
-        private static System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        private System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        /// <summary>
+        /// Set while a raw config save waits on SaveTimer, so the tick leaves out the structured
+        /// save.
+        /// </summary>
+        private bool rawConfigSavePending;
 
         private const string SELECT_ITEM = "Select a horn";
 
@@ -48,6 +52,14 @@ namespace PowerTool_WPF
             get { return horn; }
             set
             {
+                // A structured save still waiting on the timer is done first, for the horn it was
+                // asked for.
+                if (SaveTimer.Enabled && !rawConfigSavePending)
+                {
+                    SaveTimer.Stop();
+                    CopyWavFileToHornsFolder();
+                    SaveFile();
+                }
                 // Field events stay detached while the form is filled in. Otherwise loading a horn
                 // would fire TextChanged and mark it unsaved.
                 DisableFormValidationEvents();
@@ -177,7 +189,9 @@ namespace PowerTool_WPF
 
         private void btnPlay_MouseClick(object sender, EventArgs e)
         {
-            string path = WorkingItems.Horn.WavPath;
+            // Once a selected wav has been copied in, WavPath is null and the horn's own sample
+            // is played.
+            string path = WorkingItems.Horn.WavPath ?? LibCalvevik.Game.SoundsFolder + "\\" + horn.SampleName;
 
             var player = new System.Media.SoundPlayer(path);
 
@@ -305,6 +319,10 @@ namespace PowerTool_WPF
         /// </summary>
         private void SaveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (rawConfigSavePending)
+            {
+                return;
+            }
             SaveTimer.Stop();
 
             this.Dispatcher.Invoke(() =>
@@ -479,7 +497,9 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
-            // This handler is added for one fire only and removes itself when it runs.
+            // This handler is added for one fire only and removes itself when it runs. The flag
+            // keeps SaveTimer_Elapsed from saving the form on the same fire.
+            rawConfigSavePending = true;
             SaveTimer.Elapsed += SaveTimerRawConfig_Elapsed;
             SaveTimer.Start();
             btnRawConfigSave.Label = "Saving...";
@@ -489,6 +509,7 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Elapsed -= SaveTimerRawConfig_Elapsed;
+            rawConfigSavePending = false;
             this.Dispatcher.Invoke(() =>
             {
                 btnRawConfigSave.Label = "Save";

@@ -59,6 +59,14 @@ namespace PowerTool_WPF
             }
             set
             {
+                // A properties save still waiting on the timer is written first, to the league it
+                // was asked for.
+                if (SaveTimer.Enabled && pendingSave == SaveKind.Properties)
+                {
+                    SaveTimer.Stop();
+                    SaveFile();
+                }
+
                 // The name handler is detached while the form is loaded, so filling txtLeagueName
                 // does not mark the workspace unsaved; it is attached again only after the fields
                 // are loaded.

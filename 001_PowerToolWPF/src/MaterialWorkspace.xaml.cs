@@ -25,8 +25,7 @@ namespace PowerTool_WPF
             {
                 InitializeComponent();
 
-                // SaveTimer is static, so every instance of this control shares one timer and its
-                // Elapsed subscribers.
+                // Each instance of this control has its own SaveTimer and Elapsed subscribers.
                 SaveTimer.Elapsed += new ElapsedEventHandler(SaveTimer_Elapsed);
 
                 // The timer starts stopped and only runs after a save request.
@@ -263,7 +262,13 @@ namespace PowerTool_WPF
             return true;
         }
 
-        private static Timer SaveTimer = new Timer();
+        private Timer SaveTimer = new Timer();
+
+        /// <summary>
+        /// Set while a raw config save waits on SaveTimer, so the tick leaves out the structured
+        /// save.
+        /// </summary>
+        private bool rawConfigSavePending;
 
         /// <summary>
         /// Trigger up save timer
@@ -285,6 +290,10 @@ namespace PowerTool_WPF
         /// </summary>
         private void SaveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (rawConfigSavePending)
+            {
+                return;
+            }
             // The timer fires on a thread-pool thread, so SaveFile and the MaterialChanged event
             // run off the UI thread when the save comes from the timer.
             SaveTimer.Stop();
@@ -379,7 +388,9 @@ namespace PowerTool_WPF
             // Raw data edits
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
-            // The raw save handler is added for this one run only and removed when it fires.
+            // The raw save handler is added for this one run only and removed when it fires. The
+            // flag keeps SaveTimer_Elapsed from saving the parsed materials on the same run.
+            rawConfigSavePending = true;
             SaveTimer.Elapsed += new ElapsedEventHandler(SaveTimerRawConfig_Elapsed);
             SaveTimer.Start();
 
@@ -392,6 +403,7 @@ namespace PowerTool_WPF
             // Unsubscribing here keeps the raw save from running again the next time the timer
             // fires.
             SaveTimer.Elapsed -= new ElapsedEventHandler(SaveTimerRawConfig_Elapsed);
+            rawConfigSavePending = false;
 
             // The UI thread is needed both to read txtRawConfig and to update the buttons.
             Dispatcher.Invoke(new Action(() => {
@@ -409,6 +421,7 @@ namespace PowerTool_WPF
             // Raw data edits
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
+            rawConfigSavePending = true;
             SaveTimer.Elapsed += new ElapsedEventHandler(SaveTimerRawConfigUnencrypted_Elapsed);
             SaveTimer.Start();
 
@@ -419,6 +432,7 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Elapsed -= new ElapsedEventHandler(SaveTimerRawConfigUnencrypted_Elapsed);
+            rawConfigSavePending = false;
 
             Dispatcher.Invoke(new Action(() => {
                 btnRawConfigSaveUnencrypted.Label = "Save Unencrypted";

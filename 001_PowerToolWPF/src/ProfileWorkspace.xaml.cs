@@ -17,10 +17,14 @@ namespace PowerTool_WPF
     public partial class ProfileWorkspace : UserControl
     {
         /// <summary>
-        /// Static, so every instance of this control shares one timer. Each constructor adds its
-        /// own Elapsed handler to it.
+        /// One timer per instance of this control, so a tick saves only this control's profile.
         /// </summary>
-        private static Timer SaveTimer = new Timer();
+        private Timer SaveTimer = new Timer();
+
+        /// <summary>
+        /// Set while a raw config save waits on SaveTimer, so the tick leaves out the form save.
+        /// </summary>
+        private bool rawConfigSavePending;
 
         /// <summary>
         /// Debounce delay in milliseconds between a save request and the actual write.
@@ -75,6 +79,14 @@ namespace PowerTool_WPF
 
             set
             {
+                // A form save still waiting on the timer is written first, to the profile it was
+                // asked for.
+                if (SaveTimer.Enabled && !this.rawConfigSavePending)
+                {
+                    SaveTimer.Stop();
+                    this.SaveFile();
+                }
+
                 // Handlers are detached before the fields are filled, so loading values does not
                 // mark the profile unsaved. They are reattached only after ReflectToInterface has
                 // run.
@@ -906,6 +918,11 @@ namespace PowerTool_WPF
         /// </summary>
         private void SaveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (this.rawConfigSavePending)
+            {
+                return;
+            }
+
             // Stopped first so the timer fires only once per request.
             SaveTimer.Stop();
             this.SaveFile();
@@ -1275,12 +1292,13 @@ namespace PowerTool_WPF
 
         /// <summary>
         /// Saves the raw text instead of the form. A one-shot handler is attached here and removed
-        /// again when it fires.
+        /// again when it fires; the flag keeps SaveTimer_Elapsed from saving the form on that tick.
         /// </summary>
         private void BtnRawConfigSave_MouseClick(object sender, EventArgs e)
         {
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
+            this.rawConfigSavePending = true;
             SaveTimer.Elapsed += this.SaveTimerRawConfig_Elapsed;
             SaveTimer.Start();
 
@@ -1295,6 +1313,7 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Elapsed -= this.SaveTimerRawConfig_Elapsed;
+            this.rawConfigSavePending = false;
 
             this.Dispatcher.Invoke(new Action(() =>
             {

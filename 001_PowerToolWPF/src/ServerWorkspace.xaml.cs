@@ -23,11 +23,13 @@ namespace PowerTool_WPF
         private LibCalvevik.ServerBookmark serverBookmark;
         private LibCalvevik.ServerConnection serverConnection;
         /// <summary>
-        /// One timer is shared by every ServerWorkspace, and each constructed workspace adds its
-        /// own SaveTimer_Elapsed handler to it. So when it fires, the handler of every instance
-        /// runs, each acting on its own bookmark.
+        /// One timer per ServerWorkspace, so when it fires only this workspace's bookmark is saved.
         /// </summary>
-        private static System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        private System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        /// <summary>
+        /// Set while a raw config save waits on SaveTimer, so the tick leaves out the form save.
+        /// </summary>
+        private bool rawConfigSavePending;
         public event EventHandler ServerBookmarkChanged;
 
         /// <summary>
@@ -327,8 +329,8 @@ namespace PowerTool_WPF
             {
                 InitializeComponent();
                 // This handler stays attached for the life of the control. The Raw Config save
-                // also starts this timer, so its tick runs SaveTimer_Elapsed as well as the raw
-                // handler.
+                // also starts this timer, and its tick runs SaveTimer_Elapsed too, which then saves
+                // nothing.
                 SaveTimer.Elapsed += new System.Timers.ElapsedEventHandler(SaveTimer_Elapsed);
                 SaveTimer.Stop();
                 tabRawConfig.Visibility = Visibility.Collapsed;
@@ -359,6 +361,14 @@ namespace PowerTool_WPF
             get { return serverBookmark; }
             set
             {
+                // A form save still waiting on the timer is written first, to the bookmark it was
+                // asked for.
+                if (SaveTimer.Enabled && !rawConfigSavePending)
+                {
+                    SaveTimer.Stop();
+                    this.SaveFile();
+                }
+
                 // Always select the first tab of the workspace when updating the bookmark
                 tabServerBookmarkProperties.IsSelected = true;
                 tabLobby.Visibility = Visibility.Collapsed;
@@ -527,6 +537,7 @@ namespace PowerTool_WPF
 
         private void SaveTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            if (rawConfigSavePending) return;
             // With no SynchronizingObject set, a System.Timers.Timer raises Elapsed on a
             // thread-pool thread. That is why the button update below is marshalled through the
             // Dispatcher. Stopping first makes the save one-shot.
@@ -675,6 +686,7 @@ namespace PowerTool_WPF
             SaveTimer.Interval = ServerWorkspace.SAVE_TIMER_INTERVAL;
             // This handler is added on each click and removes itself when it runs. Clicking twice
             // before the tick adds it twice, and only one copy is removed per tick.
+            rawConfigSavePending = true;
             SaveTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.SaveTimerRawConfig_Elapsed);
             SaveTimer.Start();
             btnRawConfigSave.Label = "Saving...";
@@ -686,6 +698,7 @@ namespace PowerTool_WPF
             // A new delegate removes the earlier one because delegate equality compares the target
             // and the method.
             SaveTimer.Elapsed -= new System.Timers.ElapsedEventHandler(this.SaveTimerRawConfig_Elapsed);
+            rawConfigSavePending = false;
 
             // WPF requires UI updates on the dispatcher thread.
             this.Dispatcher.Invoke(() =>

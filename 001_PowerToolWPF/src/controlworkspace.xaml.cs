@@ -17,10 +17,13 @@ namespace PowerTool_WPF
         private const string SELECT_ITEM = "Select a controller setup";
 
         /// <summary>
-        /// The timer is static, so every instance of this control shares one interval and one
-        /// Elapsed handler list.
+        /// Each instance of this control has its own timer, interval and Elapsed handler list.
         /// </summary>
-        static Timer SaveTimer = new Timer();
+        Timer SaveTimer = new Timer();
+        /// <summary>
+        /// Set while a raw config save waits on SaveTimer, so the tick leaves out the form save.
+        /// </summary>
+        bool rawConfigSavePending;
         public event EventHandler? ControllerSetupChanged;
 
         private ControlScheme? controllerSetup;
@@ -48,6 +51,13 @@ namespace PowerTool_WPF
             get { return controllerSetup; }
             set
             {
+                // A form save still waiting on the timer is written first, to the setup it was
+                // asked for.
+                if (SaveTimer.Enabled && !rawConfigSavePending)
+                {
+                    SaveTimer.Stop();
+                    SaveFile();
+                }
                 // Change handlers are detached while the controls are filled from the setup, so
                 // loading a setup does not mark the workspace unsaved. They are reattached only
                 // after ReflectToInterface has run.
@@ -470,6 +480,10 @@ namespace PowerTool_WPF
         /// </summary>
         private void SaveTimer_Elapsed(object? sender, ElapsedEventArgs? e)
         {
+            if (rawConfigSavePending)
+            {
+                return;
+            }
             SaveTimer.Stop();
             SaveFile();
             ControllerSetupChanged?.Invoke(this, EventArgs.Empty);
@@ -533,7 +547,8 @@ namespace PowerTool_WPF
             SaveTimer.Stop();
             SaveTimer.Interval = SAVE_TIMER_INTERVAL;
             // The raw-config handler is attached only for this one tick and removes itself when
-            // the timer fires.
+            // the timer fires. The flag keeps SaveTimer_Elapsed from saving the form on that tick.
+            rawConfigSavePending = true;
             SaveTimer.Elapsed += SaveTimerRawConfig_Elapsed;
             SaveTimer.Start();
             btnRawConfigSave.Label = "Saving...";
@@ -543,6 +558,7 @@ namespace PowerTool_WPF
         {
             SaveTimer.Stop();
             SaveTimer.Elapsed -= SaveTimerRawConfig_Elapsed;
+            rawConfigSavePending = false;
 
             // The raw text is read from the box and the file is written inside the Dispatcher
             // call, because txtRawConfig can only be read on the UI thread.

@@ -13,10 +13,9 @@ namespace PowerTool_WPF
         private const int SAVE_TIMER_INTERVAL = 500;
         private const string SELECT_ITEM = "Select a highscore table";
         /// <summary>
-        /// Static, so every instance of this workspace shares one timer. Each constructor adds its
-        /// own Elapsed handler, so one elapse runs the handler of every workspace built so far.
+        /// One timer per workspace, so an elapse runs only this workspace's handler.
         /// </summary>
-        private static System.Timers.Timer SaveTimer = new System.Timers.Timer();
+        private System.Timers.Timer SaveTimer = new System.Timers.Timer();
         private Horn horn;
 
         public HighScoreWorkspace()
@@ -257,8 +256,7 @@ namespace PowerTool_WPF
                 )
             );
 
-            // The horn's flag is cleared as well as the table's.
-            WorkingItems.Horn.UnsavedChanges = false; // overkill, but safe
+            WorkingItems.HighscoreTable.UnsavedChanges = false; // overkill, but safe
 
         }
         private void SaveFile()
