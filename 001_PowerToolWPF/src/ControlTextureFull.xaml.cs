@@ -30,13 +30,15 @@ namespace PowerTool_WPF
         /// </summary>
         private void BtnModdingTracksTextureExportPalette_MouseClick(object sender, EventArgs e)
         {
+            // With no texture loaded, as after CloseTexture, there is no palette to export.
+            if (iff == null)
+                return;
             SaveFileDialog saveFileDialog = new SaveFileDialog
             {
                 Filter = "Color Tables (*.act)|*.act"
             };
             if (saveFileDialog.ShowDialog() == true)
             {
-                // Needs a texture to be loaded; after CloseTexture the field is null.
                 iff.ExportPaletteToFile(saveFileDialog.FileName);
             }
         }

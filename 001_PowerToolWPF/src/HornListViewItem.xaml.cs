@@ -24,9 +24,13 @@ namespace PowerTool_WPF
             // The path is built from the game sounds folder and the horn's relative sample name.
             var player = new SoundPlayer(LibCalvevik.Game.SoundsFolder + "\\" + horn.SampleName);
             // Load reads the file before Play starts, and Play returns without waiting for the
-            // sound to finish.
-            player.Load();
-            player.Play();
+            // sound to finish. A missing or invalid file plays nothing.
+            try
+            {
+                player.Load();
+                player.Play();
+            }
+            catch (System.Exception) { }
         }
 
         public void Refresh()

@@ -128,7 +128,12 @@ namespace PowerTool_WPF
             else if (sender != null)
             {
                 ((ListView)sender).SelectionChanged -= lstModdingTracks2_SelectionChanged;
-                ((ListView)sender).SelectedItem = e.RemovedItems[0];
+                // A change that only added items, as from nothing selected, is undone by removing
+                // them again.
+                if (e.RemovedItems.Count > 0)
+                    ((ListView)sender).SelectedItem = e.RemovedItems[0];
+                else
+                    foreach (ListViewItem item in e.AddedItems) item.IsSelected = false;
                 ((ListView)sender).SelectionChanged += lstModdingTracks2_SelectionChanged;
             }
         }
@@ -193,7 +198,12 @@ namespace PowerTool_WPF
                 // The handler is detached while the old item is reselected, so this call does not
                 // re-enter itself.
                 lstModdingTracks.SelectionChanged -= LstModdingTracks_SelectionChanged;
-                lstModdingTracks.SelectedItem = e.RemovedItems[0];
+                // A change that only added items, such as a second selected track, is undone by
+                // removing them again.
+                if (e.RemovedItems.Count > 0)
+                    lstModdingTracks.SelectedItem = e.RemovedItems[0];
+                else
+                    foreach (ListViewItem item in e.AddedItems) item.IsSelected = false;
                 lstModdingTracks.SelectionChanged += LstModdingTracks_SelectionChanged;
             }
         }
@@ -230,8 +240,9 @@ namespace PowerTool_WPF
             this.imgTrackMenuImage.Source = App.GetImageStream(track.MenuImage);
 
             this.txtTrackRawConfig.Text = track.RawConfig;
-            // The file path is shown relative to the game folder.
-            this.btnTrackFilename.Label = track.FilePath.Replace(Game.Folder + "\\", "");
+            // The file path is shown relative to the game folder; a track with no path leaves the
+            // label null.
+            this.btnTrackFilename.Label = track.FilePath?.Replace(Game.Folder + "\\", "");
         }
 
         private void BtnModdingTracksNewMod_MouseClick(object sender, EventArgs e)
@@ -375,7 +386,7 @@ namespace PowerTool_WPF
                 if (iff == null)
                     return;
 
-                this.OpenTextureForTemporaryEdit(iff);
+                this.OpenTextureForTemporaryEdit(iff, WorkingItems.HiColorTextures);
                 return;
             }
 
@@ -483,7 +494,7 @@ namespace PowerTool_WPF
                 if (iff == null)
                     return;
 
-                this.OpenTextureForTemporaryEdit(iff);
+                this.OpenTextureForTemporaryEdit(iff, WorkingItems.LoColorTextures);
                 return;
             }
 

@@ -60,7 +60,7 @@ namespace PowerTool_WPF
             Shell.OpenWithDefault(path);
         }
 
-        private void OpenTextureForTemporaryEdit(IFF texture)
+        private void OpenTextureForTemporaryEdit(IFF texture, WorkItem workItem)
         {
             var path = texture.ExtractToTemp();
             App.TemporaryFiles.Add(path);
@@ -71,8 +71,11 @@ namespace PowerTool_WPF
                 Filter = Path.GetFileName(path),
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite,
             };
-            watcher.Changed += TextureWatcher_Changed;
-            watcher.Renamed += TextureWatcher_Renamed;
+            // Watcher events arrive on a thread-pool thread, so the handlers, which show a dialog
+            // owned by this window, are run on the UI thread. The edit goes back into workItem,
+            // the pack the texture came from.
+            watcher.Changed += (s, e) => Dispatcher.Invoke(new Action(() => TextureWatcher_Changed(workItem, e)));
+            watcher.Renamed += (s, e) => Dispatcher.Invoke(new Action(() => TextureWatcher_Renamed(workItem, e)));
             watcher.EnableRaisingEvents = true;
             // The watcher is kept in TextureEditWatchers so it is not collected while the editor
             // is still open.
@@ -84,7 +87,7 @@ namespace PowerTool_WPF
         /// Many editors save by rename, which raises Renamed instead of Changed; both lead to the
         /// same prompt.
         /// </summary>
-        private void TextureWatcher_Renamed(object sender, RenamedEventArgs e)
+        private void TextureWatcher_Renamed(WorkItem workItem, RenamedEventArgs e)
         {
             var dialog = new MotorMessageBox()
             {
@@ -97,12 +100,8 @@ namespace PowerTool_WPF
             dialog.ShowDialog();
             if (dialog.Result != 1) return;
 
-            // Edits are always injected into the high-colour pack, whichever pack the texture came
-            // from.
-            WorkItem workItem = WorkingItems.HiColorTextures;
             ((TexturePack)workItem.WorkingFile).InjectTexture(e.Name, e.FullPath);
-            // Watcher events arrive on a thread-pool thread, so the list rebuild is marshalled to
-            // the UI thread.
+            // Already on the UI thread, so this Invoke runs the list rebuild at once.
             Dispatcher.Invoke(new Action(() =>
             {
                 LoadTexturePackAndSelect(workItem, e.Name);
@@ -113,7 +112,7 @@ namespace PowerTool_WPF
         /// A single save can raise Changed more than once, in which case the user is asked more
         /// than once.
         /// </summary>
-        private void TextureWatcher_Changed(object sender, FileSystemEventArgs e)
+        private void TextureWatcher_Changed(WorkItem workItem, FileSystemEventArgs e)
         {
             var dialog = new MotorMessageBox()
             {
@@ -126,7 +125,6 @@ namespace PowerTool_WPF
             dialog.ShowDialog();
             if (dialog.Result != 1) return;
 
-            WorkItem workItem = WorkingItems.HiColorTextures;
             ((TexturePack)workItem.WorkingFile).InjectTexture(e.Name, e.FullPath);
             Dispatcher.Invoke(new Action(() =>
             {

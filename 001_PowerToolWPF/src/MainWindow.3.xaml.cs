@@ -244,6 +244,15 @@ namespace PowerTool_WPF
                 File.Delete(serverBookmark.FilePath); //delete the bookmark file from disk
                 bookmarkList.Items.Remove(itemContainer); //remove the bookmark from the ListView in Settings->Multiplayer->Server Bookmarks
                 ServerBookmarks.Index.Remove(serverBookmark); //remove the bookmark from the internal list of bookmarks
+                // A bookmark being pinged has its handlers removed and its connection disposed,
+                // which ends the ping loop and leaves the lobby.
+                ServerConnection conn = (itemContainer.Content as ServerListViewItem).ServerConnection;
+                if (conn != null)
+                {
+                    DetachStatusHandlers(conn);
+                    conn.ServerLobbyReplied -= ServerConnection_ServerLobbyReplied;
+                    conn.Dispose();
+                }
                 this.workspaceServerBookmark.ServerBookmark = null; //remove and dispose the open server bookmark workspace
             }
         }

@@ -224,7 +224,9 @@ namespace PowerTool_WPF
             if (!(this.lstModdingPAKContents is ListView lstModdingPAKContents))
                 return;
 
-            MoviePack moviePack = (MoviePack)lstModdingPAKContents.Tag;
+            // Before a pack is loaded there is nothing to insert into.
+            if (!(lstModdingPAKContents.Tag is MoviePack moviePack))
+                return;
 
             foreach (string fileName in filesToInsert)
             {

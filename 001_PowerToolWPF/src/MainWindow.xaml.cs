@@ -56,9 +56,9 @@ namespace PowerTool_WPF
         {
             foreach (var file in files)
             {
-                // File.Copy without overwrite throws when a ghost with the same file name already
-                // exists, and the import stops at that file.
-                File.Copy(file, Game.GhostsFolder + "\\" + Path.GetFileName(file));
+                // A ghost whose file name is already taken is copied under the next free numbered
+                // name, so no existing ghost is overwritten and the import goes on.
+                File.Copy(file, App.GetAutoIncrementedFileName(Game.GhostsFolder, Path.GetFileNameWithoutExtension(file), Path.GetExtension(file)));
             }
         }
         private void LstGhostsLocal_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -474,7 +474,12 @@ namespace PowerTool_WPF
             else if (sender != null)
             {
                 (sender as ListView).SelectionChanged -= LstModdingAIOpponents_SelectionChanged;
-                (sender as ListView).SelectedItem = e.RemovedItems[0];
+                // With nothing selected before, as while a new opponent is open, the added items
+                // are removed again.
+                if (e.RemovedItems.Count > 0)
+                    (sender as ListView).SelectedItem = e.RemovedItems[0];
+                else
+                    foreach (ListViewItem item in e.AddedItems) item.IsSelected = false;
                 (sender as ListView).SelectionChanged += LstModdingAIOpponents_SelectionChanged;
             }
         }
@@ -632,7 +637,12 @@ namespace PowerTool_WPF
             else if (sender != null)
             {
                 (sender as ListView).SelectionChanged -= LstModdingCars_SelectionChanged;
-                (sender as ListView).SelectedItem = e.RemovedItems[0];
+                // A change that only added items, such as a second selected car, is undone by
+                // removing them again.
+                if (e.RemovedItems.Count > 0)
+                    (sender as ListView).SelectedItem = e.RemovedItems[0];
+                else
+                    foreach (ListViewItem item in e.AddedItems) item.IsSelected = false;
                 (sender as ListView).SelectionChanged += LstModdingCars_SelectionChanged;
             }
         }
@@ -995,8 +1005,9 @@ namespace PowerTool_WPF
         }
         private void LstModdingPAKContents_Drop(object sender, DragEventArgs e)
         {
-            // Null when the drop is not a file list.
+            // Null when the drop is not a file list, which inserts nothing.
             var files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            if (files == null) return;
             InsertClips(files);
         }
     }

@@ -53,6 +53,9 @@ namespace PowerTool_WPF
         /// </summary>
         private void BtnModdingTracksTextureExportPalette_MouseClick(object sender, System.EventArgs e)
         {
+            // Built without a texture, the workspace has no palette to export.
+            if (iff == null)
+                return;
             Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter = "Color Tables (*.act)|*.act"

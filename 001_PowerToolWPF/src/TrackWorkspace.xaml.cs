@@ -25,10 +25,10 @@ namespace PowerTool_WPF
         private const string SELECT_ITEM = "Select a track";
 
         /// <summary>
-        /// One timer shared by every TrackWorkspace instance, so both raw-config save buttons, in
-        /// any workspace, share one schedule and one set of Elapsed handlers.
+        /// One timer per TrackWorkspace, so both of its raw-config save buttons share one schedule
+        /// and one set of Elapsed handlers.
         /// </summary>
-        private static Timer SaveTimer = new Timer();
+        private Timer SaveTimer = new Timer();
 
         public static readonly DependencyProperty TrackProperty = DependencyProperty.Register("Track", typeof(Track), typeof(TrackWorkspace));
 
@@ -150,8 +150,9 @@ namespace PowerTool_WPF
             this.imgTrackMenuImage.Source = App.GetImageStream(track.MenuImage);
             this.txtRawConfig.Text = track.RawConfig;
             // Strips the game folder and its trailing backslash. For example,
-            // "C:\Game\tracks\a.cfg" with folder "C:\Game" shows as "tracks\a.cfg".
-            this.btnFilename.Label = track.FilePath.Replace(Game.Folder + "\\", "");
+            // "C:\Game\tracks\a.cfg" with folder "C:\Game" shows as "tracks\a.cfg". A track with no
+            // file path leaves the label null.
+            this.btnFilename.Label = track.FilePath?.Replace(Game.Folder + "\\", "");
         }
 
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
@@ -230,7 +231,7 @@ namespace PowerTool_WPF
             {
                 var workingTexture = GetSelectedIFFItem(sender as ListView);
                 if (workingTexture == null) return;
-                OpenTextureForTemporaryEdit(workingTexture);
+                OpenTextureForTemporaryEdit(workingTexture, WorkingItems.HiColorTextures);
             }
             else if (e.Key == Key.Back)
             {
@@ -316,7 +317,7 @@ namespace PowerTool_WPF
             {
                 var workingTexture = GetSelectedIFFItem(sender as ListView);
                 if (workingTexture == null) return;
-                OpenTextureForTemporaryEdit(workingTexture);
+                OpenTextureForTemporaryEdit(workingTexture, WorkingItems.LoColorTextures);
             }
             else if (e.Key == Key.Back)
             {
@@ -465,21 +466,21 @@ namespace PowerTool_WPF
             Shell.OpenWithDefault(tempFilePath);
         }
 
-        void OpenTextureForTemporaryEdit(IFF texture)
+        void OpenTextureForTemporaryEdit(IFF texture, WorkItem workItem)
         {
             var tempFilePath = texture.ExtractToTemp();
             App.TemporaryFiles.Add(tempFilePath);
             // The watcher looks only at this one temp file by name. Renames and writes are
             // reported, so editors that save through a rename-swap are caught as well as in-place
-            // writes.
+            // writes. Either way the texture goes back into workItem, the pack it came from.
             var fileWatcher = new FileSystemWatcher
             {
                 Path = Path.GetTempPath(),
                 Filter = Path.GetFileName(tempFilePath),
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite,
             };
-            fileWatcher.Changed += TextureWatcher_Changed;
-            fileWatcher.Renamed += TextureWatcher_Renamed;
+            fileWatcher.Changed += (s, e) => TextureWatcher_Changed(workItem, e);
+            fileWatcher.Renamed += (s, e) => TextureWatcher_Renamed(workItem, e);
             fileWatcher.EnableRaisingEvents = true;
             // Kept in a list so the watcher stays referenced and keeps raising events after this
             // method returns.
@@ -487,14 +488,13 @@ namespace PowerTool_WPF
             Shell.OpenWithEditor(PowerTool_WPF.Properties.Settings.Default.TextureEditorPath, tempFilePath);
         }
 
-        private void TextureWatcher_Renamed(object sender, RenamedEventArgs e)
+        private void TextureWatcher_Renamed(WorkItem workItem, RenamedEventArgs e)
         {
             var title = "Update texture";
             if (MessageBox.Show(e.Name + " has been changed externally. " +
                     "Do you want to update it in the texture pack?", 
                     title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 return;
-            var workItem = WorkingItems.HiColorTextures;
             (workItem.WorkingFile as TexturePack).InjectTexture(e.Name, e.FullPath);
             // FileSystemWatcher events arrive on a thread-pool thread. The list rebuild touches
             // ListView items, so it has to go through the Dispatcher. The injection above runs on
@@ -505,14 +505,13 @@ namespace PowerTool_WPF
             }));
         }
 
-        private void TextureWatcher_Changed(object sender, FileSystemEventArgs e)
+        private void TextureWatcher_Changed(WorkItem workItem, FileSystemEventArgs e)
         {
             var title = "Update texture";
             if (MessageBox.Show(e.Name + " has been changed externally. " +
                     "Do you want to update it in the texture pack?", 
                     title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 return;
-            var workItem = WorkingItems.HiColorTextures;
             (workItem.WorkingFile as TexturePack).InjectTexture(e.Name, e.FullPath);
             // Same marshalling as the Renamed handler. Editors that save by writing in place raise
             // Changed, and may raise it more than once per save, so the prompt can appear
