@@ -246,6 +246,15 @@ namespace PowerTool_WPF
                 WorkingItems.ServerBookmark.UnsavedChanges = false; //its unsaved changes go with it, so removing its row does not ask to save it
                 bookmarkList.Items.Remove(itemContainer); //remove the bookmark from the ListView in Settings->Multiplayer->Server Bookmarks
                 ServerBookmarks.Index.Remove(serverBookmark); //remove the bookmark from the internal list of bookmarks
+                // A bookmark being pinged has its handlers removed and its connection disposed,
+                // which ends the ping loop and leaves the lobby.
+                ServerConnection conn = (itemContainer.Content as ServerListViewItem).ServerConnection;
+                if (conn != null)
+                {
+                    DetachStatusHandlers(conn);
+                    conn.ServerLobbyReplied -= ServerConnection_ServerLobbyReplied;
+                    conn.Dispose();
+                }
                 this.workspaceServerBookmark.ServerBookmark = null; //remove and dispose the open server bookmark workspace
             }
         }
