@@ -71,6 +71,7 @@ namespace LibCalvevik
 
         public int[] FrameSizes { get; set; }
         public byte[] FrameTypes { get; set; }
+        public byte[] Trees_Data { get; set; }
         public byte[] MMap_Data { get; set; }
         public byte[] MClr_Data { get; set; }
         public byte[] Full_Data { get; set; }
@@ -164,10 +165,9 @@ namespace LibCalvevik
             {
                 FrameTypes[i] = reader.ReadByte();
             }
-            MMap_Data = ReadAvailableBytes(reader, MMap_Size);
-            MClr_Data = ReadAvailableBytes(reader, MClr_Size);
-            Full_Data = ReadAvailableBytes(reader, Full_Size);
-            Type_Data = ReadAvailableBytes(reader, Type_Size);
+            // The four trees are stored packed together in TreesSize bytes; the MMap, MClr, Full
+            // and Type sizes are their unpacked sizes.
+            Trees_Data = ReadAvailableBytes(reader, TreesSize);
 
             for (int i = 0; i < Frames; i++)
             {
@@ -176,7 +176,8 @@ namespace LibCalvevik
                     Size = FrameSizes[i],
                     Type = FrameTypes[i],
                 };
-                frame.Data = ReadAvailableBytes(reader, frame.Size);
+                // The two low bits of a size are flags (keyframe and one more), not length.
+                frame.Data = ReadAvailableBytes(reader, frame.Size & ~3);
                 VideoFrames.Add(frame);
             }
         }

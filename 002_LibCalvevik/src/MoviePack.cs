@@ -48,6 +48,8 @@ namespace LibCalvevik
                             Clips.Add(item);
                         }
                     }
+                    // Items counts the clips, as SaveAs writes them.
+                    Items = Clips.Count;
                     return true;
                 }
             }

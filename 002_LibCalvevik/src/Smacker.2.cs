@@ -189,8 +189,9 @@ namespace LibCalvevik {
 
         static void DecodeOneBigTree(BitReader br, BigTree tree, int size, string name)
         {
+            // A tree left out of the file stays as built, giving 0 for every code.
             if (br.ReadBool() == 0)
-                throw new InvalidDataException("Smacker: expected tree marker for " + name);
+                return;
 
             var ctx1 = new SmkTree();
             var ctx2 = new SmkTree();
@@ -329,7 +330,7 @@ namespace LibCalvevik {
         public static Bitmap GetSMKThumbnail(string input, long offset = 0)
         {
             using (var smk = new SmackerDecoder(input, offset)) {
-                return smk.GetBitmapFrame(74);
+                return smk.GetBitmapFrame(Math.Min(74, smk.FrameCount - 1));
             }
         }
     }

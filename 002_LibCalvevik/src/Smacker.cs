@@ -177,7 +177,8 @@ namespace LibCalvevik
         {
             int alloc = ((size + 3) >> 2) + 3 + 4;
             _nodes = new int[alloc];
-            _last = new int[] { -1, -1, -1 };
+            // Until Decode, node 0 is a leaf of 0 and the cache slots follow it.
+            _last = new int[] { 1, 2, 3 };
             _size = 0;
         }
 
@@ -216,7 +217,7 @@ namespace LibCalvevik
             {
                 throw new InvalidDataException("Smacker: bigtree too deep");
             }
-            if (_size >= _nodes.Length)
+            if (_size >= _nodes.Length - 3) // the last three are kept for the cache slots
             {
                 throw new InvalidDataException("Smacker: bigtree overflow");
             }

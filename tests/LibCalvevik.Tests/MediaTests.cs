@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using LibCalvevik;
@@ -43,8 +44,10 @@ namespace LibCalvevik.Tests
             }
         }
 
-        [Fact]
-        public void MoviePackSavedOverItsOwnFileKeepsItsClips()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // the intro's entry marked inactive in the file instead of removed
+        public void MoviePackSavedOverItsOwnFileKeepsItsClips(bool inactive)
         {
             using (var game = new TestGame())
             {
@@ -52,16 +55,48 @@ namespace LibCalvevik.Tests
                 pack.Insert(WriteSmk(game, "intro.smk", 30, 1));
                 pack.Insert(WriteSmk(game, "outro.smk", 20, 2));
                 pack.SaveAs(Game.MoviesFiles);
+                if (inactive)
+                    using (var file = File.OpenWrite(Game.MoviesFiles)) { file.Position = 12; file.WriteByte(0); }
 
                 var opened = new MoviePack(Game.MoviesFiles);
-                opened.Clips.RemoveAt(0);
-                opened.Items--;
-                opened.SaveAs(Game.MoviesFiles);
+                if (!inactive)
+                {
+                    opened.Clips.RemoveAt(0);
+                    opened.Items--;
+                }
+                Assert.True(opened.SaveAs(Game.MoviesFiles));
                 opened.SaveAs(Game.MoviesFiles);
 
                 var reopened = new MoviePack(Game.MoviesFiles);
                 reopened.Clips.Single().WriteToFile(game.PathOf("extracted.smk"));
                 Assert.Equal(File.ReadAllBytes(game.PathOf("outro.smk")), File.ReadAllBytes(game.PathOf("extracted.smk")));
+            }
+        }
+
+        [Fact]
+        public void SmkFrameDataAndThumbnailOfAShortClip()
+        {
+            using (var game = new TestGame())
+            {
+                string path = game.PathOf("short.smk");
+                using (var writer = new BinaryWriter(File.Create(path)))
+                {
+                    writer.Write("SMK2".ToCharArray());
+                    // 8x4, 2 frames, 1 byte of trees (all four left out) unpacking to 16 bytes each.
+                    foreach (int value in new[] { 8, 4, 2, 100, 0, 0, 0, 0, 0, 0, 0, 0, 1, 16, 16, 16, 16 }) writer.Write(value);
+                    writer.Write(new byte[32]);
+                    writer.Write(8 | 1); // a keyframe of 8 bytes
+                    writer.Write(4);
+                    writer.Write(new byte[] { 1, 0, 0 }); // frame types (the first has a palette), trees
+                    writer.Write(new byte[] { 1, 0x3F, 0, 0, 0, 0, 0, 0, 2, 2, 2, 2 });
+                }
+
+                var smk = new SMK(path);
+                using (var reader = new BinaryReader(File.OpenRead(path))) smk.ParseFrameData(reader);
+
+                Assert.Equal(new byte[] { 1, 0x3F, 0, 0, 0, 0, 0, 0 }, smk.VideoFrames[0].Data);
+                Assert.Equal(new byte[] { 2, 2, 2, 2 }, smk.VideoFrames[1].Data);
+                Assert.Equal(Color.Red.ToArgb(), smk.Thumbnail.GetPixel(7, 3).ToArgb());
             }
         }
 
