@@ -177,8 +177,7 @@ namespace LibCalvevik
             while (shift < Data.Length)
             {
                 string ID = Encoding.ASCII.GetString(Data.Skip(shift).Take(4).ToArray());
-                // Chunk ids are ASCII; an id not handled below only advances 4 bytes, so its size
-                // field and data are scanned as if they were further ids.
+                // Chunk ids are ASCII; a chunk not handled below is skipped by its size, as ANNO is.
                 shift += 4;
 
                 int size = 0;
@@ -187,8 +186,8 @@ namespace LibCalvevik
                 switch (ID)
                 {
                     case "FORM":
-                        //Skip the size of the file, we don't care about it
-                        shift += 4;
+                        //Skip the size of the file and the form type (ILBM), we don't care about them
+                        shift += 8;
 
                         break;
 
@@ -196,7 +195,11 @@ namespace LibCalvevik
                     case "CAMG":
                     case "DRNG":
                     case "TINY":
-                        // The following sequence of bytes will be 'size' bytes long
+                    default:
+                        // The following sequence of bytes will be 'size' bytes long; a tail too
+                        // short for a size field is no chunk
+                        if (shift + 4 > Data.Length)
+                            break;
                         size = Data[shift++] << 24 | Data[shift++] << 16 | Data[shift++] << 8 | Data[shift++];
 
                         if (size < 0)
@@ -295,6 +298,8 @@ namespace LibCalvevik
         {
             // Each plane row is padded to a 16-bit boundary, e.g. Width 20 gives 2 * 2 = 4 bytes.
             int rlen = 2 * ((Width + 15) / 16);
+            // A mask plane, when there is one, follows each line's planes.
+            int rowPlanes = Masking == MaskingTypes.HasMask ? Planes + 1 : Planes;
 
             byte[] UnCompressedRaster = GetUnCompressedRaster();
 
@@ -304,7 +309,7 @@ namespace LibCalvevik
 
             // Checked before decoding so short data throws a clear error instead of an index error
             // mid-image.
-            long requiredBits = (long)Height * Planes * rlen * 8;
+            long requiredBits = (long)Height * rowPlanes * rlen * 8;
             if (requiredBits > bits.Length)
                 throw new InvalidDataException("Image data is too short for a " + Width + "x" + Height + " bitmap with " + Planes + " planes");
 
@@ -317,9 +322,9 @@ namespace LibCalvevik
 
                 for (int p = 0; p <= Planes - 1; p++)
                 {
-                    // Rows are interleaved: for each line, every plane's row appears in turn
-                    // before the next line.
-                    int ptr = ((p + Planes * line) * rlen * 8);
+                    // Rows are interleaved: for each line, every plane's row appears in turn,
+                    // then the mask row if any, before the next line.
+                    int ptr = ((p + rowPlanes * line) * rlen * 8);
 
                     for (int i = 0; i <= (rlen * 8) - 1; i++)
                     {

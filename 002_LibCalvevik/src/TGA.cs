@@ -226,7 +226,7 @@ namespace LibCalvevik
 						ImageTypeCode = reader.ReadByte();
 
 						// BinaryReader reads little-endian, as TGA stores it. Pixel or palette
-						// data is read straight after the 18-byte header.
+						// data is read after the 18-byte header and the Image ID field.
 						ColorMapOrigin = reader.ReadInt16();
 						ColorMapLength = reader.ReadInt16();
 						ColorMapEntrySize = reader.ReadByte();
@@ -237,6 +237,7 @@ namespace LibCalvevik
 						Height = reader.ReadInt16();
 						ImagePixelSize = reader.ReadByte();
 						ImageDescriptor = reader.ReadByte();
+						reader.ReadBytes(IDLength); // Image ID field, not kept
 
 						// If there is a color map
 						if(ImageTypeCode == DataTypes.UncompressedColorMapped.Id
@@ -245,11 +246,19 @@ namespace LibCalvevik
 							// For each palette color
 							for(int i = 0; i < ColorMapLength; i++)
 							{
-								// Each palette entry is taken as three bytes in blue, green, red
-								// order, with alpha fixed at 255.
+								// A 15- or 16-bit entry holds five bits each of red, green and blue;
+								// a wider one is blue, green, red bytes, then alpha if 32 bits.
+								// Alpha is fixed at 255.
+								if(ColorMapEntrySize == 15 || ColorMapEntrySize == 16)
+								{
+									int entry = reader.ReadUInt16();
+									palette.Add(Color.FromArgb(255, (entry >> 10 & 31) * 255 / 31, (entry >> 5 & 31) * 255 / 31, (entry & 31) * 255 / 31));
+									continue;
+								}
 								var blue = reader.ReadByte();
 								var green = reader.ReadByte();
 								var red = reader.ReadByte();
+								if(ColorMapEntrySize == 32) reader.ReadByte();
 								Color color = Color.FromArgb(255, red, green, blue);
 								palette.Add(color);
 							}

@@ -269,8 +269,11 @@ namespace LibCalvevik
                 bitStream[q1] = 255;
             }
             int remainder = howManyOnes % 8;
+            // A remainder of 0 leaves no partial byte, which for a full stream lies past its end.
+            if (remainder == 0)
+                return bitStream;
             // The partial byte starts full and is shifted left (8 - remainder) times, keeping the
-            // top bits. A remainder of 0 shifts 8 times and leaves 0.
+            // top bits.
             bitStream[quotient] = 255;
             for (int r1 = 0; r1 < (8 - remainder); ++r1)
             {

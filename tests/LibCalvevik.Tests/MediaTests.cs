@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
 using LibCalvevik;
 using Xunit;
 
@@ -142,6 +143,48 @@ namespace LibCalvevik.Tests
 
                 // The header's data length follows the signature and five ints.
                 Assert.Equal(8, BitConverter.ToInt32(File.ReadAllBytes(game.PathOf(@"Data\tex1.pdi")), 24));
+
+                // A full record table.
+                for (int i = 2; i < 4096; i++)
+                    pack.InjectTexture("T" + i + ".IFF", new IFF("T" + i + ".IFF", new byte[] { 1 }, false));
+                Assert.True(pack.Save());
+                Assert.Equal(4096, new TexturePack(game.PathOf(@"Data\tex1.pdi")).Textures.Count);
+            }
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)] // a mask row follows each line's plane
+        public void IffImageReadPastOtherChunksAndMaskRows(int masking)
+        {
+            // 16x2, one plane, two colours (black, white), a 2-byte chunk before the body.
+            var bytes = new byte[] { 0, 16, 0, 2, 0, 0, 0, 0, 1, (byte)masking, 0, 0, 0, 0, 1, 1, 0, 16, 0, 2 };
+            var data = Chunk("BMHD", bytes).Concat(Chunk("CMAP", new byte[] { 0, 0, 0, 255, 255, 255 })).Concat(Chunk("XTRA", new byte[2]))
+                .Concat(Chunk("BODY", masking == 1 ? new byte[] { 255, 255, 255, 255, 0, 0, 0, 0 } : new byte[] { 255, 255, 0, 0 }));
+            var iff = new IFF("T.IFF", Chunk("FORM", Encoding.ASCII.GetBytes("ILBM").Concat(data).ToArray()));
+
+            Assert.Equal(new[] { Color.White.ToArgb(), Color.Black.ToArgb() }, new[] { iff.Image.GetPixel(15, 0).ToArgb(), iff.Image.GetPixel(15, 1).ToArgb() });
+        }
+
+        static byte[] Chunk(string id, byte[] data)
+        {
+            return Encoding.ASCII.GetBytes(id).Concat(BitConverter.GetBytes(data.Length).Reverse()).Concat(data).ToArray();
+        }
+
+        [Theory]
+        [InlineData(24, new byte[] { 0, 0, 255, 255, 0, 0 })]
+        [InlineData(32, new byte[] { 0, 0, 255, 0, 255, 0, 0, 0 })]
+        [InlineData(16, new byte[] { 0, 0x7C, 0x1F, 0 })]
+        public void TgaColorMappedWithImageIdAndPaletteWidths(int entryBits, byte[] palette)
+        {
+            using (var game = new TestGame())
+            {
+                // A 3-byte image id, then two palette entries (red, blue) and a 2x1 top-left image.
+                var header = new byte[] { 3, 1, 1, 0, 0, 2, 0, (byte)entryBits, 0, 0, 0, 0, 2, 0, 1, 0, 8, 0x20 };
+                File.WriteAllBytes(game.PathOf("menu.tga"), header.Concat(new byte[] { 7, 7, 7 }).Concat(palette).Concat(new byte[] { 1, 0 }).ToArray());
+
+                var tga = new TGA(game.PathOf("menu.tga"));
+                Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Red.ToArgb() }, new[] { tga.Image.GetPixel(0, 0).ToArgb(), tga.Image.GetPixel(1, 0).ToArgb() });
             }
         }
     }
