@@ -43,16 +43,21 @@ namespace LibCalvevik.Tests
         }
 
         [Fact]
-        public void UninstallKeepsAFileAnotherInstalledPackReplaced()
+        public void UninstallKeepsFilesAndTexturesAnotherInstalledPackNeeds()
         {
             using (var game = new TestGame())
             {
+                game.Write(@"Game\goldbridge.trk", "ID 4\nTrackName Goldbridge\nTex1Path Data\\tex1.pdi\n");
+                Tracks.Load(Game.TracksFolder);
                 Directory.CreateDirectory(game.PathOf("Mods"));
+                File.WriteAllBytes(Path.Combine(game.Folder, "road.iff"), new byte[] { 1, 2, 3, 4 });
                 game.Write(@"Data\sky.txt", "original");
                 foreach (string name in new[] { "first", "second" })
                 {
                     File.WriteAllText(Path.Combine(game.Folder, name + ".txt"), name);
                     ModPack made = NewPack(name);
+                    made.Actions.AddHighColorPackTextureInjectionAction(new List<string> { Path.Combine(game.Folder, "road.iff") });
+                    // Each pack replaces the same file with its own version.
                     made.Actions.AddFilePlacementAction(Path.Combine(game.Folder, name + ".txt"), @"\Data\sky.txt").Type = ModPack.ModAction.ActionType.ReplaceFile;
                     made.SaveAs(game.PathOf($@"Mods\{name}.mhpk"));
                 }
@@ -65,35 +70,8 @@ namespace LibCalvevik.Tests
 
                 ModPackages.Index[0].Uninstall();
 
-                Assert.Equal(ModPackages.Index[1].Name, File.ReadAllText(game.PathOf(@"Data\sky.txt")));
-            }
-        }
-
-        [Fact]
-        public void UninstallKeepsTexturesAnotherInstalledPackNeeds()
-        {
-            using (var game = new TestGame())
-            {
-                game.Write(@"Game\goldbridge.trk", "ID 4\nTrackName Goldbridge\nTex1Path Data\\tex1.pdi\n");
-                Tracks.Load(Game.TracksFolder);
-                Directory.CreateDirectory(game.PathOf("Mods"));
-                File.WriteAllBytes(Path.Combine(game.Folder, "road.iff"), new byte[] { 1, 2, 3, 4 });
-                foreach (string name in new[] { "first", "second" })
-                {
-                    ModPack made = NewPack(name);
-                    made.Actions.AddHighColorPackTextureInjectionAction(new List<string> { Path.Combine(game.Folder, "road.iff") });
-                    made.SaveAs(game.PathOf($@"Mods\{name}.mhpk"));
-                }
-                ModPackages.Load(Game.Folder + "\\Mods");
-                foreach (ModPack pack in ModPackages.Index)
-                {
-                    pack.Install();
-                    pack.Installed = pack.IsInstalled();
-                }
-
-                ModPackages.Index[0].Uninstall();
-
                 Assert.True(ModPackages.Index[1].IsInstalled());
+                Assert.Equal(ModPackages.Index[1].Name, File.ReadAllText(game.PathOf(@"Data\sky.txt")));
                 Assert.True(new TexturePack(game.PathOf(@"Data\tex1.pdi")).Contains("ROAD.IFF", new byte[] { 1, 2, 3, 4 }));
             }
         }
