@@ -118,11 +118,11 @@ namespace LibCalvevik
         /// </summary>
         public IFF(SourceFile source)
         {
-            using (BinaryReader readerIl = new BinaryReader(File.Open(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            using (BinaryReader reader = new BinaryReader(File.Open(source.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                readerIl.BaseStream.Seek(source.OffsetStart, SeekOrigin.Begin);
+                reader.BaseStream.Seek(source.OffsetStart, SeekOrigin.Begin);
 
-                byte[] bytes = readerIl.ReadBytes((int)source.Length);
+                byte[] bytes = reader.ReadBytes((int)source.Length);
 
                 Name = "file";
                 Source = source;
