@@ -360,13 +360,13 @@ namespace LibCalvevik
             // Compared by reference; FromId returns the same shared instances, and an unknown id
             // gives null and is treated as uncompressed.
             if (Compression == CompressionTypes.Packer)
-                return DecompressBitRun1();
+                return DecompressByteRun1();
 
             return ImageData;
         }
 
         //See https://wiki.amigaos.net/wiki/ILBM_IFF_Interleaved_Bitmap#ByteRun1_Compression
-        private byte[] DecompressBitRun1()
+        private byte[] DecompressByteRun1()
         {
             byte[] bytes = new byte[0];
 
