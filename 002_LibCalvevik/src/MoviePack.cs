@@ -75,11 +75,11 @@ namespace LibCalvevik
             reader.BaseStream.Seek(-8, SeekOrigin.Current);
             if (clip.active == 1)
             {
-                var p = reader.BaseStream.Position;
+                var oldPosition = reader.BaseStream.Position;
                 // The metadata parser moves the stream, so the position is restored afterwards to
                 // keep the entry table in sync.
                 clip.ParseMetadata(reader);
-                reader.BaseStream.Seek(p, SeekOrigin.Begin);
+                reader.BaseStream.Seek(oldPosition, SeekOrigin.Begin);
                 clip.source.Length = clip.source.OffsetEnd - clip.source.OffsetStart;
             }
             return clip;
@@ -100,7 +100,7 @@ namespace LibCalvevik
                     writer.Write(780);
                     // Clip data begins at offset 780: a 12-byte header plus 64 slots of 12 bytes
                     // each. Every clip starts where the previous one ended.
-                    var prud = 780;
+                    var clipOffset = 780;
                     // The table always has 64 slots; slots past Items are written as zeros. This
                     // assumes Items matches Clips.Count.
                     for (int i = 1; i <= 64; i++)
@@ -108,9 +108,9 @@ namespace LibCalvevik
                         if (i <= Items)
                         {
                             writer.Write(1);
-                            writer.Write(prud);
+                            writer.Write(clipOffset);
                             if (i == 1) { writer.Write(1040384); } else { writer.Write(2088960); }
-                            prud = (int)(prud + Clips[i - 1].source.Length);
+                            clipOffset = (int)(clipOffset + Clips[i - 1].source.Length);
                         }
                         else
                         {
