@@ -22,8 +22,7 @@ namespace LibCalvevik {
         readonly BigTree _mmapTree, _mclrTree, _fullTree, _typeTree;
         public SmackerDecoder(string path, long offset = 0)
         {
-            var fs = File.OpenRead(path);
-            _br = new BinaryReader(fs);
+            _br = new BinaryReader(File.OpenRead(path));
             _br.BaseStream.Seek(offset, SeekOrigin.Begin);
 
             uint magic = _br.ReadUInt32();
