@@ -50,11 +50,11 @@ namespace LibCalvevik {
                 throw new InvalidDataException("Smacker: invalid tree size");
 
             for (int i = 0; i < 7; i++) {
-                uint a = _br.ReadByte();
-                a += (uint)_br.ReadByte() << 8;
-                a += (uint)_br.ReadByte() << 16;
+                uint audioRate = _br.ReadByte();
+                audioRate += (uint)_br.ReadByte() << 8;
+                audioRate += (uint)_br.ReadByte() << 16;
                 _br.ReadByte(); // ignored
-                _audioIndexes[i] = a > 0 ? i : -1;
+                _audioIndexes[i] = audioRate > 0 ? i : -1;
             }
 
             _br.BaseStream.Seek(4, SeekOrigin.Current); 
@@ -192,25 +192,25 @@ namespace LibCalvevik {
             if (br.ReadBool() == 0)
                 return;
 
-            var ctx1 = new SmkTree();
-            var ctx2 = new SmkTree();
+            var loTree = new SmkTree();
+            var hiTree = new SmkTree();
             if (br.ReadBool() == 1) {
-                ctx1.Decode(br);
+                loTree.Decode(br);
                 br.ReadBool();
             } else {
-                ctx1.SetAbsent();
+                loTree.SetAbsent();
             }
             if (br.ReadBool() == 1) {
-                ctx2.Decode(br);
+                hiTree.Decode(br);
                 br.ReadBool();
             } else {
-                ctx2.SetAbsent();
+                hiTree.SetAbsent();
             }
 
             int loOff = br.ReadBits(16);
             int hiOff = br.ReadBits(16);
             int lastOff = br.ReadBits(16);
-            tree.Decode(br, ctx1, ctx2, new[] { loOff, hiOff, lastOff });
+            tree.Decode(br, loTree, hiTree, new[] { loOff, hiOff, lastOff });
         }
 
         void DecodeVideoFrame(byte[] data, int length)
