@@ -242,7 +242,7 @@ namespace LibCalvevik
                 // internal -> mark node with left subtree size and recurse
                 int p = idx;
                 int left = DecodeBigNode(br, lo, hi, escapes, depth + 1);
-                _nodes[p] = unchecked((int)(SMK_NODE | left));
+                _nodes[p] = SMK_NODE | left;
                 int right = DecodeBigNode(br, lo, hi, escapes, depth + 1);
                 return left + right + 1;
             }
@@ -265,7 +265,7 @@ namespace LibCalvevik
         public int GetCode(BitReader br)
         {
             int pos = 0;
-            while ((_nodes[pos] & unchecked((int)SMK_NODE)) != 0)
+            while ((_nodes[pos] & SMK_NODE) != 0)
             {
                 int left = _nodes[pos] & 0x7FFFFFFF;
                 pos = br.ReadBool() == 0 ? pos + 1 : pos + left + 1;
