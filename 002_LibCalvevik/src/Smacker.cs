@@ -240,9 +240,8 @@ namespace LibCalvevik
             else
             {
                 // internal -> mark node with left subtree size and recurse
-                int p = idx;
                 int left = DecodeBigNode(br, lo, hi, escapes, depth + 1);
-                _nodes[p] = SMK_NODE | left;
+                _nodes[idx] = SMK_NODE | left;
                 int right = DecodeBigNode(br, lo, hi, escapes, depth + 1);
                 return left + right + 1;
             }
