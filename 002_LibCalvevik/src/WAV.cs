@@ -73,7 +73,7 @@ namespace LibCalvevik
                 // Header fields are little-endian, so the low byte comes first.
                 Format = (short)(hdr.ReadByte() + (hdr.ReadByte() << 8));
                 Channels = (short)(hdr.ReadByte() + (hdr.ReadByte() << 8));
-                SampleRate = (int)(hdr.ReadByte() + (hdr.ReadByte() << 8) + (hdr.ReadByte() << 16) + (hdr.ReadByte() << 24));
+                SampleRate = hdr.ReadByte() + (hdr.ReadByte() << 8) + (hdr.ReadByte() << 16) + (hdr.ReadByte() << 24);
 
                 //byteRate
                 hdr.ReadByte();
