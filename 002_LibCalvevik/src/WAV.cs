@@ -62,12 +62,12 @@ namespace LibCalvevik
 
             using (BinaryReader hdr = new BinaryReader(new MemoryStream(HeaderData)))
             {
-                string signature = hdr.ReadBytes(4).ToASCIIString();
+                hdr.ReadBytes(4); //signature
                 hdr.ReadBytes(4); //fileLength
 
-                string format = hdr.ReadBytes(4).ToASCIIString();
+                hdr.ReadBytes(4); //format
 
-                string subchunk1 = hdr.ReadBytes(4).ToASCIIString();
+                hdr.ReadBytes(4); //subchunk1
                 hdr.ReadBytes(4); //subchunk1size
 
                 // Header fields are little-endian, so the low byte comes first.
@@ -87,7 +87,7 @@ namespace LibCalvevik
 
                 BitsPerSample = (short)(hdr.ReadByte() + (hdr.ReadByte() << 8));
 
-                string subchunk2 = hdr.ReadBytes(4).ToASCIIString();
+                hdr.ReadBytes(4); //subchunk2
                 hdr.ReadBytes(4); //subchunk2size
             }
         }
