@@ -159,18 +159,17 @@ namespace LibCalvevik
 
                 foreach (IFF texture in Textures)
                 {
-                    var t = texture;
-                    if (pack.Contains(t.Name))
+                    if (pack.Contains(texture.Name))
                     {
                         // check if texture in pack is the same texture.
-                        if (!pack.Textures[t.Name].Data.SequenceEqual<byte>(t.Data))
+                        if (!pack.Textures[texture.Name].Data.SequenceEqual<byte>(texture.Data))
                             // This texture does not match, therefore this Action cannot be completed.
                             return false;
                     }
                     if (!dryRun)
                     {
-                        IFF tex = new IFF(t.Name, t.Data, false);
-                        pack.InjectTexture(t.Name, tex);
+                        IFF tex = new IFF(texture.Name, texture.Data, false);
+                        pack.InjectTexture(texture.Name, tex);
                     }
                 }
                 if (!dryRun)
