@@ -92,9 +92,9 @@ namespace LibCalvevik
                 if (File.Exists(destinationPath))
                 {
                     // Check if the file to be placed is already where it needs to be
-                    string sum1 = GetSHA256Checksum(destinationPath);
-                    string sum2 = GetSHA256Checksum(Data);
-                    if (! sum1.EqualsNoCase(sum2))
+                    string fileChecksum = GetSHA256Checksum(destinationPath);
+                    string dataChecksum = GetSHA256Checksum(Data);
+                    if (! fileChecksum.EqualsNoCase(dataChecksum))
                         // A different version is already there
                         return false;
                 }
