@@ -342,16 +342,16 @@ namespace LibCalvevik
                     return false;
 
                 TexturePack pack = new TexturePack(destinationPath);
-                int originalCount = 0;
+                int removedCount = 0;
                 foreach (IFF texture in Textures)
                 {
                     // Check if texture is still needed
                     if (IsTextureStillNeeded(destinationPath, texture))
                         continue;
                     pack.RemoveTexture(texture.Name);
-                    originalCount++;
+                    removedCount++;
                 }
-                if (originalCount > 0)
+                if (removedCount > 0)
                 {
                     pack.Save();
                     pack.DeleteRemaps();
@@ -401,16 +401,16 @@ namespace LibCalvevik
                         return false;
 
                     TexturePack pack = new TexturePack(destPath);
-                    int originalCount = 0;
+                    int removedCount = 0;
                     foreach (IFF texture in Textures)
                     {
                         // Check if texture is still needed
                         if (IsTextureStillNeeded(destPath, texture))
                             continue;
                         pack.RemoveTexture(texture.Name);
-                        originalCount++;
+                        removedCount++;
                     }
-                    if (originalCount > 0)
+                    if (removedCount > 0)
                     {
                         pack.Save();
                         pack.DeleteRemaps();
@@ -433,16 +433,16 @@ namespace LibCalvevik
                         return false;
 
                     TexturePack pack = new TexturePack(destPath);
-                    int originalCount = 0;
+                    int removedCount = 0;
                     foreach (IFF texture in Textures)
                     {
                         // Check if texture is still needed
                         if (IsTextureStillNeeded(destPath, texture))
                             continue;
                         pack.RemoveTexture(texture.Name);
-                        originalCount++;
+                        removedCount++;
                     }
-                    if (originalCount > 0)
+                    if (removedCount > 0)
                     {
                         pack.Save();
                         pack.DeleteRemaps();
