@@ -259,8 +259,7 @@ namespace LibCalvevik
 								var green = reader.ReadByte();
 								var red = reader.ReadByte();
 								if(ColorMapEntrySize == 32) reader.ReadByte();
-								Color color = Color.FromArgb(255, red, green, blue);
-								palette.Add(color);
+								palette.Add(Color.FromArgb(255, red, green, blue));
 							}
 
 							// Create image from palette map and image map
@@ -504,8 +503,7 @@ namespace LibCalvevik
 			{
 				using(var writer = new BinaryWriter(File.Open(outputPath, FileMode.Create, FileAccess.Write)))
 				{
-					var bytes = GenerateProfileImageByteArray(bitmap);
-					writer.Write(bytes);
+					writer.Write(GenerateProfileImageByteArray(bitmap));
 				}
 			}
 			catch(Exception ex)
