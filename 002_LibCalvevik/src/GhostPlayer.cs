@@ -33,14 +33,14 @@ namespace LibCalvevik
         {
             get
             {
-                var packetHash = 0;
+                var offset = 0;
                 var packetSize = 30;
                 byte[] data = new byte[this.PacketData.Count * packetSize];
 
                 foreach (var packet in this.PacketData)
                 {
-                    Buffer.BlockCopy(packet.Data, 0, data, packetHash, packetSize);
-                    packetHash += packetSize;
+                    Buffer.BlockCopy(packet.Data, 0, data, offset, packetSize);
+                    offset += packetSize;
                 }
 
                 using (var sha = new SHA1Managed())
