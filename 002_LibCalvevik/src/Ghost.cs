@@ -70,12 +70,12 @@ namespace LibCalvevik
             {
                 // Active players with an empty name are left out; duplicates are kept, because
                 // nothing here checks for them.
-                var playerNames = this.GetUniquePlayerNames(true);
+                var playerNames = this.GetActivePlayerNames(true);
                 return string.Join(", ", playerNames.ToArray());
             }
         }
 
-        private List<string> GetUniquePlayerNames(bool includeRecordingPlayer)
+        private List<string> GetActivePlayerNames(bool includeRecordingPlayer)
         {
             // Null when RecordingPlayerID is out of range, and then no name matches it, so the
             // exclusion below drops nobody.
@@ -105,7 +105,7 @@ namespace LibCalvevik
         {
             get
             {
-                var playerNames = this.GetUniquePlayerNames(false);
+                var playerNames = this.GetActivePlayerNames(false);
                 return string.Join(", ", playerNames.ToArray());
             }
         }
