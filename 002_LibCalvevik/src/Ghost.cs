@@ -166,27 +166,27 @@ namespace LibCalvevik
         private Dictionary<string, TeamRaceResult> CalculateTeamResult()
         {
             // Only active players with a non-empty team name count toward a team.
-            var teamPackets = new Dictionary<string, TeamRaceResult>();
+            var teams = new Dictionary<string, TeamRaceResult>();
             foreach (var p in this.Players)
             {
                 if (p.Flags.IsActive)
                 {
                     if (p.TeamName.Length != 0)
                     {
-                        if (!teamPackets.ContainsKey(p.TeamName))
+                        if (!teams.ContainsKey(p.TeamName))
                         {
-                            teamPackets.Add(p.TeamName, new TeamRaceResult(p.TeamName));
+                            teams.Add(p.TeamName, new TeamRaceResult(p.TeamName));
                         }
 
-                        teamPackets[p.TeamName].PlayerCount++;
-                        teamPackets[p.TeamName].Points += p.RaceResult.Points;
+                        teams[p.TeamName].PlayerCount++;
+                        teams[p.TeamName].Points += p.RaceResult.Points;
                     }
                 }
             }
 
             // OrderByDescending is stable, so teams tied on points keep the order in which they
             // were first met.
-            var teamResult = teamPackets.OrderByDescending(x => x.Value.Points).ToDictionary(x => x.Key, x => x.Value);
+            var teamResult = teams.OrderByDescending(x => x.Value.Points).ToDictionary(x => x.Key, x => x.Value);
             return teamResult;
         }
 
