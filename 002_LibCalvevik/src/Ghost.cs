@@ -645,7 +645,7 @@ namespace LibCalvevik
             using (var writer = new BinaryWriter(File.Open(outputPath, FileMode.Create, FileAccess.Write)))
             {
                 // "File Identifier" header
-                var identifier = (int)1077936128;
+                var identifier = 1077936128;
                 writer.Write(identifier);
 
                 // Bytes 4 to 7 are written as zero, so the track name starts at offset 8, where
