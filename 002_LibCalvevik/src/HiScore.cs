@@ -72,14 +72,14 @@ namespace LibCalvevik
                     Ranking item = new Ranking();
                     // Each of the ten records is 56 bytes. Player name, car and times sit at
                     // offsets 4, 28, 48 and 52 within the record.
-                    int ps = (i * 56);
-                    item.PlayerName = data.Skip(4 + ps).Take(24).ToArray().TrimToNull();
-                    item.CarName = data.Skip(28 + ps).Take(16).ToArray().TrimToNull();
+                    int recordOffset = (i * 56);
+                    item.PlayerName = data.Skip(4 + recordOffset).Take(24).ToArray().TrimToNull();
+                    item.CarName = data.Skip(28 + recordOffset).Take(16).ToArray().TrimToNull();
                     // Times are stored as integer milliseconds, so 83250 reads as 83.25 seconds.
-                    item.LapTime = ((decimal)data.Skip(48 + ps).Take(4).ToArray().ToInt()) / 1000;
+                    item.LapTime = ((decimal)data.Skip(48 + recordOffset).Take(4).ToArray().ToInt()) / 1000;
                     // A file that does not exist leaves Rankings empty, yet the "Loaded" status is
                     // still raised.
-                    item.RaceTime = ((decimal)data.Skip(52 + ps).Take(4).ToArray().ToInt()) / 1000;
+                    item.RaceTime = ((decimal)data.Skip(52 + recordOffset).Take(4).ToArray().ToInt()) / 1000;
                     // tidy up
                     if (item.PlayerName.Contains('\0')) { item.PlayerName = item.PlayerName.Substring(0, item.PlayerName.IndexOf('\0')); }
                     if (item.CarName.Contains('\0')) { item.CarName = item.CarName.Substring(0, item.CarName.IndexOf('\0')); }
@@ -130,17 +130,17 @@ namespace LibCalvevik
         {
             // Ten filler rows at 240 to 249 seconds pad the list, so saving always has at least
             // ten rows to write.
-            int lapsd = Laps.ToInt();
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 1", CarName = "Serpent", LapTime = 240, RaceTime = 240 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 2", CarName = "Titan", LapTime = 241, RaceTime = 241 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 3", CarName = "Avalanche", LapTime = 242, RaceTime = 242 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 4", CarName = "Kobra X3", LapTime = 243, RaceTime = 243 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 5", CarName = "R-Build 2", LapTime = 244, RaceTime = 244 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 6", CarName = "ASC II", LapTime = 245, RaceTime = 245 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 7", CarName = "Python V12", LapTime = 246, RaceTime = 246 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 8", CarName = "Resonic", LapTime = 247, RaceTime = 247 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 9", CarName = "Asc", LapTime = 248, RaceTime = 248 * lapsd });
-            Rankings.Add(new Ranking() { PlayerName = "DI dude 10", CarName = "Adder MK2", LapTime = 249, RaceTime = 249 * lapsd });
+            int lapCount = Laps.ToInt();
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 1", CarName = "Serpent", LapTime = 240, RaceTime = 240 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 2", CarName = "Titan", LapTime = 241, RaceTime = 241 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 3", CarName = "Avalanche", LapTime = 242, RaceTime = 242 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 4", CarName = "Kobra X3", LapTime = 243, RaceTime = 243 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 5", CarName = "R-Build 2", LapTime = 244, RaceTime = 244 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 6", CarName = "ASC II", LapTime = 245, RaceTime = 245 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 7", CarName = "Python V12", LapTime = 246, RaceTime = 246 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 8", CarName = "Resonic", LapTime = 247, RaceTime = 247 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 9", CarName = "Asc", LapTime = 248, RaceTime = 248 * lapCount });
+            Rankings.Add(new Ranking() { PlayerName = "DI dude 10", CarName = "Adder MK2", LapTime = 249, RaceTime = 249 * lapCount });
         }
 
         public void Sort()
@@ -290,7 +290,7 @@ namespace LibCalvevik
         /// </summary>
         public string ExportTextFile(string outputPath, string delimiter = "\t")
         {
-            string fileC = "";
+            string fileContents = "";
             try
             {
                 SetStatus("Exporting " + HiscoreID + "...");
@@ -298,7 +298,7 @@ namespace LibCalvevik
                 {
                     Action<string> lineWriter = text =>
                     {
-                        fileC += text + Environment.NewLine;
+                        fileContents += text + Environment.NewLine;
                         writer.WriteLine(text);
                     };
                     var headers = "Player Name" + delimiter + "Car" + delimiter + "Lap Time" + delimiter + "Race Time";
@@ -315,7 +315,7 @@ namespace LibCalvevik
             {
                 Log.Message(System.Reflection.MethodBase.GetCurrentMethod(), ex.Message);
             }
-            return fileC;
+            return fileContents;
         }
 
         public async Task<HiScoreUploadResult> Upload()
