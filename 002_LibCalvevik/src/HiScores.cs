@@ -265,11 +265,11 @@ namespace LibCalvevik
             // Asks the hub for every track, with laps 0 and the top 10 entries for this player.
             string target = multiplayerHub + "/gethiscores.php", query = "?t=all&l=0&p=" + Uri.EscapeDataString(playerName ?? "") + "&b=10";
             var result = await Hub.GetAsync(target + query);
-            var ack = new XmlSerializer(typeof(XmlHiScores));
+            var serializer = new XmlSerializer(typeof(XmlHiScores));
             using (TextReader reader = new StringReader(result))
             {
-                var obj = (XmlHiScores)ack.Deserialize(reader);
-                foreach (LeaderboardGroup group in obj.Groups)
+                var hiScores = (XmlHiScores)serializer.Deserialize(reader);
+                foreach (LeaderboardGroup group in hiScores.Groups)
                 {
                     var track = group.Track;
                     var laps = int.Parse(group.Laps).ToString("D2");
