@@ -43,22 +43,22 @@ namespace LibCalvevik
 
         public static BRT LoadFile(string filePath)
         {
-            BRT blt = new BRT(filePath);
+            BRT brt = new BRT(filePath);
             string id = Path.GetFileNameWithoutExtension(filePath);
             id = id.ToLower();
             // When the same ID appears twice, only the strictly faster race is kept.
             if (Index.ContainsKey(id))
             {
-                if (Index[id].Time > blt.Time)
-                    Index[id] = blt;
+                if (Index[id].Time > brt.Time)
+                    Index[id] = brt;
                 else
                     return null;
             }
             else
             {
-                Index.Add(id, blt);
+                Index.Add(id, brt);
             }
-            return blt;
+            return brt;
         }
     }
 }
