@@ -70,12 +70,12 @@ namespace LibCalvevik
             {
                 // Active players with an empty name are left out; duplicates are kept, because
                 // nothing here checks for them.
-                var playerNames = this.GetUniquePlayerNames(true);
+                var playerNames = this.GetActivePlayerNames(true);
                 return string.Join(", ", playerNames.ToArray());
             }
         }
 
-        private List<string> GetUniquePlayerNames(bool includeRecordingPlayer)
+        private List<string> GetActivePlayerNames(bool includeRecordingPlayer)
         {
             // Null when RecordingPlayerID is out of range, and then no name matches it, so the
             // exclusion below drops nobody.
@@ -105,7 +105,7 @@ namespace LibCalvevik
         {
             get
             {
-                var playerNames = this.GetUniquePlayerNames(false);
+                var playerNames = this.GetActivePlayerNames(false);
                 return string.Join(", ", playerNames.ToArray());
             }
         }
@@ -166,27 +166,27 @@ namespace LibCalvevik
         private Dictionary<string, TeamRaceResult> CalculateTeamResult()
         {
             // Only active players with a non-empty team name count toward a team.
-            var teamPackets = new Dictionary<string, TeamRaceResult>();
+            var teams = new Dictionary<string, TeamRaceResult>();
             foreach (var p in this.Players)
             {
                 if (p.Flags.IsActive)
                 {
                     if (p.TeamName.Length != 0)
                     {
-                        if (!teamPackets.ContainsKey(p.TeamName))
+                        if (!teams.ContainsKey(p.TeamName))
                         {
-                            teamPackets.Add(p.TeamName, new TeamRaceResult(p.TeamName));
+                            teams.Add(p.TeamName, new TeamRaceResult(p.TeamName));
                         }
 
-                        teamPackets[p.TeamName].PlayerCount++;
-                        teamPackets[p.TeamName].Points += p.RaceResult.Points;
+                        teams[p.TeamName].PlayerCount++;
+                        teams[p.TeamName].Points += p.RaceResult.Points;
                     }
                 }
             }
 
             // OrderByDescending is stable, so teams tied on points keep the order in which they
             // were first met.
-            var teamResult = teamPackets.OrderByDescending(x => x.Value.Points).ToDictionary(x => x.Key, x => x.Value);
+            var teamResult = teams.OrderByDescending(x => x.Value.Points).ToDictionary(x => x.Key, x => x.Value);
             return teamResult;
         }
 
@@ -645,7 +645,7 @@ namespace LibCalvevik
             using (var writer = new BinaryWriter(File.Open(outputPath, FileMode.Create, FileAccess.Write)))
             {
                 // "File Identifier" header
-                var identifier = (int)1077936128;
+                var identifier = 1077936128;
                 writer.Write(identifier);
 
                 // Bytes 4 to 7 are written as zero, so the track name starts at offset 8, where
