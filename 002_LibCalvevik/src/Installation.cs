@@ -238,8 +238,7 @@ namespace LibCalvevik
             var releaseChar = Version.Substring(0, 1);
             // An unknown release letter is never flagged, and neither is an install already at the
             // latest version for its letter.
-            var hasLatest = LatestVersions.ContainsKey(releaseChar) && Version != LatestVersions[releaseChar];
-            return hasLatest;
+            return LatestVersions.ContainsKey(releaseChar) && Version != LatestVersions[releaseChar];
         }
 
         public static string UpgradePath()
