@@ -93,9 +93,9 @@ namespace LibCalvevik
         public static void Detect()
         {
             Forget();
-            var motopath = DetectCalvevikPath();
-            if (motopath == null) return;
-            Use(motopath);
+            var calvevikPath = DetectCalvevikPath();
+            if (calvevikPath == null) return;
+            Use(calvevikPath);
         }
 
         public static bool Use(string folder)
