@@ -403,7 +403,7 @@ namespace Extensions
             // Create a new Bitmap the size of the new image.
             Bitmap bmp = new Bitmap(w, h);
             //Create a new graphic from the Bitmap
-            using (Graphics bmpG = Graphics.FromImage((Image)bmp))
+            using (Graphics bmpG = Graphics.FromImage(bmp))
             {
                 // Scales the whole source into w x h, so the aspect ratio is not kept.
                 bmpG.DrawImage(bitmap, 0, 0, w, h); // Draw the image to the top left of the coordinates.
@@ -414,7 +414,7 @@ namespace Extensions
         public static Bitmap ConvertToGrayscale(this Bitmap bitmap)
         {
             Bitmap bitmapGrey = new Bitmap(bitmap.Width, bitmap.Height);
-            using (Graphics graphicsGrey = Graphics.FromImage((Image)bitmapGrey))
+            using (Graphics graphicsGrey = Graphics.FromImage(bitmapGrey))
             {
                 ColorMatrix colorMatrix = new ColorMatrix(
                     new float[][]
@@ -455,7 +455,7 @@ namespace Extensions
         public static string ToMinutes(this int seconds)
         {
             string str = (seconds % 60).ToString("D2");
-            string str2 = ((int)(seconds / 60)).ToString("F0") + ":" + str;
+            string str2 = (seconds / 60).ToString("F0") + ":" + str;
             return str2;
         }
 
