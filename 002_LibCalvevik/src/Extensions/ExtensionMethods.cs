@@ -455,8 +455,7 @@ namespace Extensions
         public static string ToMinutes(this int seconds)
         {
             string str = (seconds % 60).ToString("D2");
-            string str2 = (seconds / 60).ToString("F0") + ":" + str;
-            return str2;
+            return (seconds / 60).ToString("F0") + ":" + str;
         }
 
         public static byte[] ToByteArray(this int num)
