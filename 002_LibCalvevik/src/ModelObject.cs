@@ -36,7 +36,7 @@ namespace LibCalvevik
             {
                 // The four header bytes are read only to skip them. Seven descriptor triples
                 // follow.
-                var header = reader.ReadBytes(4);
+                reader.ReadBytes(4);
                 for (int i = 0; i < 7; i++)
                 {
                     DataChunk chunk = new DataChunk();
