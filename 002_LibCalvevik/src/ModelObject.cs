@@ -46,20 +46,20 @@ namespace LibCalvevik
                     chunk.Name = "Unknown";
                     if (i == 0) { chunk.Name = "Vertices"; }
                     if (i == 6) { chunk.Name = "Textures"; }
-                    var p = reader.BaseStream.Position;
+                    var nextDescriptorPosition = reader.BaseStream.Position;
                     // Each descriptor points to data elsewhere in the file. The reader jumps there
                     // and then returns, so the next descriptor is read from the right place.
                     reader.BaseStream.Seek(chunk.Offset, SeekOrigin.Begin);
                     chunk.Data = reader.ReadBytes(chunk.Length);
                     if (i == 6)
                     {
-                        string dataC = System.Text.Encoding.Default.GetString(chunk.Data);
-                        Textures = dataC.Split('\0').ToList();
+                        string textureNames = System.Text.Encoding.Default.GetString(chunk.Data);
+                        Textures = textureNames.Split('\0').ToList();
                         // The texture block is a list of null-terminated names. Splitting on the
                         // null character leaves an empty last entry, which is dropped here.
                         Textures.RemoveAt(Textures.Count - 1);
                     }
-                    reader.BaseStream.Seek(p, SeekOrigin.Begin);
+                    reader.BaseStream.Seek(nextDescriptorPosition, SeekOrigin.Begin);
                     Chunks.Add(chunk);
                 }
             }
