@@ -33,13 +33,13 @@ namespace LibCalvevik
         {
             try
             {
-                string rawContest = ReadFileContents();
-                RawConfig = rawContest;
+                string fileContents = ReadFileContents();
+                RawConfig = fileContents;
                 Material current = null;
 
                 // Splitting on '\n' alone still handles CRLF files, because the Trim below removes
                 // the trailing '\r'.
-                foreach (string split in rawContest.Split('\n'))
+                foreach (string split in fileContents.Split('\n'))
                 {
                     string line = split.Trim().IgnoreComments().FlattenWhitespace();
                     // Blank lines, comment-only lines and keys with no value are skipped. Only the
