@@ -268,8 +268,8 @@ namespace LibCalvevik
             {
                 if (textureNames.Count == 0)
                 {
-                    ModelObject config = new ModelObject(Game.Folder + @"\" + FileName.Trim() + "0.myo");
-                    textureNames = config.Textures;
+                    ModelObject model = new ModelObject(Game.Folder + @"\" + FileName.Trim() + "0.myo");
+                    textureNames = model.Textures;
                 }
 
                 return textureNames;
