@@ -57,7 +57,7 @@ namespace LibCalvevik
 
         public static void RunIn(string exePath, string args = "", string workingDir = "", bool wait = false)
         {
-            ProcessStartInfo proc = new ProcessStartInfo()
+            ProcessStartInfo startInfo = new ProcessStartInfo()
             {
                 WorkingDirectory = workingDir,
                 WindowStyle = ProcessWindowStyle.Normal,
@@ -68,7 +68,7 @@ namespace LibCalvevik
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
-            var process = new Process() { StartInfo = proc };
+            var process = new Process() { StartInfo = startInfo };
             process.Start();
             // The redirected output is read and dropped, so a program that writes a lot never
             // blocks on a full pipe.
