@@ -102,9 +102,9 @@ namespace LibCalvevik
         }
         public string SaveRaw(string outputPath, ConfigFile.OutputType outputType = ConfigFile.OutputType.Encrypted)
         {
-            string modified = base.RawConfig;
-            base.SaveToFile(modified, outputPath, outputType);
-            return modified;
+            string content = base.RawConfig;
+            base.SaveToFile(content, outputPath, outputType);
+            return content;
         }
         /// <summary>
         /// The last line has no line ending. Settings that are not in the template are not kept.

@@ -336,9 +336,9 @@ namespace LibCalvevik
         /// </summary>
         public string SaveRaw(string outputPath, OutputType outputType = OutputType.Unencrypted)
         {
-            string generatedConfString = RawConfig;
-            SaveToFile(generatedConfString, outputPath, outputType);
-            return generatedConfString;
+            string content = RawConfig;
+            SaveToFile(content, outputPath, outputType);
+            return content;
         }
 
         /// <summary>

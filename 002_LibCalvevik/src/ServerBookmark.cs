@@ -90,9 +90,9 @@ namespace LibCalvevik
         /// </summary>
         public string SaveRaw(string outputPath, ConfigFile.OutputType outputType = ConfigFile.OutputType.Unencrypted)
         {
-            string modified = base.RawConfig;
-            base.SaveToFile(modified, outputPath, outputType);
-            return modified;
+            string content = base.RawConfig;
+            base.SaveToFile(content, outputPath, outputType);
+            return content;
         }
         private string CreateFromTemplate()
         {
