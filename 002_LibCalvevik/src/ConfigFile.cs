@@ -124,17 +124,17 @@ namespace LibCalvevik
             {
                 using (BinaryWriter writer = new BinaryWriter(File.Open(outputPath, FileMode.Create, FileAccess.Write, FileShare.None)))
                 {
-                    byte[] modified = outputString.ToByteArray();
+                    byte[] contentBytes = outputString.ToByteArray();
                     if (outputType == OutputType.Encrypted)
                     {
                         // The key material depends on the output file name, so renaming an
                         // encrypted file afterwards may break it.
-                        byte[] output = TBL.EncryptTBL(modified, Path.GetFileName(outputPath));
+                        byte[] output = TBL.EncryptTBL(contentBytes, Path.GetFileName(outputPath));
                         writer.Write(output);
                     }
                     else
                     {
-                        writer.Write(modified);
+                        writer.Write(contentBytes);
                     }
                 }
                 FilePath = outputPath;
