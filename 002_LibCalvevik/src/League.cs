@@ -351,9 +351,9 @@ namespace LibCalvevik
         {
             // Text is regenerated from the properties, so edits to RawConfig alone are lost here.
             // Use SaveRaw for those.
-            var newLevelFile = CreateFromTemplate();
+            var leagueFile = CreateFromTemplate();
 
-            SaveToFile(newLevelFile, outputPath, outputType);
+            SaveToFile(leagueFile, outputPath, outputType);
 
             // Later calls to Save() without a path write to this new location.
             FilePath = outputPath;
@@ -362,7 +362,7 @@ namespace LibCalvevik
             RawConfig = ReadFileContents();
             Settings = ParseSettingsFromString(RawConfig);
 
-            return newLevelFile;
+            return leagueFile;
         }
 
         public string SaveRaw()
@@ -373,97 +373,97 @@ namespace LibCalvevik
         public string SaveRaw(string outputPath, OutputType outputType = OutputType.Encrypted)
         {
             // This writes RawConfig as-is and leaves FilePath and the parsed properties unchanged.
-            var newLevelFile = RawConfig;
+            var leagueFile = RawConfig;
 
-            SaveToFile(newLevelFile, outputPath, outputType);
+            SaveToFile(leagueFile, outputPath, outputType);
 
-            return newLevelFile;
+            return leagueFile;
         }
 
         private string CreateFromTemplate()
         {
-            var newLevelFile = "";
+            var leagueFile = "";
 
             // Copyright.
-            newLevelFile += "//" + "\t" + "LeagueFile" + "\n";
-            newLevelFile += "//" + "\t" + "(C) Copyright Digital Illusions CE AB 1998" + "\n";
-            newLevelFile += "\n";
+            leagueFile += "//" + "\t" + "LeagueFile" + "\n";
+            leagueFile += "//" + "\t" + "(C) Copyright Digital Illusions CE AB 1998" + "\n";
+            leagueFile += "\n";
 
-            newLevelFile += "//---------- League ---------" + "\n";
-            newLevelFile += "LeagueName" + "\t\t" + LeagueName + "\n";
-            newLevelFile += "CreateDate" + "\t\t" + CreateDate + "\n";
+            leagueFile += "//---------- League ---------" + "\n";
+            leagueFile += "LeagueName" + "\t\t" + LeagueName + "\n";
+            leagueFile += "CreateDate" + "\t\t" + CreateDate + "\n";
 
-            newLevelFile += string.Format("RaceNumber{0}{1}\n", "\t\t", RaceNumber);
-            newLevelFile += string.Format("RacesDone{0}{1}\n", "\t\t", RacesDone);
-            newLevelFile += string.Format("LapsDone{0}{1}\n", "\t\t", LapsDone);
+            leagueFile += string.Format("RaceNumber{0}{1}\n", "\t\t", RaceNumber);
+            leagueFile += string.Format("RacesDone{0}{1}\n", "\t\t", RacesDone);
+            leagueFile += string.Format("LapsDone{0}{1}\n", "\t\t", LapsDone);
 
-            newLevelFile += "\n";
-            newLevelFile += "\n";
+            leagueFile += "\n";
+            leagueFile += "\n";
 
             // Players are written only when there are exactly 26. Any other count produces a file
             // holding only the league header.
             if (LeaguePlayers.Count == 26)
             {
                 // Players.
-                newLevelFile += "//---------- Players --------" + "\n";
-                newLevelFile += "\n";
+                leagueFile += "//---------- Players --------" + "\n";
+                leagueFile += "\n";
 
-                newLevelFile += "//---------- Division 0 --------" + "\n";
+                leagueFile += "//---------- Division 0 --------" + "\n";
                 // Loop bounds must match the position-to-division ranges used by PlayerDivision,
                 // PlayerStanding and PlayerCar.
                 for (int i = 0; i < 2; i++)
                 {
-                    newLevelFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
+                    leagueFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
                 }
 
-                newLevelFile += "\n";
-                newLevelFile += "//---------- Division 1 --------" + "\n";
+                leagueFile += "\n";
+                leagueFile += "//---------- Division 1 --------" + "\n";
                 for (int i = 2; i < 10; i++)
                 {
-                    newLevelFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
+                    leagueFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
                 }
 
-                newLevelFile += "\n";
-                newLevelFile += "//---------- Division 2 --------" + "\n";
+                leagueFile += "\n";
+                leagueFile += "//---------- Division 2 --------" + "\n";
                 for (int i = 10; i < 18; i++)
                 {
-                    newLevelFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
+                    leagueFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
                 }
 
-                newLevelFile += "\n";
-                newLevelFile += "//---------- Division 3 --------" + "\n";
+                leagueFile += "\n";
+                leagueFile += "//---------- Division 3 --------" + "\n";
                 for (int i = 18; i < 26; i++)
                 {
-                    newLevelFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
+                    leagueFile += GetLeaguePlayerChunk(LeaguePlayers[i]);
                 }
 
-                newLevelFile += "\n";
+                leagueFile += "\n";
             }
 
-            return newLevelFile;
+            return leagueFile;
         }
 
         private string GetLeaguePlayerChunk(LeaguePlayer leaguePlayer)
         {
-            var newLevelFile = "";
+            var chunk = "";
 
             // The header line's keyword is Type, so Type must be AIPlayer or HumanPlayer for Parse
             // to read this player back.
-            newLevelFile += leaguePlayer.Type + "\t\t" + leaguePlayer.Name + "\n";
-            newLevelFile += "CarDivision0" + "\t\t" + leaguePlayer.CarDivision0 + "\n";
-            newLevelFile += "CarDivision1" + "\t\t" + leaguePlayer.CarDivision1 + "\n";
-            newLevelFile += "CarDivision2" + "\t\t" + leaguePlayer.CarDivision2 + "\n";
-            newLevelFile += "CarDivision3" + "\t\t" + leaguePlayer.CarDivision3 + "\n";
+            chunk += leaguePlayer.Type + "\t\t" + leaguePlayer.Name + "\n";
+            chunk += "CarDivision0" + "\t\t" + leaguePlayer.CarDivision0 + "\n";
+            chunk += "CarDivision1" + "\t\t" + leaguePlayer.CarDivision1 + "\n";
+            chunk += "CarDivision2" + "\t\t" + leaguePlayer.CarDivision2 + "\n";
+            chunk += "CarDivision3" + "\t\t" + leaguePlayer.CarDivision3 + "\n";
             // The colour is written through ToSetting and read back through ToColor, so the two
             // formats must stay compatible.
-            newLevelFile += "Colour" + "\t\t" + leaguePlayer.Colour.ToSetting() + "\n";
-            newLevelFile += "CarHorn" + "\t\t" + leaguePlayer.CarHorn + "\n";
-            newLevelFile += string.Format("Score{0}{1}\n", "\t\t", leaguePlayer.Score);
-            newLevelFile += string.Format("Wins{0}{1}\n", "\t\t", leaguePlayer.Wins);
-            newLevelFile += string.Format("Seconds{0}{1}\n", "\t\t", leaguePlayer.Seconds);
-            newLevelFile += string.Format("Thirds{0}{1}\n", "\t\t", leaguePlayer.Thirds);
+            chunk += "Colour" + "\t\t" + leaguePlayer.Colour.ToSetting() + "\n";
+            chunk += "CarHorn" + "\t\t" + leaguePlayer.CarHorn + "\n";
+            chunk += string.Format("Score{0}{1}\n", "\t\t", leaguePlayer.Score);
+            chunk += string.Format("Wins{0}{1}\n", "\t\t", leaguePlayer.Wins);
+            chunk += string.Format("Seconds{0}{1}\n", "\t\t", leaguePlayer.Seconds);
+            chunk += string.Format("Thirds{0}{1}\n", "\t\t", leaguePlayer.Thirds);
 
-            return newLevelFile;
+            return chunk;
         }
 
         public static League FromScratch()
