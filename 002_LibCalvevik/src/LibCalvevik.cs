@@ -141,7 +141,6 @@ namespace LibCalvevik
 				else if(line.Trim().Contains("=")) // Setting
 				{
 					string currentSettingName = line.Trim().Split(new[] { '=' }, 2)[0].Trim();
-					string currentSettingValue = line.Trim().Split(new[] { '=' }, 2)[1].Trim();
 
 					if(currentSettingName.EqualsNoCase(settingName)
 					   && currentSection.EqualsNoCase(section))
@@ -234,7 +233,6 @@ namespace LibCalvevik
 				else if(line.Trim().Contains("=")) // Setting
 				{
 					string currentSettingName = line.Trim().Split(new[] { '=' }, 2)[0].Trim();
-					string currentSettingValue = line.Trim().Split(new[] { '=' }, 2)[1].Trim();
 
 					if(currentSettingName.EqualsNoCase(settingName)
 					   && currentSection.EqualsNoCase(section))
