@@ -424,8 +424,7 @@ namespace LibCalvevik
             // Expects the menu image under the car's texture folder inside the game folder, for
             // example Game.Folder\<TexturePath>\Data\_menuimg.tga.
             string imagePath = Game.Folder + @"\" + TexturePath + @"\Data\_menuimg.tga";
-            TGA selectedTga = new TGA(imagePath);
-            menuImage = selectedTga.Image;
+            menuImage = new TGA(imagePath).Image;
         }
 
         /// <summary>
