@@ -265,12 +265,12 @@ namespace LibCalvevik
                     // Lines without a space carry no key-value pair and are skipped.
                     if (thisLine.Length > 0 && thisLine.Contains(" "))
                     {
-                        var split = thisLine.BeforeSpace();
+                        var key = thisLine.BeforeSpace();
                         var rest = thisLine.AfterSpace();
 
                         // A player header starts a new player. Every following attribute line is
                         // applied to that most recent player until the next header.
-                        if (split.EqualsNoCase("AIPlayer") || split.EqualsNoCase("HumanPlayer"))
+                        if (key.EqualsNoCase("AIPlayer") || key.EqualsNoCase("HumanPlayer"))
                         {
                             // Add new player
                             leaguePlayer = new LeaguePlayer();
@@ -278,50 +278,50 @@ namespace LibCalvevik
                             // Everything after the first space becomes the name, so a name with
                             // inner spaces stays whole.
                             leaguePlayer.Name = rest;
-                            leaguePlayer.Type = split;
+                            leaguePlayer.Type = key;
                             leaguePlayer.ParentLeague = this;
 
                             LeaguePlayers.Add(leaguePlayer);
                         }
-                        else if (split.EqualsNoCase("CarDivision0"))
+                        else if (key.EqualsNoCase("CarDivision0"))
                         {
                             leaguePlayer.CarDivision0 = rest;
                         }
-                        else if (split.EqualsNoCase("CarDivision1"))
+                        else if (key.EqualsNoCase("CarDivision1"))
                         {
                             leaguePlayer.CarDivision1 = rest;
                         }
-                        else if (split.EqualsNoCase("CarDivision2"))
+                        else if (key.EqualsNoCase("CarDivision2"))
                         {
                             leaguePlayer.CarDivision2 = rest;
                         }
-                        else if (split.EqualsNoCase("CarDivision3"))
+                        else if (key.EqualsNoCase("CarDivision3"))
                         {
                             leaguePlayer.CarDivision3 = rest;
                         }
-                        else if (split.EqualsNoCase("Colour"))
+                        else if (key.EqualsNoCase("Colour"))
                         {
                             // Unrecognised keys fall through every branch and are silently
                             // ignored.
                             leaguePlayer.Colour = rest.ToColor();
                         }
-                        else if (split.EqualsNoCase("CarHorn"))
+                        else if (key.EqualsNoCase("CarHorn"))
                         {
                             leaguePlayer.CarHorn = rest;
                         }
-                        else if (split.EqualsNoCase("Score"))
+                        else if (key.EqualsNoCase("Score"))
                         {
                             leaguePlayer.Score = rest.ToInt();
                         }
-                        else if (split.EqualsNoCase("Wins"))
+                        else if (key.EqualsNoCase("Wins"))
                         {
                             leaguePlayer.Wins = rest.ToInt();
                         }
-                        else if (split.EqualsNoCase("Seconds"))
+                        else if (key.EqualsNoCase("Seconds"))
                         {
                             leaguePlayer.Seconds = rest.ToInt();
                         }
-                        else if (split.EqualsNoCase("Thirds"))
+                        else if (key.EqualsNoCase("Thirds"))
                         {
                             leaguePlayer.Thirds = rest.ToInt();
                         }
