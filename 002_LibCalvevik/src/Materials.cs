@@ -39,9 +39,9 @@ namespace LibCalvevik
 
                 // Splitting on '\n' alone still handles CRLF files, because the Trim below removes
                 // the trailing '\r'.
-                foreach (string split in fileContents.Split('\n'))
+                foreach (string untrimmedLine in fileContents.Split('\n'))
                 {
-                    string line = split.Trim().IgnoreComments().FlattenWhitespace();
+                    string line = untrimmedLine.Trim().IgnoreComments().FlattenWhitespace();
                     // Blank lines, comment-only lines and keys with no value are skipped. Only the
                     // first space separates the key from the value.
                     if (line.Length > 0 && line.Contains(" "))
