@@ -268,8 +268,8 @@ namespace LibCalvevik
             {
                 if (textureNames.Count == 0)
                 {
-                    ModelObject config = new ModelObject(Game.Folder + @"\" + FileName.Trim() + "0.myo");
-                    textureNames = config.Textures;
+                    ModelObject model = new ModelObject(Game.Folder + @"\" + FileName.Trim() + "0.myo");
+                    textureNames = model.Textures;
                 }
 
                 return textureNames;
@@ -424,8 +424,7 @@ namespace LibCalvevik
             // Expects the menu image under the car's texture folder inside the game folder, for
             // example Game.Folder\<TexturePath>\Data\_menuimg.tga.
             string imagePath = Game.Folder + @"\" + TexturePath + @"\Data\_menuimg.tga";
-            TGA selectedTga = new TGA(imagePath);
-            menuImage = selectedTga.Image;
+            menuImage = new TGA(imagePath).Image;
         }
 
         /// <summary>
