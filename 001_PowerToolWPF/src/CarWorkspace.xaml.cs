@@ -150,10 +150,10 @@ namespace PowerTool_WPF
                     return;
                 }
 
-                txtRawConfig.Text = ((LibCalvevik.ConfigFile)Car).RawConfig;
+                txtRawConfig.Text = Car.RawConfig;
                 // Shows the path relative to the game folder. A car with no path leaves the label
                 // null.
-                btnFilename.Label = ((LibCalvevik.ConfigFile)Car).FilePath?.Replace(Game.Folder + "\\", "");
+                btnFilename.Label = Car.FilePath?.Replace(Game.Folder + "\\", "");
 
                 this.wrkSpace.Visibility = Visibility.Visible;
                 this.ReflectToInterface();
@@ -164,7 +164,7 @@ namespace PowerTool_WPF
 
                 // A car that has a file on disk starts out saved. A car without one starts out
                 // unsaved.
-                if (((LibCalvevik.ConfigFile)Car).FilePath != null)
+                if (Car.FilePath != null)
                 {
                     this.SetWorkspaceSaved();
                 }
@@ -403,7 +403,7 @@ namespace PowerTool_WPF
 
         private void BtnFilename_MouseClick(object sender, EventArgs e)
         {
-            Shell.ExplorerSelectFile(((LibCalvevik.ConfigFile)Car).FilePath);
+            Shell.ExplorerSelectFile(Car.FilePath);
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace PowerTool_WPF
             {
                 btnRawConfigSave.Label = "Save";
 
-                ((LibCalvevik.ConfigFile)Car).RawConfig = txtRawConfig.Text;
+                Car.RawConfig = txtRawConfig.Text;
                 // Saves the edited raw text in the default output form. The overload below writes
                 // it unencrypted.
                 Car.SaveRaw();
@@ -472,8 +472,8 @@ namespace PowerTool_WPF
             {
                 btnRawConfigSaveUnencrypted.Label = "Save Unencrypted";
 
-                ((LibCalvevik.ConfigFile)Car).RawConfig = txtRawConfig.Text;
-                Car.SaveRaw(((LibCalvevik.ConfigFile)Car).FilePath, LibCalvevik.ConfigFile.OutputType.Unencrypted);
+                Car.RawConfig = txtRawConfig.Text;
+                Car.SaveRaw(Car.FilePath, LibCalvevik.ConfigFile.OutputType.Unencrypted);
 
                 this.SetWorkspaceSaved();
             });
