@@ -119,7 +119,7 @@ namespace PowerTool_WPF
 						{
 							// continue loading images
 							TextureListViewItemContinueImageLoad(item);
-							((ListView)this.lstHighColorTextures).Refresh();
+							this.lstHighColorTextures.Refresh();
 						}
 					}
 					else if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks)
@@ -134,7 +134,7 @@ namespace PowerTool_WPF
 						{
 							// continue loading images
 							TextureListViewItemContinueImageLoad(item);
-							((ListView)this.lstPalettizedTextures).Refresh();
+							this.lstPalettizedTextures.Refresh();
 						}
 					}
 				}
