@@ -744,7 +744,7 @@ namespace PowerTool_WPF
 
 						// Builds a parsed IFF that is never used afterwards. Its only effect is
 						// that the constructor runs on the dropped bytes before anything is added.
-						IFF test = new IFF(iffName, iffData, true);
+						new IFF(iffName, iffData, true);
 
 						// copy the textures to a new iff just of container type direct
 						IFF subIFF = new IFF()
@@ -809,7 +809,7 @@ namespace PowerTool_WPF
 						string iffName = Path.GetFileName(filename);
 						byte[] iffData = File.ReadAllBytes(filename);
 
-						IFF test = new IFF(iffName, iffData, true);
+						new IFF(iffName, iffData, true);
 
 						// copy the textures to a new iff just of container type direct
 						IFF subIFF = new IFF()
