@@ -872,13 +872,13 @@ namespace PowerTool_WPF
 
         private void ModdingTrackSkyCue_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var bottomCue = (TextBlock)sender;
+            var cue = (TextBlock)sender;
             // The cast relies on Background being a SolidColorBrush, as set by LoadTrackSky
             // through ToBrush. Any other brush type would throw here.
-            var color = (SolidColorBrush)bottomCue.Background;
+            var brush = (SolidColorBrush)cue.Background;
             var dialog = new MotorColorPicker
             {
-                Color = color.Color,
+                Color = brush.Color,
                 Owner = Application.Current.MainWindow
             };
             dialog.ShowDialog();
@@ -886,7 +886,7 @@ namespace PowerTool_WPF
             {
                 // Only the cue's brush changes here. The Track's colour values are not written
                 // from this handler.
-                bottomCue.Background = new SolidColorBrush(dialog.ColorResult);
+                cue.Background = new SolidColorBrush(dialog.ColorResult);
                 SetWorkspaceUnsaved();
             }
         }
