@@ -727,15 +727,15 @@ namespace PowerTool_WPF
             var list = workItem.WorkingList;
             if (list.SelectedItems.Count == 1)
             {
-                var textureName = (list.SelectedItem as ListViewItem)
+                var texture = (list.SelectedItem as ListViewItem)
                     .Tag as IFF;
                 var saveFileDialog = new SaveFileDialog
                 {
-                    FileName = textureName.Name,
+                    FileName = texture.Name,
                     Filter = "IFF textures (*.iff)|*.iff"
                 };
                 if ((bool)saveFileDialog.ShowDialog())
-                    textureName.ExtractTo(saveFileDialog.FileName);
+                    texture.ExtractTo(saveFileDialog.FileName);
             }
             else if (list.SelectedItems.Count > 1)
             {
@@ -755,11 +755,11 @@ namespace PowerTool_WPF
                     string savePath = Directory.GetParent(saveFileDialog.FileName).FullName;
                     foreach (var item in list.SelectedItems)
                     {
-                        var textureName = (item as ListViewItem)
+                        var texture = (item as ListViewItem)
                             .Tag as IFF;
                         // Each texture is written under its own name in the chosen folder.
-                        string filePath = savePath + "\\" + textureName.Name;
-                        textureName.ExtractTo(filePath);
+                        string filePath = savePath + "\\" + texture.Name;
+                        texture.ExtractTo(filePath);
                     }
                 }
             }
@@ -785,18 +785,18 @@ namespace PowerTool_WPF
             }
             if (list.SelectedItems.Count == 1)
             {
-                var textureName = (list.SelectedItem as ListViewItem)
+                var texture = (list.SelectedItem as ListViewItem)
                     .Tag as IFF;
                 var openFileDialog = new OpenFileDialog
                 {
                     Filter = "IFF textures (*.iff)|*.iff",
-                    Title = "Replace texture " + textureName.Name + "...",
+                    Title = "Replace texture " + texture.Name + "...",
                     Multiselect = false
                 };
                 if ((bool)openFileDialog.ShowDialog())
                 {
-                    (workItem.WorkingFile as TexturePack).InjectTexture(textureName.Name, openFileDialog.FileName);
-                    LoadTexturePackAndSelect(workItem, textureName.Name);
+                    (workItem.WorkingFile as TexturePack).InjectTexture(texture.Name, openFileDialog.FileName);
+                    LoadTexturePackAndSelect(workItem, texture.Name);
                     workItem.UnsavedChanges = true;
                 }
             }
@@ -843,8 +843,8 @@ namespace PowerTool_WPF
             if (list.SelectedItems.Count != 1)
                 return;
             var item = list.SelectedItem as ListViewItem;
-            var textureName = item.Tag as IFF;
-            LoadTextureWorkspace(textureName, iffModdingTracksHiColorIFF);
+            var texture = item.Tag as IFF;
+            LoadTextureWorkspace(texture, iffModdingTracksHiColorIFF);
         }
 
         private void LstModdingTrackTex2Textures_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -856,8 +856,8 @@ namespace PowerTool_WPF
             if (list.SelectedItems.Count != 1)
                 return;
             var item = list.SelectedItem as ListViewItem;
-            var textureName = item.Tag as IFF;
-            LoadTextureWorkspace(textureName, iffModdingTracksLoColorIFF);
+            var texture = item.Tag as IFF;
+            LoadTextureWorkspace(texture, iffModdingTracksLoColorIFF);
         }
 
         private void LoadTextureWorkspace(IFF texture, ControlTextureFull textureControl)
