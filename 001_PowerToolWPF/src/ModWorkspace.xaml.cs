@@ -119,7 +119,7 @@ namespace PowerTool_WPF
 						{
 							// continue loading images
 							TextureListViewItemContinueImageLoad(item);
-							((ListView)this.lstHighColorTextures).Refresh();
+							this.lstHighColorTextures.Refresh();
 						}
 					}
 					else if (ma.Type == ModPack.ModAction.ActionType.InjectTexturesIntoPalettizedPacks)
@@ -134,7 +134,7 @@ namespace PowerTool_WPF
 						{
 							// continue loading images
 							TextureListViewItemContinueImageLoad(item);
-							((ListView)this.lstPalettizedTextures).Refresh();
+							this.lstPalettizedTextures.Refresh();
 						}
 					}
 				}
@@ -744,7 +744,7 @@ namespace PowerTool_WPF
 
 						// Builds a parsed IFF that is never used afterwards. Its only effect is
 						// that the constructor runs on the dropped bytes before anything is added.
-						IFF test = new IFF(iffName, iffData, true);
+						new IFF(iffName, iffData, true);
 
 						// copy the textures to a new iff just of container type direct
 						IFF subIFF = new IFF()
@@ -809,7 +809,7 @@ namespace PowerTool_WPF
 						string iffName = Path.GetFileName(filename);
 						byte[] iffData = File.ReadAllBytes(filename);
 
-						IFF test = new IFF(iffName, iffData, true);
+						new IFF(iffName, iffData, true);
 
 						// copy the textures to a new iff just of container type direct
 						IFF subIFF = new IFF()
