@@ -52,8 +52,7 @@ namespace PowerTool_WPF {
             set {
                 // Only the part before the first '.' is used, so "12.9" sets 12 and the fraction
                 // is dropped.
-                float temp = value.Split('.')[0].ToFloat();
-                sldSlider.Value = temp;
+                sldSlider.Value = value.Split('.')[0].ToFloat();
             }
         }
 

@@ -48,8 +48,7 @@ namespace PowerTool_WPF {
             set {
                 // The fractional part is discarded before the slider is set, e.g. "3.75" becomes
                 // 3.
-                float temp = value.Split('.')[0].ToFloat();
-                sldSlider.Value = temp;
+                sldSlider.Value = value.Split('.')[0].ToFloat();
             }
         }
 

@@ -59,8 +59,7 @@ namespace PowerTool_WPF
             // Drops everything after the first '.', so "12.7" becomes 12 and is not rounded.
             set
             {
-                int SetValue = value.Split('.')[0].ToInt();
-                this.sldSlider.Value = SetValue;
+                this.sldSlider.Value = value.Split('.')[0].ToInt();
             }
         }
 
