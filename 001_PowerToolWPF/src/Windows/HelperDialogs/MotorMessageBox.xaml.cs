@@ -20,7 +20,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 		/// <summary>
 		/// Stays CANCEL if the window closes before any button path sets it.
 		/// </summary>
-		public int Result = (int)MessageDialogResult.CANCEL;
+		public int Result = MessageDialogResult.CANCEL;
 		
 		public MotorMessageBox()
 		{
