@@ -317,8 +317,7 @@ namespace PowerTool_WPF
       var PlayerGfxFile = Game.AIOpponentsFolder + @"\Gfx\" + aiOpponent.PlayerPicture;
       if (!File.Exists(PlayerGfxFile))
       {
-        var data = aiOpponent.TGAData;
-        File.WriteAllBytes(PlayerGfxFile, data);
+        File.WriteAllBytes(PlayerGfxFile, aiOpponent.TGAData);
         aiOpponent.LoadImage();
       }
     }
@@ -427,8 +426,7 @@ namespace PowerTool_WPF
       bitmap = GenericBitmap.CreateProfileImageBitmap(GenericBitmap.GetBitmapFromFile(dialog.FileName));
       imgMenuImage.Source = App.GetImageStream(bitmap);
 
-      byte[] data = TGA.GenerateProfileImageByteArray(bitmap);
-      aiOpponent.TGAData = data;
+      aiOpponent.TGAData = TGA.GenerateProfileImageByteArray(bitmap);
       // Only the file name is stored. SaveFile rebuilds the full path under the Gfx folder and
       // writes TGAData there at save time.
       var picFilename = App.GetAutoIncrementedFileName(Game.AIOpponentsFolder + @"\Gfx", AIOpponent.PlayerNickname, ".tga");

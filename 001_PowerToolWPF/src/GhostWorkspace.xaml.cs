@@ -54,8 +54,7 @@ namespace PowerTool_WPF
 				lstGhostPlayers.Items.Clear();
 				lstGhostPlayerCars.Items.Clear();
 
-				ColumnDefinition wcell = new ColumnDefinition();
-				tableGhostResults.ColumnDefinitions.Add(wcell);
+				tableGhostResults.ColumnDefinitions.Add(new ColumnDefinition());
 
 				RowDefinition rrow = new RowDefinition();
 				rrow.Height = GridLength.Auto;

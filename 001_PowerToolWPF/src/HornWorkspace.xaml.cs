@@ -465,7 +465,7 @@ namespace PowerTool_WPF
             // The temporary folder copies the game layout, Sounds\CarHorns, so the zip unpacks
             // straight into the game folder.
             string temphornname = System.IO.Path.GetTempPath() + @"\mhpowertool_" + guid;
-            System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(temphornname);
+            System.IO.Directory.CreateDirectory(temphornname);
             string wavfiles = System.IO.Directory.CreateDirectory(temphornname + @"\Sounds").FullName;
             string hornfiles = System.IO.Directory.CreateDirectory(temphornname + @"\Sounds\CarHorns").FullName;
 

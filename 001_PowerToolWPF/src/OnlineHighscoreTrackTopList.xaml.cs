@@ -94,16 +94,13 @@ namespace PowerTool_WPF {
         /// </summary>
         internal static string GetResourceName(string trackName) {
             string sanitizedTrackname = trackName;
-            string returnStr;
 
             // remove 'r' from one-way track version names
             if (trackName.EndsWithCaseIns("R")) {
                 sanitizedTrackname = trackName.Substring(0, trackName.Length - 1);
             }
 
-            returnStr = sanitizedTrackname.ToLower() + "_3d";
-
-            return returnStr.ToLower();
+            return (sanitizedTrackname.ToLower() + "_3d").ToLower();
         }
 
         private void ScrollViewer_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e) {

@@ -87,8 +87,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 		void ToolbarButton_MouseClick(object sender, System.EventArgs e)
 		{
 			// Tag carries the button's Result as a boxed int.
-			int buttonResult = (int)(sender as ToolbarButton).Tag;
-			this.Result = buttonResult;
+			this.Result = (int)(sender as ToolbarButton).Tag;
 			this.Close();
 		}
 		
