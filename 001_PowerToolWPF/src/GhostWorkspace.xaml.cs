@@ -56,9 +56,9 @@ namespace PowerTool_WPF
 
 				tableGhostResults.ColumnDefinitions.Add(new ColumnDefinition());
 
-				RowDefinition rrow = new RowDefinition();
-				rrow.Height = GridLength.Auto;
-				tableGhostResults.RowDefinitions.Add(rrow);
+				RowDefinition headerRow = new RowDefinition();
+				headerRow.Height = GridLength.Auto;
+				tableGhostResults.RowDefinitions.Add(headerRow);
 
 				// A line item built with a null player fills the single header row (row 0, column
 				// 0) of the results grid.
@@ -74,7 +74,7 @@ namespace PowerTool_WPF
 					if (player.Flags.IsActive)
 					{
 						
-						System.Windows.Controls.ListViewItem tvstats = new ListViewItem
+						System.Windows.Controls.ListViewItem resultItem = new ListViewItem
 						{
 							Content = new GhostPlayerListViewLineItem(player),
 							Tag = player,
@@ -82,16 +82,16 @@ namespace PowerTool_WPF
 							Margin = new Thickness(0),
 							Padding = new Thickness(0),
 						};
-						lstGhostPlayers.Items.Add(tvstats);
+						lstGhostPlayers.Items.Add(resultItem);
 
-						System.Windows.Controls.ListViewItem tv = new ListViewItem
+						System.Windows.Controls.ListViewItem carItem = new ListViewItem
 						{
 							Content = new GhostPlayerListViewItem(player),
 							Tag = player,
 							Width = 220,
 							HorizontalAlignment = HorizontalAlignment.Left,
 						};
-						lstGhostPlayerCars.Items.Add(tv);
+						lstGhostPlayerCars.Items.Add(carItem);
 					}
 				}
 			}
@@ -101,12 +101,12 @@ namespace PowerTool_WPF
         {
             // A trailing "R" (any case) is dropped, so a track and its reversed form share one
             // picture. For example, "OvalR" and "Oval" both give "oval_3d".
-            var one = trackName;
+            var baseName = trackName;
             if (trackName.EndsWithCaseIns("R"))
             {
-                one = trackName.Substring(0, trackName.Length - 1);
+                baseName = trackName.Substring(0, trackName.Length - 1);
             }
-            return (one.ToLower() + "_3d").ToLower();
+            return (baseName.ToLower() + "_3d").ToLower();
         }
 
 		private void ScrollViewer_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
