@@ -46,7 +46,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			this.Close();
 		}
 
-		void buttonYes_MouseClick(object sender, EventArgs e)
+		void buttonOK_MouseClick(object sender, EventArgs e)
 		{
 			Result = true;
 			// Reads the text boxes rather than the color field, so edits made after Color was set
