@@ -182,24 +182,24 @@ namespace PowerTool_WPF
 
             txtProfileControlName.TextChanged += TxtProfileControlName_TextChanged;
 
-            txtProfileAccelerate.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileBrake.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileTurnLeft.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileTurnRight.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileShiftGearUp.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileShiftGearDown.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileInCarView.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileOutCarView.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileCameraView.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileCyclePlayers.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileRearView.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileRearMirror.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileChatMode.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileGameMenu.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileHandBrake.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileHorn.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileInfo.PreviewKeyDown += txtProfileControlName_KeyDown;
-            txtProfileScreenShot.PreviewKeyDown += txtProfileControlName_KeyDown;
+            txtProfileAccelerate.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileBrake.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileTurnLeft.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileTurnRight.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileShiftGearUp.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileShiftGearDown.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileInCarView.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileOutCarView.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileCameraView.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileCyclePlayers.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileRearView.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileRearMirror.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileChatMode.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileGameMenu.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileHandBrake.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileHorn.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileInfo.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileScreenShot.PreviewKeyDown += txtProfileKeyBinding_PreviewKeyDown;
         }
 
         private void SliMouseSpeedZ_ValueChanged(object? sender, EventArgs e)
@@ -236,24 +236,24 @@ namespace PowerTool_WPF
 
             txtProfileControlName.TextChanged -= TxtProfileControlName_TextChanged;
 
-            txtProfileAccelerate.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileBrake.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileTurnLeft.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileTurnRight.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileShiftGearUp.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileShiftGearDown.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileInCarView.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileOutCarView.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileCameraView.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileCyclePlayers.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileRearView.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileRearMirror.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileChatMode.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileGameMenu.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileHandBrake.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileHorn.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileInfo.PreviewKeyDown -= txtProfileControlName_KeyDown;
-            txtProfileScreenShot.PreviewKeyDown -= txtProfileControlName_KeyDown;
+            txtProfileAccelerate.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileBrake.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileTurnLeft.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileTurnRight.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileShiftGearUp.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileShiftGearDown.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileInCarView.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileOutCarView.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileCameraView.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileCyclePlayers.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileRearView.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileRearMirror.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileChatMode.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileGameMenu.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileHandBrake.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileHorn.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileInfo.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
+            txtProfileScreenShot.PreviewKeyDown -= txtProfileKeyBinding_PreviewKeyDown;
         }
 
         private void SetWorkspaceSaved()
@@ -277,7 +277,7 @@ namespace PowerTool_WPF
         /// whole text rather than typing into it. Because e.Handled is always set, no key's own
         /// character ever reaches the box, digits included.
         /// </summary>
-        private void txtProfileControlName_KeyDown(object sender, KeyEventArgs e)
+        private void txtProfileKeyBinding_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             TextBox txt = (TextBox)sender;
             bool changed = true;
