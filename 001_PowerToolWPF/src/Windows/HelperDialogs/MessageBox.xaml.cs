@@ -19,21 +19,21 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78c",
-				Result = 1,
+				Result = MessageDialogResult.YES,
 				Text = "Yes",
 				RespondToKeys = "Y"
 			},
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78a",
-				Result = 0,
+				Result = MessageDialogResult.NO,
 				Text = "No",
 				RespondToKeys = "N"
 			},
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\ue7a7",
-				Result = -1,
+				Result = MessageDialogResult.CANCEL,
 				Text = "Cancel",
 				RespondToKeys = "CX"
 			}
@@ -44,14 +44,14 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78c",
-				Result = 1,
+				Result = MessageDialogResult.YES,
 				Text = "Yes",
 				RespondToKeys = "Y"
 			},
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78a",
-				Result = 0,
+				Result = MessageDialogResult.NO,
 				Text = "No",
 				RespondToKeys = "N"
 			}
@@ -62,21 +62,21 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78c",
-				Result = 1,
+				Result = MessageDialogResult.YES,
 				Text = "Save",
 				RespondToKeys = "SY"
 			},
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78a",
-				Result = 0,
+				Result = MessageDialogResult.NO,
 				Text = "Discard",
 				RespondToKeys = "DN"
 			},
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\ue7a7",
-				Result = -1,
+				Result = MessageDialogResult.CANCEL,
 				Text = "Cancel",
 				RespondToKeys = "CX"
 			}
@@ -87,7 +87,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\ue7a7",
-				Result = -1,
+				Result = MessageDialogResult.CANCEL,
 				Text = "Alright",
 				RespondToKeys = "AOK"
 			}
@@ -98,7 +98,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78c",
-				Result = 1,
+				Result = MessageDialogResult.YES,
 				Text = "OK",
 				RespondToKeys = "OK"
 			}
@@ -109,7 +109,7 @@ namespace PowerTool_WPF.Windows.HelperDialogs
 			new MotorMessageBoxButton()
 			{
 				Glyph = "\uf78c",
-				Result = 1,
+				Result = MessageDialogResult.YES,
 				Text = "Super!",
 				RespondToKeys = "SOK"
 			}
