@@ -33,7 +33,3 @@ namespace PowerTool_WPF
 		}
 	}
 }
-
-namespace PowerTool_WPF.Windows.Main { }
-namespace PowerTool_WPF.Windows.MainTabs { }
-namespace PowerTool_WPF.Windows.Workspaces { }

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using LibCalvevik;
 using PowerTool_WPF.Windows.HelperDialogs;
-using PowerTool_WPF.Windows.Main;
 
 using Microsoft.Win32;
 

@@ -29,7 +29,6 @@ using PowerTool_WPF.Windows;
 using static PowerTool_WPF.ProfileWorkspace;
 using System.Linq.Expressions;
 using System.Windows.Media.Animation;
-using PowerTool_WPF.Windows.MainTabs;
 
 namespace PowerTool_WPF
 {

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PowerTool_WPF.Windows.Workspaces;
 using System.Windows.Forms.VisualStyles;
 using PowerTool_WPF.Windows.HelperDialogs;
 using static System.Net.Mime.MediaTypeNames;
