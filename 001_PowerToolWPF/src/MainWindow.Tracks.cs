@@ -121,7 +121,7 @@ namespace PowerTool_WPF
             if (switchTracks)
             {
                 this.workspaceTrack.Track = track;
-                WorkingItems.Track.WorkingFile = (ConfigFile)track;
+                WorkingItems.Track.WorkingFile = track;
                 WorkingItems.Track.Workspace = this.workspaceTrack;
             }
             else if (sender != null)

@@ -551,7 +551,7 @@ namespace PowerTool_WPF
             // updated, so if the delete throws, the entry stays visible and indexed.
             if (ConfirmAIOpponentDeletion(name).Result == 1)
             {
-                File.Delete(((ConfigFile)aio).FilePath);
+                File.Delete(aio.FilePath);
                 // Detached so that removing and unselecting the item does not run the selection
                 // handler, which would prompt about unsaved changes for an entry that is being
                 // deleted.
@@ -912,7 +912,7 @@ namespace PowerTool_WPF
             // delete succeeds.
             if (ConfirmHornDeletion(hornName).Result == 1)
             {
-                File.Delete(((ConfigFile)horn).FilePath);
+                File.Delete(horn.FilePath);
                 // Detached so that removing the item does not run the selection handler, which
                 // would prompt about unsaved changes for the horn being deleted and list it again;
                 // its unsaved changes go with it.
