@@ -59,7 +59,6 @@ namespace PowerTool_WPF
                 var result = App.AskToSaveUnsavedChangesBefore("closing").Result;
                 if (result == 1)
                 {
-                    var workspace = WorkingItems.Car.Workspace;
                 }
                 else if (result == 0)
                 {
@@ -81,7 +80,6 @@ namespace PowerTool_WPF
                 var result = App.AskToSaveUnsavedChangesBefore("closing").Result;
                 if (result == 1)
                 {
-                    var workspace = WorkingItems.Track.Workspace;
                 }
                 else if (result == 0)
                 {

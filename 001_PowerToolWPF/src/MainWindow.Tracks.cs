@@ -113,7 +113,6 @@ namespace PowerTool_WPF
                 else if (userResponse.Result == 1)
                 {
                     // Yes.
-                    var workItem = WorkingItems.Track.Workspace;
                 }
             }
 
