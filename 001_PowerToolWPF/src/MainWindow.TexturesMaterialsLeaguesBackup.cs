@@ -439,9 +439,9 @@ namespace PowerTool_WPF
             ListView list = LstMaterials;
             if (list == null) return;
             list.Items.Clear();
-            foreach (var de in Materials.Index)
+            foreach (var entry in Materials.Index)
             {
-                Material material = de.Value;
+                Material material = entry.Value;
                 ListViewItem listItem = new ListViewItem()
                 {
                     Content = material.MaterialName,
@@ -505,24 +505,24 @@ namespace PowerTool_WPF
             this.Dispatcher.Invoke(new Action(() =>
             {
                 ListView list = LstMaterials;
-                foreach (var de in Materials.Index)
+                foreach (var entry in Materials.Index)
                 {
-                    Material material = de.Value;
+                    Material material = entry.Value;
                     bool exists = false;
                     foreach (ListViewItem listItem in list.Items)
                     {
-                        Material lm2 = listItem.Tag as Material;
-                        if (lm2 == material)
+                        Material linkedMaterial = listItem.Tag as Material;
+                        if (linkedMaterial == material)
                         {
                             exists = true;
-                            if (workspaceMaterial.Material == lm2 && !listItem.IsSelected)
+                            if (workspaceMaterial.Material == linkedMaterial && !listItem.IsSelected)
                             {
                                 // UnsavedChanges is cleared while reselecting so the selection
                                 // handler does not ask to save, then it is set back.
-                                bool wwSaved = WorkingItems.Material.UnsavedChanges;
+                                bool unsavedChanges = WorkingItems.Material.UnsavedChanges;
                                 WorkingItems.Material.UnsavedChanges = false;
                                 listItem.IsSelected = true;
-                                WorkingItems.Material.UnsavedChanges = wwSaved;
+                                WorkingItems.Material.UnsavedChanges = unsavedChanges;
                             }
                         }
                     }
@@ -640,9 +640,8 @@ namespace PowerTool_WPF
             ListView list = LstModdingLeagues;
             if (list == null) return;
             list.Items.Clear();
-            foreach (var de in Leagues.Index)
+            foreach (League league in Leagues.Index)
             {
-                League league = de;
                 ListViewItem listItem = new ListViewItem()
                 {
                     Content = league.LeagueName,
@@ -700,24 +699,23 @@ namespace PowerTool_WPF
             this.Dispatcher.Invoke(new Action(() =>
             {
                 var list = LstModdingLeagues;
-                foreach (var de in Leagues.Index)
+                foreach (League league in Leagues.Index)
                 {
-                    League league = de;
                     bool exists = false;
                     foreach (ListViewItem listItem in list.Items)
                     {
-                        League lm2 = listItem.Tag as League;
-                        if (lm2 == league)
+                        League linkedLeague = listItem.Tag as League;
+                        if (linkedLeague == league)
                         {
                             exists = true;
                             // Check if this is the active league:
                             // If so, trigger that it is selected so the highlighting is right
-                            if (workspaceLeague.League == lm2 && !listItem.IsSelected)
+                            if (workspaceLeague.League == linkedLeague && !listItem.IsSelected)
                             {
-                                bool wwSaved = WorkingItems.League.UnsavedChanges;
+                                bool unsavedChanges = WorkingItems.League.UnsavedChanges;
                                 WorkingItems.League.UnsavedChanges = false;
                                 listItem.IsSelected = true;
-                                WorkingItems.League.UnsavedChanges = wwSaved;
+                                WorkingItems.League.UnsavedChanges = unsavedChanges;
                             }
                         }
                     }
