@@ -203,10 +203,10 @@ namespace PowerTool_WPF
                 // The keys are copied first so that Refresh cannot change the dictionary while it
                 // is being enumerated.
                 List<string> keys = new List<string>();
-                foreach (var bt in HiScores.Index.Keys) keys.Add(bt);
-                foreach (var x in keys)
+                foreach (var key in HiScores.Index.Keys) keys.Add(key);
+                foreach (var key in keys)
                 {
-                    HiScores.Index[x].Refresh();
+                    HiScores.Index[key].Refresh();
                 }
 
                 PopulateTopLists();
@@ -327,18 +327,17 @@ namespace PowerTool_WPF
             foreach (string trknum in LibCalvevik.Tracks.diceTracks)
             {
                 int laps = LibCalvevik.Tracks.GetTSLDefaultLaps(trknum);
-                HighScoreTrackBestTimeSummary ltc = new HighScoreTrackBestTimeSummary(trknum, laps)
+                HighScoreTrackBestTimeSummary summary = new HighScoreTrackBestTimeSummary(trknum, laps)
                 {
                     Name = "trkHighScoreSummary" + trknum
                 };
-                lst.Children.Add(ltc);
+                lst.Children.Add(summary);
             }
         }
 
         private void RefreshHighscoresList()
         {
-            var g = frmTrackBestTimes.Children.OfType<HighScoreTrackBestTimeSummary>();
-            foreach (HighScoreTrackBestTimeSummary ctl in g)
+            foreach (HighScoreTrackBestTimeSummary ctl in frmTrackBestTimes.Children.OfType<HighScoreTrackBestTimeSummary>())
             {
                 // The track number is read back from the label, which assumes the label still
                 // holds the number given at creation.
