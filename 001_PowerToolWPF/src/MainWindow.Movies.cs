@@ -259,13 +259,13 @@ namespace PowerTool_WPF
             lstModdingPAKContents.Items.Add(movieListViewItem);
         }
 
-        private void ReplaceClip(int indexToRemove, string filesToInsert)
+        private void ReplaceClip(int indexToRemove, string fileToInsert)
         {
             if (!(this.lstModdingPAKContents is ListView lstModdingPAKContents))
                 return;
 
             MoviePack moviePack = (MoviePack)lstModdingPAKContents.Tag;
-            SMK smk = new SMK(filesToInsert);
+            SMK smk = new SMK(fileToInsert);
 
             // Removing and reinserting at the same index keeps the other clips in order, and the
             // UI list below mirrors this.
