@@ -209,8 +209,8 @@ namespace PowerTool_WPF
         private void LoadTrackSky(Track track)
         {
             // The sky file name is relative to Game.Folder.
-            TGA TextureForeground = new TGA(Game.Folder + "\\" + track.BackgroundName);
-            this.imgModdingTracksSkybox.Source = App.GetImageStream(TextureForeground.Image);
+            TGA skyTexture = new TGA(Game.Folder + "\\" + track.BackgroundName);
+            this.imgModdingTracksSkybox.Source = App.GetImageStream(skyTexture.Image);
             // The same sky image feeds all three panes.
             this.imgModdingTracksSkyboxLeft.Source = this.imgModdingTracksSkybox.Source;
             this.imgModdingTracksSkyboxRight.Source = this.imgModdingTracksSkybox.Source;
