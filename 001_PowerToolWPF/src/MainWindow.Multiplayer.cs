@@ -21,12 +21,12 @@ namespace PowerTool_WPF
         /// </summary>
         private void DuplicateProfile()
         {
-            ListView vPanePagesList = lstProfiles;
-            if (vPanePagesList == null)
+            ListView profileList = lstProfiles;
+            if (profileList == null)
                 return;
-            if (vPanePagesList.SelectedItems.Count != 1)  //exactly 1 item selected
+            if (profileList.SelectedItems.Count != 1)  //exactly 1 item selected
                 return;
-            ListViewItem itemContainer = (vPanePagesList.SelectedItem as ListViewItem);
+            ListViewItem itemContainer = (profileList.SelectedItem as ListViewItem);
             if (itemContainer == null)
                 return;
             LibCalvevik.Profile profile = (itemContainer.Tag as LibCalvevik.Profile);
@@ -34,9 +34,9 @@ namespace PowerTool_WPF
                 return;
             // The handler is detached while the selection is cleared, so clearing it doesn't open
             // or close a profile through the selection handler.
-            vPanePagesList.SelectionChanged -= LstSettingsProfiles_SelectionChanged; //remove SelectionChanged event to open profiles, before manipulating the profiles list
-            vPanePagesList.UnselectAll();                                            //unselect the current selection
-            vPanePagesList.SelectionChanged += LstSettingsProfiles_SelectionChanged; //restore the SelectionChanged event to open profiles
+            profileList.SelectionChanged -= LstSettingsProfiles_SelectionChanged;    //remove SelectionChanged event to open profiles, before manipulating the profiles list
+            profileList.UnselectAll();                                               //unselect the current selection
+            profileList.SelectionChanged += LstSettingsProfiles_SelectionChanged;    //restore the SelectionChanged event to open profiles
             Profile duplicateProfile = Profile.CopyOf(profile);             //create an exact copy of the currently selected profile
             this.WorkspaceShowProfile(duplicateProfile, null);               //open the newly created profile
         }
@@ -46,12 +46,12 @@ namespace PowerTool_WPF
         /// </summary>
         private void DeleteProfile()
         {
-            ListView vPanePagesList = lstProfiles;
-            if (vPanePagesList == null)
+            ListView profileList = lstProfiles;
+            if (profileList == null)
                 return;
-            if (vPanePagesList.SelectedItems.Count != 1)  //exactly 1 item selected
+            if (profileList.SelectedItems.Count != 1)  //exactly 1 item selected
                 return;
-            ListViewItem itemContainer = (vPanePagesList.SelectedItem as ListViewItem);
+            ListViewItem itemContainer = (profileList.SelectedItem as ListViewItem);
             if (itemContainer == null)
                 return;
             LibCalvevik.Profile profile = (itemContainer.Tag as LibCalvevik.Profile);
@@ -69,7 +69,7 @@ namespace PowerTool_WPF
             File.Delete(profile.FilePath);                          //delete the profile file from disk
             LibCalvevik.Profiles.Index.Remove(profile);            //remove the profile from the internal list of profiles
             WorkingItems.Profile.UnsavedChanges = false;           //its unsaved changes go with it, so removing its row does not ask to save it
-            vPanePagesList.Items.Remove(itemContainer);             //remove the profile from the ListView in Settings->Profiles
+            profileList.Items.Remove(itemContainer);                //remove the profile from the ListView in Settings->Profiles
             this.workspaceProfile.Profile = null;                   //remove and dispose the open profile and the profile workspace
             // profiles.conf is rewritten last so it reflects the name list without this profile.
             Profiles.WriteProfilesConf();                           //refresh the profiles.conf to keep the changes
@@ -424,8 +424,8 @@ namespace PowerTool_WPF
             {
                 if ((itemContainer.Tag as ServerBookmark) != bookmark)
                     continue;
-                ServerListViewItem s = itemContainer.Content as ServerListViewItem;
-                return (s == null) ? null : s.ServerConnection;
+                ServerListViewItem serverListItem = itemContainer.Content as ServerListViewItem;
+                return (serverListItem == null) ? null : serverListItem.ServerConnection;
             }
             return null;
         }
