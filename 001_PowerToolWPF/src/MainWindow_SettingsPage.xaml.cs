@@ -290,24 +290,24 @@ namespace PowerTool_WPF
 		{
 			// Computed once from Hub.IsOnline so every hub-dependent control gets the same
 			// visibility.
-			Visibility Hub_IsOnline = Hub.IsOnline ? Visibility.Visible : Visibility.Collapsed;
+			Visibility hubVisibility = Hub.IsOnline ? Visibility.Visible : Visibility.Collapsed;
 
 			// Scores
-			tabHighscoresOnlineLeaderboards.Visibility	= Hub_IsOnline;
-			btnHighscoresDetailsUpload.Visibility		= Hub_IsOnline;
+			tabHighscoresOnlineLeaderboards.Visibility	= hubVisibility;
+			btnHighscoresDetailsUpload.Visibility		= hubVisibility;
 
 			// Ghosts
 			tabGhostsOnlineArchive.Visibility		= NOT_READY_YET; // Not ready yet!
 			tabGhostsOnlineChallenges.Visibility	= NOT_READY_YET; // Not ready yet!
-			btnGhostsLocalUpload.Visibility = Hub_IsOnline;
+			btnGhostsLocalUpload.Visibility = hubVisibility;
 
 			// Multiplayer
 			tabMultiplayerPreviousRaces.Visibility = NOT_READY_YET; // Not ready yet!
 
 			// Automatic uploads control stuff
-			lblStatusAutoUploadLabel.Visibility			= Hub_IsOnline;
-			lblStatusAutoUploadGhosts.Visibility		= Hub_IsOnline;
-			lblStatusAutoUploadHiScores.Visibility		= Hub_IsOnline;
+			lblStatusAutoUploadLabel.Visibility			= hubVisibility;
+			lblStatusAutoUploadGhosts.Visibility		= hubVisibility;
+			lblStatusAutoUploadHiScores.Visibility		= hubVisibility;
 		}
 
 		private void optMultiplayerStatus_SelectionChanged(object sender, SelectionChangedEventArgs e)
