@@ -321,7 +321,7 @@ namespace PowerTool_WPF
                 return;
 
             var dlgResult = this.ConfirmClipDeletion();
-            if (dlgResult.Result == (int)MessageBoxResult.OK)
+            if (dlgResult.Result == MessageDialogResult.YES)
             {
                 MoviePack moviePack = (MoviePack)lstModdingPAKContents.Tag;
 

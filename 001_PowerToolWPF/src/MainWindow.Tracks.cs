@@ -580,7 +580,7 @@ namespace PowerTool_WPF
 
             ask.ShowDialog();
 
-            if (ask.Result != (int)MessageBoxResult.OK)
+            if (ask.Result != MessageDialogResult.YES)
                 return 0;
 
             int removed = 0;
