@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PowerTool_WPF.Windows.Workspaces;
 using System.Windows.Forms.VisualStyles;
 using PowerTool_WPF.Windows.HelperDialogs;
 using static System.Net.Mime.MediaTypeNames;
@@ -204,10 +203,10 @@ namespace PowerTool_WPF
                 // The keys are copied first so that Refresh cannot change the dictionary while it
                 // is being enumerated.
                 List<string> keys = new List<string>();
-                foreach (var bt in HiScores.Index.Keys) keys.Add(bt);
-                foreach (var x in keys)
+                foreach (var key in HiScores.Index.Keys) keys.Add(key);
+                foreach (var key in keys)
                 {
-                    HiScores.Index[x].Refresh();
+                    HiScores.Index[key].Refresh();
                 }
 
                 PopulateTopLists();
@@ -328,18 +327,17 @@ namespace PowerTool_WPF
             foreach (string trknum in LibCalvevik.Tracks.diceTracks)
             {
                 int laps = LibCalvevik.Tracks.GetTSLDefaultLaps(trknum);
-                HighScoreTrackBestTimeSummary ltc = new HighScoreTrackBestTimeSummary(trknum, laps)
+                HighScoreTrackBestTimeSummary summary = new HighScoreTrackBestTimeSummary(trknum, laps)
                 {
                     Name = "trkHighScoreSummary" + trknum
                 };
-                lst.Children.Add(ltc);
+                lst.Children.Add(summary);
             }
         }
 
         private void RefreshHighscoresList()
         {
-            var g = frmTrackBestTimes.Children.OfType<HighScoreTrackBestTimeSummary>();
-            foreach (HighScoreTrackBestTimeSummary ctl in g)
+            foreach (HighScoreTrackBestTimeSummary ctl in frmTrackBestTimes.Children.OfType<HighScoreTrackBestTimeSummary>())
             {
                 // The track number is read back from the label, which assumes the label still
                 // holds the number given at creation.
@@ -552,7 +550,7 @@ namespace PowerTool_WPF
             // updated, so if the delete throws, the entry stays visible and indexed.
             if (ConfirmAIOpponentDeletion(name).Result == 1)
             {
-                File.Delete(((ConfigFile)aio).FilePath);
+                File.Delete(aio.FilePath);
                 // Detached so that removing and unselecting the item does not run the selection
                 // handler, which would prompt about unsaved changes for an entry that is being
                 // deleted.
@@ -913,7 +911,7 @@ namespace PowerTool_WPF
             // delete succeeds.
             if (ConfirmHornDeletion(hornName).Result == 1)
             {
-                File.Delete(((ConfigFile)horn).FilePath);
+                File.Delete(horn.FilePath);
                 // Detached so that removing the item does not run the selection handler, which
                 // would prompt about unsaved changes for the horn being deleted and list it again;
                 // its unsaved changes go with it.

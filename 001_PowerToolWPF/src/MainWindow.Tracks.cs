@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using LibCalvevik;
 using PowerTool_WPF.Windows.HelperDialogs;
-using PowerTool_WPF.Windows.Main;
 
 using Microsoft.Win32;
 
@@ -114,7 +113,6 @@ namespace PowerTool_WPF
                 else if (userResponse.Result == 1)
                 {
                     // Yes.
-                    var workItem = WorkingItems.Track.Workspace;
                 }
             }
 
@@ -122,7 +120,7 @@ namespace PowerTool_WPF
             if (switchTracks)
             {
                 this.workspaceTrack.Track = track;
-                WorkingItems.Track.WorkingFile = (ConfigFile)track;
+                WorkingItems.Track.WorkingFile = track;
                 WorkingItems.Track.Workspace = this.workspaceTrack;
             }
             else if (sender != null)
@@ -211,8 +209,8 @@ namespace PowerTool_WPF
         private void LoadTrackSky(Track track)
         {
             // The sky file name is relative to Game.Folder.
-            TGA TextureForeground = new TGA(Game.Folder + "\\" + track.BackgroundName);
-            this.imgModdingTracksSkybox.Source = App.GetImageStream(TextureForeground.Image);
+            TGA skyTexture = new TGA(Game.Folder + "\\" + track.BackgroundName);
+            this.imgModdingTracksSkybox.Source = App.GetImageStream(skyTexture.Image);
             // The same sky image feeds all three panes.
             this.imgModdingTracksSkyboxLeft.Source = this.imgModdingTracksSkybox.Source;
             this.imgModdingTracksSkyboxRight.Source = this.imgModdingTracksSkybox.Source;
@@ -582,7 +580,7 @@ namespace PowerTool_WPF
 
             ask.ShowDialog();
 
-            if (ask.Result != (int)MessageBoxResult.OK)
+            if (ask.Result != MessageDialogResult.YES)
                 return 0;
 
             int removed = 0;
