@@ -11,6 +11,7 @@ using LibCalvevik;
 using System.Windows.Threading;
 using System.Threading;
 using System.Linq;
+using PowerTool_WPF.Windows.HelperDialogs;
 
 namespace PowerTool_WPF
 {
@@ -59,9 +60,9 @@ namespace PowerTool_WPF
                 return;
             string profileName = profile.ProfileName;
             // The dialog is shown modally, so Result is read after the user closes it.
-            MBResult result = ConfirmProfileDeletion(profileName).Result; //ask the user to confirm the deletion
-            if (result != MBResult.Yes) //if the user didn't confirm deletion the profile
-                return;                 //abort this function now and do nothing
+            int result = ConfirmProfileDeletion(profileName).Result; //ask the user to confirm the deletion
+            if (result != MessageDialogResult.YES) //if the user didn't confirm deletion the profile
+                return;                            //abort this function now and do nothing
             // The profile file is deleted before the in-memory lists are updated. If deleting
             // throws, the ListView and Index still hold the profile, but the name is already gone
             // from profileNames.
@@ -237,8 +238,8 @@ namespace PowerTool_WPF
             ListViewItem itemContainer = (bookmarkList.SelectedItem as ListViewItem);
             ServerBookmark serverBookmark = (itemContainer.Tag as ServerBookmark);
             string serverName = serverBookmark.Name;
-            MBResult result = ConfirmServerBookmarkDeletion(serverName).Result; //ask the user to confirm the deletion
-            if (result == MBResult.Yes) //if the user confirmed deletion of the bookmark
+            int result = ConfirmServerBookmarkDeletion(serverName).Result; //ask the user to confirm the deletion
+            if (result == MessageDialogResult.YES) //if the user confirmed deletion of the bookmark
             {
                 // The file is deleted first. If that throws, the list and the index keep the
                 // bookmark.
