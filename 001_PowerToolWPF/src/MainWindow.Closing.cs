@@ -59,6 +59,7 @@ namespace PowerTool_WPF
                 var result = App.AskToSaveUnsavedChangesBefore("closing").Result;
                 if (result == 1)
                 {
+                    // Nothing to save here; closing goes on.
                 }
                 else if (result == 0)
                 {
@@ -80,6 +81,7 @@ namespace PowerTool_WPF
                 var result = App.AskToSaveUnsavedChangesBefore("closing").Result;
                 if (result == 1)
                 {
+                    // Nothing to save here; closing goes on.
                 }
                 else if (result == 0)
                 {
