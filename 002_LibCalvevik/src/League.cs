@@ -372,7 +372,8 @@ namespace LibCalvevik
 
         public string SaveRaw(string outputPath, OutputType outputType = OutputType.Encrypted)
         {
-            // This writes RawConfig as-is and leaves FilePath and the parsed properties unchanged.
+            // This writes RawConfig as-is and leaves the parsed properties unchanged; SaveToFile
+            // moves FilePath to outputPath.
             var leagueFile = RawConfig;
 
             SaveToFile(leagueFile, outputPath, outputType);

@@ -196,8 +196,8 @@ namespace LibCalvevik
         }
 
         /// <summary>
-        /// Unlike Save, this leaves FilePath unchanged. It writes the text as last read, so edits
-        /// made to Index are not included.
+        /// A successful write moves FilePath to outputPath. It writes the text as last read, so
+        /// edits made to Index are not included.
         /// </summary>
         public string SaveRaw(string outputPath, OutputType outputType = OutputType.Encrypted)
         {

@@ -331,8 +331,8 @@ namespace LibCalvevik
             return SaveRaw(FilePath);
         }
         /// <summary>
-        /// Writes RawConfig as it is, skipping the template; unlike Save, it leaves FilePath
-        /// unchanged.
+        /// Writes RawConfig as it is, skipping the template; a successful write moves FilePath to
+        /// outputPath.
         /// </summary>
         public string SaveRaw(string outputPath, OutputType outputType = OutputType.Unencrypted)
         {
